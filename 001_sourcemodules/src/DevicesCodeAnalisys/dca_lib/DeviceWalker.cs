@@ -1,0 +1,733 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using CsvHelper;
+using System.Reflection.PortableExecutable;
+using System.Net.NetworkInformation;
+using Dorrotra.Printer.PrinterDetect.Alerts;
+using SnmpSharpNet;
+using FenviTo;
+using System.CodeDom;
+using RestSharp;
+using Newtonsoft.Json;
+using System.Net.Http.Json;
+using Dorrotra.Printer.PrinterDetect.DiscoverObjectData;
+using Dorrotra.Printer.PrinterDetect.Objects;
+using Dorrotra.PrinterDetect.ConfigurationDiscover;
+using static System.Net.Mime.MediaTypeNames;
+using Microsoft.Win32.TaskScheduler;
+using System.IO;
+
+namespace dca_lib
+{
+    public partial class DeviceWalker
+    {
+
+        public static bool createInitDeviceTypeConfig()
+        {
+            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+
+            iniini.Write("type", "2", "DeviceTypes");
+
+            iniini.Write("device_type_id_108", "1.3.6.1.4.1.1602.1.1.1.1.0;D;1.3.6.1.4.1.1602.1.11.1.4.1.4.;D;1.3.6.1.4.1.1602.1.11.2.1.1.3.;D;1.3.6.1.4.1.1602.1.11.2.1.1.2.;D;1.3.6.1.4.1.1602.1.2.1.4.0;D;1.3.6.1.2.1.1.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.11.1.1.9.1.;D;1.3.6.1.2.1.43.11.1.1.8.1.;D;1.3.6.1.2.1.43.11.1.1.6.1.;D;1.3.6.1.2.1.43.12.1.1.4.1.;D;1.3.6.1.2.1.43.9.2.1.8.1.1", "DeviceTypes");
+            iniini.Write("108_tags", "PPTypeName;D;PP102;D;PPDescription;D;PPName;D;PPLocation;D;PPMac;D;PPDevice;D;PPBk;D;PPBkp;D;PPCy;D;PPCyp;D;PPMg;D;PPMgp;D;PPYl;D;PPYlp;D;PP101;D;PP109;D;PP124;D;PP113;D;PP112;D;PP123;D;PP122;D;PP501;D;PPSerialNumber", "DeviceTypes");
+            iniini.Write("108_values", "(PAT) Canon universal;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.102?1.3.6.1.4.1.11.2.3.9.4.2.1.4.1.2.5.0?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d?1.3.6.1.4.1.1602.1.11.2.1.1.3;D;1.3.6.1.2.1.1.1;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;h1.3.6.1.2.1.2.2.1.6.1;D;1.3.6.1.4.1.1602.1.1.1.1.0;D;1.3.6.1.2.1.43.11.1.1.6.1.1;D;c1.3.6.1.2.1.43.11.1.1.9.1.1/1.3.6.1.2.1.43.11.1.1.8.1.1*100;D;1.3.6.1.2.1.43.11.1.1.6.1.2;D;c1.3.6.1.2.1.43.11.1.1.9.1.2/1.3.6.1.2.1.43.11.1.1.8.1.2*100;D;1.3.6.1.2.1.43.11.1.1.6.1.3;D;c1.3.6.1.2.1.43.11.1.1.9.1.3/1.3.6.1.2.1.43.11.1.1.8.1.3*100;D;1.3.6.1.2.1.43.11.1.1.6.1.4;D;c1.3.6.1.2.1.43.11.1.1.9.1.4/1.3.6.1.2.1.43.11.1.1.8.1.4*100;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.109?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.124?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.113?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.112?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.123?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.122?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.501?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fScan\\(Total1\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;1.3.6.1.4.1.1602.1.2.1.4.0", "DeviceTypes");
+
+            //type 50
+            iniini.Write("device_type_id_50", "1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.11.1.;D;1.3.6.1.2.1.43.12.1.;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.;D;1.3.6.1.2.1.43.18.1.1.8.1.;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.18.1.1.8.1.;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.;D;1.3.6.1.2.1.43.9.2.1.8.1.1;D;1.3.6.1.4.1.11.2.4.3.5.16.0;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.25.3.2.1.3.1;D;1.3.6.1.2.1.43.15.1.1.5.1.;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.1.1.0;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.3.1.;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.6.1.;D;1.3.6.1.4.1.11.2.4.3.5.13.0;D;1.3.6.1.4.1.11.2.4.3.5.22.0", "DeviceTypes");
+            iniini.Write("50_tags", "PP109;D;PPSerialNumber;D;PP101;D;PP102;D;PPDevice;D;PP109;D;PPTonerListd;D;PPTonerList;D;PP113;D;PPDomain;D;PPVendor;D;PPTonerListm;D;PPTypeName;D;PPTonerListp;D;PPErrors;D;PPPrinterLanguages;D;PPName;D;PPLocation;D;PPDescription;D;PPPrintServices;D;PPBkp;D;PPPorts;D;PPBk;D;PPDNS1;D;PPDNS2", "DeviceTypes");
+            iniini.Write("50_values", "1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.25.3.2.1.3.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.12.1.1.4.1.l50l;D;1.3.6.1.2.1.43.11.1.1.6.1.l50l;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.4.1.11.2.4.3.5.16.0;D;1.3.6.1.2.1.43.9.2.1.8.1.1;D;1.3.6.1.2.1.43.11.1.1.8.1.l50l;D;Generic Mono Printer;D;1.3.6.1.2.1.43.11.1.1.9.1.l50l;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.l100l?1.3.6.1.2.1.43.18.1.1.8.1.l100l;D;1.3.6.1.2.1.43.15.1.1.5.1.l15l;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.1.1.0;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.3.1.l15l;D;c1.3.6.1.2.1.43.11.1.1.9.1.1/1.3.6.1.2.1.43.11.1.1.8.1.1*100;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.6.1.l15l;D;1.3.6.1.2.1.43.11.1.1.6.1.1;D;1.3.6.1.4.1.11.2.4.3.5.13.0;D;1.3.6.1.4.1.11.2.4.3.5.22.0", "DeviceTypes");
+
+
+
+
+
+
+            return true;
+        }
+
+
+        public static bool writeDCAPulseSetting(string tag, string value)
+        {
+            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            iniini.Write(tag, value, "DCAPulse");
+            return true;
+        }
+
+        public static bool writeSMTPSetting(string tag, string value)
+        {
+            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            iniini.Write(tag, value, "SMTPServer");
+            return true;
+        }
+
+        public static bool writeTrriggersSettings(string datafetch, string discovery)
+        {
+            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            iniini.Write("datafetch_cron", datafetch, "WEBServer");
+            iniini.Write("discovery_cron", discovery, "WEBServer");
+            return true;
+        }
+
+        public static string getTrriggersSettings(string key)
+        {
+            try
+            {
+                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+              
+                return iniini.Read(key, "WEBServer");
+            }
+            catch (Exception ex)
+            {
+                return "";
+            }
+        }
+
+        public static bool writeDCAWebSettings(string tag, string value)
+        {
+            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            iniini.Write(tag, value, "WEBServer");
+            return true;
+        }
+
+
+        public static string readJobAccountingSettings(string key)
+        {
+            try
+            {
+                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                if (iniini.KeyExists(key))
+                {
+                    return iniini.Read(key, "OfflinePPSConfig");
+                }
+                else
+                {
+                    return "";
+                }
+
+            }
+            catch (Exception ex)
+            {
+                return "";
+            }
+
+        }
+
+
+        public static bool writeJobAccountingSettings(string source_filepath, string server_url, bool delete_after_update_bool)
+        {
+            try {
+                string delete_after_update = "false";
+                if (delete_after_update_bool)
+                    delete_after_update = "true";
+                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                iniini.Write("upload_statistics_file", source_filepath, "OfflinePPSConfig");
+                iniini.Write("upload_statistics_server", server_url, "OfflinePPSConfig");
+                iniini.Write("delete_after_update", delete_after_update, "OfflinePPSConfig");
+            }
+            catch (Exception ex)
+            {
+                SystemHelper.log("writeJobAccountingSettings 2 ERROR ", ex.ToString());
+                return false;
+            }
+
+
+            return true;
+        }
+
+
+        public static bool writeDCAInfoSetting(string server_name, string company_name, string reseller_name)
+        {
+            PPSConfig offpp_config = readPPSConfigOffline();
+
+            List<string> all_tags = getList(offpp_config.ppPPData_tags, ';');
+            List<string> all_values = getList(offpp_config.ppPPData_values, ';');
+
+
+            if (all_tags.Count != all_values.Count || all_values.Count < 2)
+            {
+                Console.WriteLine("ERROR Wrong config " + all_tags.Count + " " + all_values.Count);
+                SystemHelper.log("wrong config", all_tags.Count + " " + all_values.Count);
+                Console.WriteLine(offpp_config.ppPPData_tags);
+                Console.WriteLine(offpp_config.ppPPData_values);
+                return false;
+            }
+
+
+            DCAData configuration = convert2configuration(all_tags, all_values);
+            configuration.server_name = server_name.Replace(";", " ");
+            configuration.company_name = company_name.Replace(";", " ");
+            configuration.reseller_name = reseller_name.Replace(";", " ");
+
+
+            return writeDCAData(configuration, offpp_config, true);
+        }
+
+        public static bool writeDCAConfigSetting(string range, string snmp_version, string community_name, string context_name,
+            string context_engine_id, string security_level, string security_name, string auth_digest, string auth_secret,
+            string privacy_protocol, string priv_secret)
+        {
+            PPSConfig offpp_config = readPPSConfigOffline();
+
+            List<string> all_tags = getList(offpp_config.ppPPData_tags, ';');
+            List<string> all_values = getList(offpp_config.ppPPData_values, ';');
+
+
+            if (all_tags.Count != all_values.Count || all_values.Count < 2)
+            {
+                Console.WriteLine("ERROR Wrong config " + all_tags.Count + " " + all_values.Count);
+                SystemHelper.log("wrong config", all_tags.Count + " " + all_values.Count);
+                Console.WriteLine(offpp_config.ppPPData_tags);
+                Console.WriteLine(offpp_config.ppPPData_values);
+                return false;
+            }
+
+
+            DCAData configuration = convert2configuration(all_tags, all_values);
+            if (context_name == null) context_name = "";
+            if (context_engine_id == null) context_engine_id = "";
+
+            configuration.community_name = checkisnull(community_name).Replace(";", " ");
+            configuration.range = checkisnull(range).Replace(";", " ");
+            configuration.snmp_version = checkisnull(snmp_version).Replace(";", " ");
+            configuration.context_name = checkisnull(context_name).Replace(";", " ");
+            configuration.context_engine_id = checkisnull(context_engine_id).Replace(";", " ");
+            configuration.auth_digest = checkisnull(auth_digest).Replace(";", " ");
+            configuration.auth_secret = checkisnull(auth_secret).Replace(";", " ");
+            configuration.privacy_protocol = checkisnull(privacy_protocol).Replace(";", " ");
+            configuration.priv_secret = checkisnull(priv_secret).Replace(";", " ");
+            configuration.security_level = checkisnull(security_level).Replace(";", " ");
+            configuration.security_name = checkisnull(security_name).Replace(";", " ");
+
+            
+
+
+            return writeDCAData(configuration, offpp_config, false);
+        }
+
+        public static string checkisnull(string value)
+        {
+            if (value == null) return "";
+            else return value;
+        }
+
+
+        public static bool writeDCAData(DCAData configuration, PPSConfig dca_config, bool write_dca_information)
+        {
+            List<string> tags = new List<string>();
+            List<string> values = new List<string>();
+
+            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+
+            if (dca_config.ppPPData_tags != null && dca_config.ppPPData_tags != "")
+                tags = new List<string>(dca_config.ppPPData_tags.Split(';'));
+            if (dca_config.ppPPData_values != null && dca_config.ppPPData_values != "")
+                values = new List<string>(dca_config.ppPPData_values.Split(';'));
+
+
+            if (write_dca_information)
+            {
+
+                string td = "PPServerName";
+                string vd = configuration.server_name;
+                vd = vd.Replace(";", " ");
+                bool found = false;
+                for (int i = 0; i < tags.Count; i++)
+                {
+                    if (tags[i].Equals(td))
+                    {
+                        values[i] = vd;
+                        found = true;
+                    }
+                }
+                if (!found)
+                {
+                    tags.Add(td);
+                    values.Add(vd);
+                }
+
+                td = "PPServerCompany";
+                vd = configuration.company_name;
+                vd = vd.Replace(";", " ");
+                found = false;
+                for (int i = 0; i < tags.Count; i++)
+                {
+                    if (tags[i].Equals(td))
+                    {
+                        values[i] = vd;
+                        found = true;
+                    }
+                }
+                if (!found)
+                {
+                    tags.Add(td);
+                    values.Add(vd);
+                }
+
+                td = "PPServerReseller";
+                vd = configuration.reseller_name;
+                vd = vd.Replace(";", " ");
+                found = false;
+                for (int i = 0; i < tags.Count; i++)
+                {
+                    if (tags[i].Equals(td))
+                    {
+                        values[i] = vd;
+                        found = true;
+                    }
+                }
+                if (!found)
+                {
+                    tags.Add(td);
+                    values.Add(vd);
+                }
+                else
+                {
+                    IniFile IniLicense = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                    IniLicense.Write("reseller", vd, "PATDCA");
+                }
+
+            }
+            string newvd = "RANGE";
+            string newvvd = configuration.range;
+            newvvd = newvvd.Replace(";", " ");
+            var newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+
+            newvd = "COMMUNITY";
+            newvvd = configuration.community_name;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+
+            newvd = "snmp_version";
+            newvvd = configuration.snmp_version;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+          
+            newvd = "context_name";
+            newvvd = configuration.context_name;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+            newvd = "context_engine_id";
+            newvvd = configuration.context_engine_id;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+            newvd = "auth_digest";
+            newvvd = configuration.auth_digest;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+            newvd = "auth_secret";
+            newvvd = configuration.auth_secret;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+            newvd = "privacy_protocol";
+            newvvd = configuration.privacy_protocol;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+            newvd = "priv_secret";
+            newvvd = configuration.priv_secret;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+            newvd = "security_level";
+            newvvd = configuration.security_level;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+            newvd = "security_name";
+            newvvd = configuration.security_name;
+            newvvd = newvvd.Replace(";", " ");
+            newflag = false;
+            for (int j = 0; j < tags.Count; j++)
+            {
+                if (tags[j].Equals(newvd))
+                {
+                    values[j] = newvvd;
+                    newflag = true;
+                }
+            }
+            if (!newflag)
+            {
+                tags.Add(newvd);
+                values.Add(newvvd);
+            }
+
+            List<string> logged_values = new List<string>(values);
+            for (int k = 0; k < tags.Count && k < logged_values.Count; k++)
+            {
+                if (tags[k].Equals("auth_secret") || tags[k].Equals("priv_secret") || tags[k].Equals("COMMUNITY"))
+                    logged_values[k] = "***";
+            }
+
+            SystemHelper.log("new config tags in license", tags.Aggregate((a, b) => a + ";" + b));
+            SystemHelper.log("new config values in license", logged_values.Aggregate((a, b) => a + ";" + b));
+
+
+            iniini.Write("PPData_tags", tags.Aggregate((a, b) => a + ";" + b), "OfflinePPSConfig");
+            iniini.Write("PPData_values", values.Aggregate((a, b) => a + ";" + b), "OfflinePPSConfig");
+
+
+
+
+            return true;
+        }
+
+
+
+
+        private static void writeToCsvFile(int header_type, string filepath, DeviceCommonData[] devices)
+        {
+            try
+            {
+
+                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                List<string> csv_header = new List<string>();
+                string csv_delimiter = ";";
+
+                if (header_type == 0 || header_type == 1)
+                {
+                    if (iniini.SectionExists("OfflinePPSConfig"))
+                    {
+                        if (iniini.KeyExists("csv_header", "OfflinePPSConfig"))
+                        {
+                            csv_header = (iniini.Read("csv_header", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
+                        }
+                        else
+                        {
+                            if (File.Exists(filepath))
+                            {
+                                File.Delete(filepath);
+                            }
+                            return;
+                        }
+                        if (iniini.KeyExists("csv_delimiter", "OfflinePPSConfig"))
+                        {
+                            csv_delimiter = iniini.Read("csv_delimiter", "OfflinePPSConfig");
+                        }
+                    }
+
+                }
+                else if (header_type == 2)
+                {
+                    if (iniini.KeyExists("csv_header2", "OfflinePPSConfig"))
+                    {
+                        csv_header = (iniini.Read("csv_header2", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
+                    }
+                    else
+                    {
+                        csv_header = ("PPIp;PPTypeName;PPName;PPMac;PPDevice;PPLocation;PPVendor;PPOptions;PPPrinterLanguages;PPErrors;PPExt1;PPExt2;PPExt3;PPSerialNumber;PPBuiltIn;PPVersion;PPId;PPChange;PPFirmware;PPBlackList;PPWhiteList;PPMessage;PPCompatibiledevices;PPDescription;PPCPCACompatibile;PPLastGeneralAlertStateChanged;PPDNS1;PPDNS2;PPDomain;PPPrintServices;PPPorts;PPTonerEmptyCheck;PP101;PP102;PP109;PP112;PP113;PP122;PP123;PP124;PP222;PP231;PP501;PP114;PPBk;PPCy;PPMg;PPYl;PPWb;PPBkp;PPCyp;PPMgp;PPYlp;PPWbp;PPOReadingDateCounters;PPOReadingDateError;PPOReadingDateDiscovery;PPOReadingDateToner;PPOReadingDateOther;PPOReadingDateAll;PPOReadingDateOffline".Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
+                    }
+                    csv_delimiter = ";D;";
+                }
+                else if (header_type == 3)
+                {
+                    if (iniini.SectionExists("OfflinePPSConfig"))
+                    {
+                        if (iniini.KeyExists("csv_header3", "OfflinePPSConfig"))
+                        {
+                            csv_header = (iniini.Read("csv_header3", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
+                        }
+                        else
+                        {
+                            if (File.Exists(filepath))
+                            {
+                                File.Delete(filepath);
+                            }
+                            return;
+                        }
+                        if (iniini.KeyExists("csv_delimiter3", "OfflinePPSConfig"))
+                        {
+                            csv_delimiter = iniini.Read("csv_delimiter3", "OfflinePPSConfig");
+                        }
+                    }
+
+                }
+
+                //HEADER
+                string newcontent = string.Join(csv_delimiter, csv_header.ToArray()) + Environment.NewLine;
+                for (int i = 0; i < devices.Length; i++)
+                {
+                    List<string> newcontentrow = new List<string>();
+                    List<string> tags = devices[i].getPPSList("PPTags");
+                    List<string> values = devices[i].getPPSList("PPValues");
+
+                    string cur_dev_csv_delimiter = csv_delimiter;
+                    if (csv_delimiter.Equals(";"))
+                    {
+                        cur_dev_csv_delimiter = ",";
+                    }
+                    else if (csv_delimiter.Equals(","))
+                    {
+                        cur_dev_csv_delimiter = ";";
+                    }
+                    else if (csv_delimiter.Equals("/t"))
+                    {
+                        cur_dev_csv_delimiter = ";";
+                    }
+
+                    for (int j = 0; j < csv_header.Count; j++)
+                    {
+                        bool flagfound = false;
+
+                        for (int z = 0; z < tags.Count; z++)
+                        {
+                            //if header is this tag
+                            if (csv_header[j].Equals(tags[z]))
+                            {
+                                string csvvalue = values[z].ToString();
+                                if (csvvalue.Equals(""))
+                                {
+                                    csvvalue = checkifdeivcecommhasdata(devices[i], tags[z]);
+                                }
+                               
+                                csvvalue = RemoveUnwantedCharacters(csvvalue);
+                                newcontentrow.Add(csvvalue.Replace(csv_delimiter, cur_dev_csv_delimiter));
+                                flagfound = true;
+                                break;
+                            }
+
+
+                        }
+                        if (!flagfound)
+                        //if not exist
+                        {
+                            string szamolo = checkifdeivcecommhasdata(devices[i], csv_header[j]);
+                            newcontentrow.Add(szamolo.Replace(csv_delimiter, cur_dev_csv_delimiter));
+
+                        }
+
+                    }
+                    //ADD ROW TO CONTENT
+                    newcontent = newcontent + string.Join(csv_delimiter, newcontentrow.ToArray()) + Environment.NewLine;
+
+
+                }
+
+                //FILE WRITTEN
+                System.IO.File.WriteAllText(@filepath, newcontent);
+            }
+            catch (Exception ex)
+            {
+                SystemHelper.log("writeToCsvFile", ex.ToString());
+            }
+        }
+
+
+        private static string checkifdeivcecommhasdata(DeviceCommonData device, string tag)
+        {
+            string result = "";
+            if (tag.Equals("PPIp"))
+            {
+                result = device.host_ip;
+            }
+            else if (tag.Equals("PPMac"))
+            {
+                result = device.host_mac;
+            }
+            else if (tag.Equals("PPLocation"))
+            {
+                result = device.host_location;
+            }
+            else if (tag.Equals("PPName"))
+            {
+                result = device.host_hostname;
+            }
+            else if (tag.Equals("PPDecription") || tag.Equals("PPDescription"))
+            {
+                result = device.host_description;
+            }
+            else if (tag.Equals("PP101"))
+            {
+                result = device.host_total.ToString();
+            }
+            else if (tag.Equals("PPDevice"))
+            {
+                result = device.device_name;
+            }
+            else if (tag.Equals("PPOReadingDateCounters"))
+            {
+                result = device.last_send_counters.ToString("dd/MM/yyyy HH:mm:ss");
+            }
+            else if (tag.Equals("PPOReadingDateError"))
+            {
+                result = device.last_send_error.ToString("dd/MM/yyyy HH:mm:ss");
+            }
+            else if (tag.Equals("PPOReadingDateDiscovery"))
+            {
+                result = device.last_send_discovery.ToString("dd/MM/yyyy HH:mm:ss");
+            }
+            else if (tag.Equals("PPOReadingDateOther"))
+            {
+                result = device.last_send_other.ToString("dd/MM/yyyy HH:mm:ss");
+            }
+            else if (tag.Equals("PPOReadingDateToner"))
+            {
+                result = device.last_send_toner.ToString("dd/MM/yyyy HH:mm:ss");
+            }
+            else if (tag.Equals("PPOReadingDateAll"))
+            {
+                result = device.last_send_all.ToString("dd/MM/yyyy HH:mm:ss");
+            }
+            else if (tag.Equals("PPOReadingDateOffline"))
+            {
+                result = device.last_send_offline.ToString("dd/MM/yyyy HH:mm:ss");
+            }
+
+            return result;
+
+        }
+
+
+        private static int convert2int(string p)
+        {
+
+            if (p == null) return 0;
+            if (p.Equals(""))
+            {
+                return 0;
+            }
+            else
+            {
+                try
+                {
+                    return int.Parse(p);
+                }
+                catch (Exception ex)
+                {
+
+
+                    return 0;
+                }
+
+            }
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace dca_lib
+{
+    public class MotherboardInfo
+    {
+        public MotherboardInfo()
+        {
+
+        }
+    }
+}

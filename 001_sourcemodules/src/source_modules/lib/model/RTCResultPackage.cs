@@ -1,0 +1,10 @@
+namespace dca_lib
+{
+    internal class RTCResultPackage
+    {
+        public RTCResultPackage()
+        {
+
+        }
+    }
+}
