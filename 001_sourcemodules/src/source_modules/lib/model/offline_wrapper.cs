@@ -1,4 +1,3 @@
-using dca_wc;
 using FenviTo;
 
 namespace dca_lib

@@ -1,0 +1,7 @@
+namespace Client
+{
+    public enum IppRequestMethod
+    {
+        GET_PRINTER_ATTRIBUTES
+    }
+}
