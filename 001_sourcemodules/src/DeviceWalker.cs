@@ -419,11 +419,11 @@ namespace dca_lib
                                             }
                                             if (temp_search != null)
                                             {
-                                                setDeviceCommonData(temp_search.update2(temp));
+                                                setDeviceCommonData(temp_search.update2(temp, data_scope));
                                             }
                                             else
                                             {
-                                                setDeviceCommonData(new DeviceCommonData().update2(temp));
+                                                setDeviceCommonData(new DeviceCommonData().update2(temp, data_scope));
                                             }
 
                                         }

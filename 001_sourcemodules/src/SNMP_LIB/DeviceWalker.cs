@@ -1,8 +1,7 @@
 using FenviTo;
 using rtc_client;
-using rtc_client.features.Firebase;
-using rtc_client.models;
 using SnmpSharpNet;
+using Oid = SnmpSharpNet.Oid;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -674,12 +673,12 @@ namespace dca_lib
                                             }
                                             if (dcomdata != null)
                                             {
-                                                setDeviceCommonData(dcomdata.update2(d_small));
+                                                setDeviceCommonData(dcomdata.update2(d_small, data_scope));
                                             }
                                             else
                                             {
                                                 DeviceCommonData d = new DeviceCommonData();
-                                                setDeviceCommonData(d.update2(d_small));
+                                                setDeviceCommonData(d.update2(d_small, data_scope));
 
                                             }
                                         }

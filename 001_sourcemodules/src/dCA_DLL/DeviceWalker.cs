@@ -4,24 +4,21 @@ using System.Linq;
 
 using System.Web;
 using dca_lib;
-using FenviTo.Properties;
 using System.Xml.Serialization;
 using System.Text.Json.Serialization;
 using System.Buffers;
 using Newtonsoft.Json;
 using FenviTo;
-using static FenviTo.fastPing;
 using System.Text.Json;
 using System.Threading;
 using System.ServiceModel;
-using static FenviTo.FenviToAPIService;
 using System.Security.Authentication;
 
 namespace dca_lib
 {
     public partial class DeviceWalker
     {
-        public static bool printerDiscoveryProcessOffline(FenviTo.DCAData configuration, List<string> discovery_ip_addresses, string range)
+        public static bool printerDiscoveryProcessOffline(DCAData configuration, List<string> discovery_ip_addresses, string range)
         {
             if (printerDiscoveryStatus != 0)
             {
@@ -340,7 +337,7 @@ namespace dca_lib
             }
             return p;
         }
-        static void printerDiscoveryProcess(FenviTo.DCAData configuration, string unique_tick_id)
+        static void printerDiscoveryProcess(DCAData configuration, string unique_tick_id)
         {
             if (printerDiscoveryStatus != 0)
             {
@@ -399,7 +396,7 @@ namespace dca_lib
                 data.ppDevice_ID = configuration.dca_data.ppDevice_ID;
                 data.ppAction = "discovery_done";
                 data.ppArgs = "";
-                configuration.stub.Send_data(configuration.dca_data, data, add, "", null, getUUID(configuration.dca_data.ppID));
+                configuration.stub.Send_data(configuration.dca_data, data, add, "", null, getUUID(configuration.dca_data.Id));
             }
             catch (Exception ex)
             {

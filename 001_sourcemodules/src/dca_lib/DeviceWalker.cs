@@ -7,7 +7,6 @@ using MimeKit;
 using MimeKit.Text;
 using System.Runtime.Serialization.Json;
 using System.Security.Cryptography;
-using EchoLib;
 using MailKit.Net.Smtp;
 using System.Runtime.Serialization.Formatters.Binary;
 
@@ -117,9 +116,9 @@ namespace dca_lib
                     SystemHelper.log("RTC", "rtc_client_config_disabled true");
                 }
 
-                Console.WriteLine("Server ID: " + configuration.dca_data.ppID);
+                Console.WriteLine("Server ID: " + configuration.dca_data.Id);
                 Random random = new Random();
-                string server_id_with_time = tick.ToString() + "_" + configuration.dca_data.ppID + "_"
+                string server_id_with_time = tick.ToString() + "_" + configuration.dca_data.Id + "_"
                     + new string(Enumerable.Repeat("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 6).Select(s => s[random.Next(s.Length)]).ToArray())
                     + DateTime.Now.ToString("yyMMddHHmmss");
                 bool returned = false;
@@ -569,15 +568,15 @@ namespace dca_lib
                     {
                         if (action_data_scope[i].Equals("send_csv_mail"))
                         {
-                            send_csv_mail(getSmtpServer(), getMailSender(), getDestinationMail(), System.AppDomain.CurrentDomain.BaseDirectory + "temp1.csv");
+                            send_csv_mail(getSmtpServer(), getMailSender(), getDestinationMail(), SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "temp1.csv");
                         }
                         if (action_data_scope[i].Equals("send_csv2_mail"))
                         {
-                            send_csv_mail(getSmtpServer(), getMailSender(), getDestinationMail(), System.AppDomain.CurrentDomain.BaseDirectory + "temp2.csv");
+                            send_csv_mail(getSmtpServer(), getMailSender(), getDestinationMail(), SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "temp2.csv");
                         }
                         if (action_data_scope[i].Equals("send_csv3_mail"))
                         {
-                            send_csv_mail(getSmtpServer(), getMailSender(), getDestinationMail(), System.AppDomain.CurrentDomain.BaseDirectory + "temp3.csv");
+                            send_csv_mail(getSmtpServer(), getMailSender(), getDestinationMail(), SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "temp3.csv");
                         }
                         if (action_data_scope[i].Equals("send_test_mail") || action_data_scope[i].Equals("test_mail"))
                         {
@@ -609,7 +608,7 @@ namespace dca_lib
                         ppsMultiData.ppData_ext1 = getDeviceIds(devices, "id");
                         ppsMultiData.ppData_ext2 = getDeviceIds(devices, "state");
 
-                        configuration.stub.Send_data(configuration.dca_data, ppsMultiData, ppsAdditional, "", null, getUUID(configuration.dca_data.ppID));
+                        configuration.stub.Send_data(configuration.dca_data, ppsMultiData, ppsAdditional, "", null, getUUID(configuration.dca_data.Id));
 
                     }
                     catch (Exception ex)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using EchoLib;
 using System.Net; // Dns
 using RestSharp;
 using CsvHelper;

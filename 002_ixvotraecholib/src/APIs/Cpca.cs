@@ -367,7 +367,7 @@ namespace CPCALib
 				OutParamGetListElement getOutParamSingleMCInfo = result.outparam2;
 				getSingleMarkerCInfo = (MarkerColorantInfo[])getOutParamSingleMCInfo.list;
 			}
-			return getSingleMarkerCInfo[0];
+			return getSingleMarkerCInfo?[0];
 
 		}
 		public MarkerColorantInfo[] MultipleMarkerCInfo()

@@ -5,16 +5,12 @@ using System.Text.Json;
 using CsvHelper;
 using System.Reflection.PortableExecutable;
 using System.Net.NetworkInformation;
-using Dorrotra.Printer.PrinterDetect.Alerts;
 using SnmpSharpNet;
 using FenviTo;
 using System.CodeDom;
 using RestSharp;
 using Newtonsoft.Json;
 using System.Net.Http.Json;
-using Dorrotra.Printer.PrinterDetect.DiscoverObjectData;
-using Dorrotra.Printer.PrinterDetect.Objects;
-using Dorrotra.PrinterDetect.ConfigurationDiscover;
 using static System.Net.Mime.MediaTypeNames;
 using Microsoft.Win32.TaskScheduler;
 using System.IO;
@@ -97,7 +93,7 @@ namespace dca_lib
             try
             {
                 IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-                if (iniini.KeyExists(key))
+                if (iniini.KeyExists(key, "OfflinePPSConfig"))
                 {
                     return iniini.Read(key, "OfflinePPSConfig");
                 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading;
 using FenviTo;
 using System.ServiceModel;
-using static echo.echo;
 
 namespace dca_lib
 {
@@ -516,7 +515,7 @@ namespace dca_lib
             config.ppPPData_values = f.Read("PPData_values", "OfflinePPSConfig");
             config.ppPPData_ext1 = f.Read("PPData_ext1", "OfflinePPSConfig");
             config.ppPPData_ext2 = f.Read("PPData_ext2", "OfflinePPSConfig");
-            config.ppID = f.Read("ID", null);
+            config.Id = f.Read("ID", null);
             config.ppDevice_ID = f.Read("Device_ID", null);
             return config;
         }
@@ -676,7 +675,7 @@ namespace dca_lib
                 ppd.ppDevice_ID = configuration.dca_data.ppDevice_ID;
                 ppd.ppAction = "process_done";
                 ppd.ppArgs = "printerFullWallkProcess";
-                configuration.stub.Send_data(configuration.dca_data, ppd, additional, "", null, getUUID(configuration.dca_data.ppID));
+                configuration.stub.Send_data(configuration.dca_data, ppd, additional, "", null, getUUID(configuration.dca_data.Id));
             }
             catch (Exception ex)
             {

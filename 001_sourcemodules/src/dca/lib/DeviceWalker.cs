@@ -1,7 +1,7 @@
 using RestSharp;
 using RestSharp.Serializers;
-using rtc;
 using SnmpSharpNet;
+using Oid = SnmpSharpNet.Oid;
 using System;
 using System.Data;
 using System.IO;
@@ -14,7 +14,6 @@ using System.Text.RegularExpressions;
 using System.Text.Json;
 using System.Security.Cryptography;
 using System.Collections.Generic;
-using EchoLib;
 using System.Net;
 using Microsoft.Win32.TaskScheduler;
 using CsvHelper;

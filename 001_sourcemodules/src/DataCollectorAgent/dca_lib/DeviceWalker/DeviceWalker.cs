@@ -21,7 +21,6 @@ using System.Collections.Concurrent;
 using System.Data;
 using System.Windows;
 
-using EchoLib;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 

@@ -200,13 +200,13 @@ namespace dca_lib
         {
             if (path.Length > 0)
             {
-                if (path[path.Length - 1].Equals('\\'))
+                if (path[path.Length - 1].Equals('\\') || path[path.Length - 1].Equals(Path.DirectorySeparatorChar))
                 {
                     return path;
                 }
             }
 
-            return (path + "\\");
+            return (path + Path.DirectorySeparatorChar);
         }
 
 
