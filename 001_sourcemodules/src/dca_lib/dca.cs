@@ -394,10 +394,10 @@ namespace dca_lib
                                             }
 
                                             PPSReply getCommand = offline_wrapper.getOfflineWrapperCommand(command_id);
-                                            if (getCommand.ppArgs == "OK")
+                                            if (getCommand.ppAction == "OK")
                                             {
                                                 web = getCommand.ppPPData_ext1;
-                                                parse = getCommand.ppPPData_ext2;
+                                                parse = offline_wrapper.fillValues(getCommand.ppPPData_ext2, ip_addresses[i]);
                                             }
                                             else
                                             {
