@@ -56,6 +56,19 @@ namespace pat_cloud
             return ini.TryGetValue(section + "." + key, out string value) ? value : "";
         }
 
+        // the IP address [Config] lookup_ip gives the device id of dca_device_ids ("" if none)
+        public static string device_ip(int device_id)
+        {
+            List<string> tags = get("Config", "PPData_tags").Split(';').ToList();
+            string[] values = get("Config", "PPData_values").Split(';');
+            int ids = tags.IndexOf("dca_device_ids"), ips = tags.IndexOf("lookup_ip");
+            if (ids < 0 || ips < 0 || values.Length <= Math.Max(ids, ips))
+                return "";
+            int i = Array.IndexOf(values[ids].Split(','), device_id.ToString());
+            string[] addresses = values[ips].Split(',');
+            return i >= 0 && i < addresses.Length ? addresses[i] : "";
+        }
+
         static string path(string key)
         {
             return Path.Combine(folder, get("Server", key));
@@ -278,7 +291,7 @@ namespace pat_cloud
         public PPSReply getWrapperCommand(PPSPrinterServerData data, int device_id, int command_id)
         {
             string web = Program.get("Wrapper", "wrapper_ext1_" + command_id);
-            return new PPSReply { Id = data.Id, ppArgs = web == "" ? "ERROR" : "OK", ppMessage = "Wrapper command " + command_id, ppPPData_ext1 = web, ppPPData_ext2 = Program.get("Wrapper", "wrapper_ext2_" + command_id) };
+            return new PPSReply { Id = data.Id, ppArgs = web == "" ? "ERROR" : "OK", ppMessage = "Wrapper command " + command_id, ppPPData_ext1 = web, ppPPData_ext2 = Program.get("Wrapper", "wrapper_ext2_" + command_id).Replace("#ip_address#", Program.device_ip(device_id)) };
         }
 
         public PPSReply sendWrapperData(PPSPrinterServerData data, int device_id, int model_id, int command_id, int next_command_id, string result)

@@ -80,8 +80,12 @@ namespace dca_lib
 
             device.last_send_counters = DateTime.Now;
             device.last_send_offline = DateTime.Now;
-            pp_tags.Add("PPOReadingDateOffline");
-            pp_values.Add(device.last_send_offline.ToString("dd/MM/yyyy HH:mm:ss"));
+            if (!pp_tags.Contains("PPOReadingDateOffline"))
+            {
+                pp_tags.Add("PPOReadingDateOffline");
+                pp_values.Add("");
+            }
+            pp_values[pp_tags.IndexOf("PPOReadingDateOffline")] = device.last_send_offline.ToString("dd/MM/yyyy HH:mm:ss");
 
             device.PpTagList = String.Join(";D;", pp_tags.ToArray());
             device.PpValueList = String.Join(";D;", pp_values.ToArray());
