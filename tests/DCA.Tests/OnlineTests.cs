@@ -88,3 +88,23 @@ namespace DCA.Tests
         }
     }
 }
+
+namespace DCA.Tests
+{
+    [Collection("static")]
+    public class OnlineLibraryTests
+    {
+        [Fact]
+        public void Register_and_connection_check_reach_the_cloud()
+        {
+            using Cloud cloud = new Cloud(18105, OnlineTests.Config("disable;4;4;8;1;disable;disable;disable"));
+            dca_lib.DeviceWalker walker = new dca_lib.DeviceWalker();
+            walker.setMainFolderPath(Dca.Folder(cloud.License));
+            dca_lib.PrinterRecord record = new dca_lib.PrinterRecord { data1 = "W1HSERIAL", data3 = "W1HSERIAL-NA" };
+            Assert.Equal("Registered W1HSERIAL W1HSERIAL-NA: Office;Company;Reseller", dca_lib.DeviceWalker.register2FenviTo(record, "Office;Company;Reseller"));
+            Assert.Equal("true", walker.checkFenviToConnection());
+            cloud.Dispose();
+            Assert.Contains("Connection refused", walker.checkFenviToConnection());
+        }
+    }
+}
