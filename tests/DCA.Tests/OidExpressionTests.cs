@@ -75,6 +75,7 @@ public class OidExpressionTests
     [InlineData("2.c3c", "2")]
     [InlineData("2.s3s", "5,,7,NA")]
     [InlineData("2.l3l", "5,7")]
+    [InlineData("2.n", "5,7")]
     [InlineData("2.a3a", "5,,7,NA")]
     [InlineData("2.k3k", "5++7+NA")]
     [InlineData("2.m3m", "5+7")]

@@ -323,7 +323,7 @@ namespace dca_lib
             {
                 if(Regex.Split(entry, @".n").ToList<string>().Count==2)
                 {
-                    entry = entry.Remove(entry.Length - 2) + "l2000l";
+                    entry = entry.Remove(entry.Length - 1) + "l2000l";
                     return getValueString_p000072(entry, tag, oids, values);
                 }
             }
