@@ -51,6 +51,7 @@ namespace dca_lib
             }
             action_trigger = trigger;
             action_data_scope = data_scope;
+            tick--; //the command's run is not a tick of the schedule
         }
 
         private static void command_callback2(string command)
