@@ -33,6 +33,10 @@ namespace DCA.Tests
     [CollectionDefinition("printers")]
     public class PrintersCollection : ICollectionFixture<Printers> { }
 
+    // tests that set DeviceWalker's static state run alone, apart from the printer tests that set it too
+    [CollectionDefinition("static", DisableParallelization = true)]
+    public class StaticCollection { }
+
     // the DCA as its users start it: dca_console FOLDER MODE [ACTION...]
     public static class Dca
     {

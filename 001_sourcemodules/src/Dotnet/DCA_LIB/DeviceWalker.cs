@@ -26,7 +26,7 @@ namespace dca_lib
         static String config_filename2 = "config2.dat";
         public static String MAIN_FOLDER_PATH = "";
         static Semaphore deviceLock = new Semaphore(3, 3);
-        static int MAX_THREADS = 0;
+        static int MAX_THREADS = 130; // the tick's default; with 0 the manual walks loop for ever
         public static List<DeviceCommonData> full_walk_devices = new List<DeviceCommonData>();
         public static List<DeviceCommonData> full_walk_devices_ls = new List<DeviceCommonData>();
         public static List<DeviceCommonData> fast_walk_devices = new List<DeviceCommonData>();

@@ -837,6 +837,7 @@ namespace dca_lib
                     var fileData = CsvReaderHelper.ReadStorageDataFromCsv(file, delimiter);
                     foreach (var record in fileData)
                     {
+                        if (serialNumbers.ContainsKey(record.PPSerialNumber ?? "") || macAddresses.ContainsKey(record.PPMac ?? "")) continue; // a device already known by one of its identifiers
                         if (!string.IsNullOrEmpty(record.PPSerialNumber))
                             serialNumbers.TryAdd(record.PPSerialNumber, record);
 
@@ -853,6 +854,7 @@ namespace dca_lib
                     var fileData = CsvReaderHelper.ReadStorageDataFromCsv(files[i], delimiter);
                     foreach (var record in fileData)
                     {
+                        if (serialNumbers.ContainsKey(record.PPSerialNumber ?? "") || macAddresses.ContainsKey(record.PPMac ?? "")) continue; // a device already known by one of its identifiers
                         if (!string.IsNullOrEmpty(record.PPSerialNumber))
                             serialNumbers.TryAdd(record.PPSerialNumber, record);
 
@@ -877,7 +879,7 @@ namespace dca_lib
             {
                 // Find a matching start record using Serial Number or MAC Address
                 var startRecord = startData.FirstOrDefault(s =>
-                    s.PPMac == endRecord.PPMac || s.PPSerialNumber == endRecord.PPSerialNumber);
+                    (!string.IsNullOrEmpty(s.PPMac) && s.PPMac == endRecord.PPMac) || (!string.IsNullOrEmpty(s.PPSerialNumber) && s.PPSerialNumber == endRecord.PPSerialNumber));
 
                 if (startRecord != null)
                 {
