@@ -75,7 +75,7 @@ namespace DCA.Tests
             Assert.Equal(new[] { "process_done other", "process_done error", "Tick_Done 7" }, actions(cloud).Where(a => !a.StartsWith("Send_data")));
 
             using Cloud now = new Cloud(18104, Config("now;4;4;8;1;disable;disable;disable"));
-            Dca.Run(Dca.Folder(now.License), "run");
+            Dca.Run(Dca.Folder(now.License + "rtc_client_config_disabled=true\n"), "run");
             Assert.Equal(new[] { "Send_data ", "discovery_done ", "Tick_Done 7" }, actions(now));
         }
 
