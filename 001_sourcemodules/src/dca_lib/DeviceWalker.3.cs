@@ -29,8 +29,7 @@ namespace dca_lib
 
         private static bool rtc_client_config_status()
         {
-            IniFile licenceini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-            return !licenceini.Read("rtc_client_config_disabled", "PATDCA").ToLower().Equals("true");
+            return !getIniFileValue("rtc_client_config_disabled", "PATDCA").ToLower().Equals("true");
         }
 
         //RTC command: runs the actions it names as manual ones, then the schedule goes on as before
@@ -69,24 +68,19 @@ namespace dca_lib
             command_callback(command);
         }
 
-        static string getSmtpSetting(string key)
-        {
-            return new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic").Read(key, "SMTPServer");
-        }
-
         public static string getSmtpServer()
         {
-            return getSmtpSetting("server");
+            return getIniFileValue("server", "SMTPServer");
         }
 
         public static string getMailSender()
         {
-            return getSmtpSetting("sender");
+            return getIniFileValue("sender", "SMTPServer");
         }
 
         public static string getDestinationMail()
         {
-            return getSmtpSetting("destination");
+            return getIniFileValue("destination", "SMTPServer");
         }
 
         public static void send_mail(string server, string sender, string destination, string subject, string body)
@@ -116,14 +110,15 @@ namespace dca_lib
                 message.To.Add(MailboxAddress.Parse(destination));
                 message.Subject = subject;
                 message.Body = body;
-                int port = 25;
-                int.TryParse(getSmtpSetting("port"), out port);
+                int port;
+                int.TryParse(getIniFileValue("port", "SMTPServer"), out port);
                 using (SmtpClient client = new SmtpClient())
                 {
                     client.Connect(server, port == 0 ? 25 : port, SecureSocketOptions.Auto);
-                    if (getSmtpSetting("username") != "")
+                    string username = getIniFileValue("username", "SMTPServer");
+                    if (username != "")
                     {
-                        client.Authenticate(getSmtpSetting("username"), getSmtpSetting("password"));
+                        client.Authenticate(username, getIniFileValue("password", "SMTPServer"));
                     }
                     client.Send(message);
                     client.Disconnect(true);
