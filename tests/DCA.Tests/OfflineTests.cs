@@ -26,8 +26,10 @@ namespace DCA.Tests
 
             Assert.Contains("No response from host 127.0.0.4", output);
             string values = offline_value(folder, "PPData_values");
-            Assert.Contains("127.0.0.1,127.0.0.2,127.0.0.3", values);
-            Assert.Contains("00005e005301,00005e005302,00005e005303", values);
+            // lookup_ip and lookup_mac, in the order the discovery threads ended
+            string[] found = values.Split(';');
+            Assert.Equal("127.0.0.1,127.0.0.2,127.0.0.3", string.Join(",", found[6].Split(',').Order()));
+            Assert.Equal("00005e005301,00005e005302,00005e005303", string.Join(",", found[11].Split(',').Order()));
 
             // an administrator puts the first printer on device type 50, the others keep the default scope
             dca_lib.IniFile ini = new dca_lib.IniFile(Path.Combine(folder, "license.lic"));
