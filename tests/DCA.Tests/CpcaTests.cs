@@ -48,6 +48,15 @@ public class CpcaTests : IClassFixture<CpcaDevice5>
     }
 
     [Fact]
+    public void Fetching_again_gives_the_device_data_once_more()
+    {
+        Assert.Equal((6, 6), (cpca.fetchData(), cpca.fetchData()));
+        Assert.Equal(6, cpca.serviceModeCounterList.Count);
+        Assert.Equal((2, 2), (cpca.fetchCPData(), cpca.fetchCPData()));
+        Assert.Equal(2, cpca.serviceModeListComPart.Count);
+    }
+
+    [Fact]
     public void FetchCPData_reads_parts_with_replacement_date_and_durability()
     {
         Assert.Equal(2, cpca.fetchCPData());

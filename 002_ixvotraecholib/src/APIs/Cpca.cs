@@ -442,7 +442,7 @@ namespace CPCALib
 				int listLength = resultListCounter.Length;
 
 
-				if (serviceModeCounterList == null)
+				if (NumbOfReceivedElem == 0)
 				{
 					Total = outParamListElem.total;
 
@@ -551,7 +551,7 @@ namespace CPCALib
 					Total = outParamListElem.total;
 					serviceModeListComPart = new ArrayList();
 				}
-				if (serviceModeListComPart.Count == 0)
+				if (NumbOfReceivedElem == 0)
 				{
 					Total = outParamListElem.total;
 					serviceModeListComPart = new ArrayList();
