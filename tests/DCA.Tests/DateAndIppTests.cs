@@ -33,7 +33,7 @@ public class CpcaDateTests
         Assert.Equal((false, true, false), (r.isAbsolutely(), r.isRelatively(), r.isUnknown()));
         Assert.True(new Date().isUnknown());
         d.setUnknown();
-        Assert.Equal((true, false, 0), (d.isUnknown(), d.isRelatively(), d.getMonth()));
+        Assert.Equal((true, false, false, 0), (d.isUnknown(), d.isRelatively(), d.isAbsolutely(), d.getMonth()));
     }
 
     [Theory]
@@ -48,6 +48,13 @@ public class CpcaDateTests
         Assert.False(days > 0 ? d.add(Rel(days)) : d.sub(Rel(-days)));
         var expected = new DateTime(toYear, toMonth, toDay);
         Assert.Equal((toYear, toMonth, toDay, ((int)expected.DayOfWeek + 6) % 7 + 1), (d.getYear(), d.getMonth(), d.getDate(), d.getWeek()));
+    }
+
+    [Fact]
+    public void CreateNormality_carries_whole_years_of_months()
+    {
+        var d = Date.createNormality(2024, 24, 1);
+        Assert.Equal((2025, 12, 1), (d.getYear(), d.getMonth(), d.getDate()));
     }
 
     [Fact]

@@ -139,7 +139,7 @@ namespace CPCALib
 		/// </returns>
 		public bool isAbsolutely()
 		{
-			if (isRelatively() == true)
+			if (isRelatively() == true || isUnknown() == true)
 			{
 				return false;
 			}
@@ -406,7 +406,7 @@ namespace CPCALib
 			}
 			if (month > 12)
 			{
-				year = month / 12 + year;
+				year = (month - 1) / 12 + year;
 				if (year < 1)
 				{
 					year = 4095 + year % 4095;
@@ -415,7 +415,7 @@ namespace CPCALib
 				{
 					year = year % 4095;
 				}
-				month = month % 12;
+				month = (month - 1) % 12 + 1;
 			}
 			while (day < 1)
 			{
