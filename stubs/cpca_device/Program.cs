@@ -50,13 +50,13 @@ public static class CpcaDevice
             case 1: // echo: the parameter block back, as long as the request says it is
                 b.AddRange(q.Skip(20).Take(R(q, 8, 2)));
                 break;
-            case 0x66: // separator, option type, option size, object count, objects, attribute count, attributes
-                int n = R(q, 24, 2), at = 26 + 4 * n;
+            case 0x66: // separator, option type, option size, option (that many bytes), object count, objects, attribute count, attributes
+                int os = q[23], n = R(q, 24 + os, 2), at = 26 + os + 4 * n;
                 var ids = Enumerable.Range(0, R(q, at, 2)).Select(j => R(q, at + 2 + 2 * j, 2));
                 W(b, n, 2);
                 for (int i = 0; i < n; i++)
                 {
-                    long o = R(q, 26 + 4 * i, 4);
+                    long o = R(q, 26 + os + 4 * i, 4);
                     var found = ids.Where(id => c.Objects.GetValueOrDefault(o)?.ContainsKey(id) == true).ToList();
                     W(b, o, 4);
                     W(b, found.Count, 2);
@@ -71,9 +71,10 @@ public static class CpcaDevice
                     }
                 }
                 break;
-            case 0x67: // continuation, separator, mode (1 first, 3 next), option type, option size, object, attribute, start
-                long obj = R(q, 27, 4);
-                int attr = R(q, 31, 2);
+            case 0x67: // continuation, separator, mode (1 first, 3 next), option type, option size, option (that many bytes), object, attribute, start
+                int ls = q[26];
+                long obj = R(q, 27 + ls, 4);
+                int attr = R(q, 31 + ls, 2);
                 byte[][] e = (obj, attr) switch
                 {
                     (0x65, 0x440) => c.Counters.Select(x => Be((x[0], 4), (x[1], 4))).ToArray(),
@@ -82,7 +83,7 @@ public static class CpcaDevice
                     (0x259, 0x86D) => c.Markers.Select(x => Be((x[0], 1), (x[1], 1), (x[2], 1))).ToArray(),
                     _ => []
                 };
-                int from = q[24] == 3 ? R(q, 20, 2) : R(q, 33, 2), k = Math.Min(c.Page, e.Length - from);
+                int from = q[24] == 3 ? R(q, 20, 2) : R(q, 33 + ls, 2), k = Math.Min(c.Page, e.Length - from);
                 bool more = from + k < e.Length;
                 status = e.Length == 0 ? 2 : more ? 0x1d : 1;
                 W(b, more ? from + k : 0, 2);

@@ -77,6 +77,26 @@ public class CpcaTests : IClassFixture<CpcaDevice5>
         Assert.Equal(80, cpca.SingleMarkerCInfo().linger);
     }
 
+    // the option (user id: 4 bytes, code set: 2 bytes) is written big-endian in its declared size and counted in the parameter length
+    [Theory]
+    [InlineData("InParamGet2", "setUserId", 0x01020304L, "CDCA100400660000000C000000000000000000000200020401020304" + "00000000")]
+    [InlineData("InParamGet2", "setCodeSet", 0x6A, "CDCA100400660000000A0000000000000000000002000402006A" + "00000000")]
+    [InlineData("InParamGetListElement", "setUserId", 0x01020304L, "CDCA1004006700000013000000000000000000000000020000020401020304" + "0000000000000000")]
+    [InlineData("InParamGetListElement", "setCodeSet", 0x6A, "CDCA10040067000000110000000000000000000000000200000402006A" + "0000000000000000")]
+    public void Request_carries_its_option_in_the_declared_size(string type, string option, object value, string expected)
+    {
+        object request = Activator.CreateInstance(typeof(Cpca).Assembly.GetType("CPCALib." + type));
+        request.GetType().GetMethod(option).Invoke(request, new[] { value });
+        Assert.Equal(expected, Convert.ToHexString((byte[])request.GetType().GetMethod("serialize").Invoke(request, null)));
+    }
+
+    [Fact]
+    public void IntArr2Bytes_gives_four_bytes_an_int()
+    {
+        object request = Activator.CreateInstance(typeof(Cpca).Assembly.GetType("CPCALib.InParamGet2"));
+        Assert.Equal("01000000FEFFFFFF", Convert.ToHexString((byte[])request.GetType().GetMethod("IntArr2Bytes").Invoke(request, new object[] { new[] { 1, -2 } })));
+    }
+
     [Fact]
     public void Silent_device_gives_empty_text_1_and_null()
     {

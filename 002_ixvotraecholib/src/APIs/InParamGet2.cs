@@ -65,7 +65,7 @@ namespace CPCALib
 					bw.Write(reqRep);
 					bw.Write(operationCode);
 					bw.Write(blockNo);
-					bw.Write(paraLen);
+					bw.Write(HexUtil.ToBytes((8 + optionSize + 4 * objectList.Length + 2 * attributeList.Length).ToString("X4")));
 					bw.Write(userId);
 					bw.Write(pass);
 					bw.Write(status);
@@ -79,10 +79,10 @@ namespace CPCALib
 						{
 							case 1:
 							case 2:
-								bw.Write((long)optionData);
+								bw.Write(HexUtil.ToBytes(((long)optionData).ToString("X8")));
 								break;
 							case 4:
-								bw.Write((int)optionData);
+								bw.Write(HexUtil.ToBytes(((int)optionData).ToString("X4")));
 								break;
 							case 3:
 							default: throw new Exception("unknown optionType");
@@ -137,7 +137,7 @@ namespace CPCALib
 
 		public byte[] IntArr2Bytes(int[] arr)
 		{
-			var bytes = new byte[arr.Length * 8];
+			var bytes = new byte[arr.Length * 4];
 			int pos = 0;
 
 
@@ -145,7 +145,7 @@ namespace CPCALib
 			{
 				var itemBytes = BitConverter.GetBytes(item);
 				itemBytes.CopyTo(bytes, pos);
-				pos += 8;
+				pos += 4;
 			}
 
 			return bytes;

@@ -45,7 +45,7 @@ namespace CPCALib
                     outputStream.Write(reqRep);
                     outputStream.Write(operationCode);
                     outputStream.Write(blockNo);
-                    outputStream.Write(paraLen);
+                    outputStream.Write(HexUtil.ToBytes((15 + optionSize).ToString("X4")));
                     outputStream.Write(userId);
                     outputStream.Write(pass);
                     outputStream.Write(status);
@@ -60,10 +60,10 @@ namespace CPCALib
                         {
                             case 1:
                             case 2:
-                                outputStream.Write((long)optionData);
+                                outputStream.Write(HexUtil.ToBytes(((long)optionData).ToString("X8")));
                                 break;
                             case 4:
-                                outputStream.Write((int)optionData);
+                                outputStream.Write(HexUtil.ToBytes(((int)optionData).ToString("X4")));
                                 break;
                             case 3:
                                 throw new Exception("unknown optionType");
