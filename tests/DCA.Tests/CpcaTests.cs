@@ -97,6 +97,17 @@ public class CpcaTests : IClassFixture<CpcaDevice5>
         Assert.Equal("01000000FEFFFFFF", Convert.ToHexString((byte[])request.GetType().GetMethod("IntArr2Bytes").Invoke(request, new object[] { new[] { 1, -2 } })));
     }
 
+    // a list reply: header, status 1, continuation, flag, object 0x65, attribute, total, start, count, elements (byte-valued: 1 byte, ulong-valued: 4 bytes, big-endian)
+    [Theory]
+    [InlineData(89, "01FF", new long[] { 1, 255 })]
+    [InlineData(76, "0000000100012345", new long[] { 1, 0x12345 })]
+    public void List_reply_decodes_byte_and_ulong_values(int attribute, string elements, long[] expected)
+    {
+        var reply = new OutParamGetListElement();
+        reply.DeSerialize(Convert.FromHexString("CDCA1004006700000000" + "0000000000000000" + "0001" + "0000" + "00" + "00000065" + attribute.ToString("X4") + "0002" + "0000" + "0002" + elements));
+        Assert.Equal(expected, ((Array)reply.list).Cast<object>().Select(Convert.ToInt64));
+    }
+
     [Fact]
     public void Silent_device_gives_empty_text_1_and_null()
     {

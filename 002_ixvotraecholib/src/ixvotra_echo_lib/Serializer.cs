@@ -33,7 +33,7 @@ namespace CPCALib
                 case 10422:
                 case 11620:
                 case 11622:
-                    return outputReader.ReadInt16();
+                    return (short)outputReader.ReadByte();
                 case 76:
                 case 130:
                 case 132:
@@ -59,7 +59,7 @@ namespace CPCALib
                 case 10644:
                 case 11508:
                 case 12008:
-                    return (long)outputReader.ReadUInt64();
+                    return long.Parse(ByteArrayToHexString(outputReader.ReadBytes(4)), System.Globalization.NumberStyles.HexNumber);
                 case 241:
                 case 242: {
                         ComponentPart componentPart = new ComponentPart();
