@@ -109,6 +109,16 @@ public class CpcaTests : IClassFixture<CpcaDevice5>
     }
 
     [Fact]
+    public void CloneAny_copies_the_inner_arrays_of_a_jagged_array()
+    {
+        var jagged = new[] { new long[] { 1, 2 }, null };
+        var copy = (long[][])Tools.cloneAny(jagged);
+        Assert.NotSame(jagged[0], copy[0]);
+        Assert.Equal(new long[] { 1, 2 }, copy[0]);
+        Assert.Null(copy[1]);
+    }
+
+    [Fact]
     public void Silent_device_gives_empty_text_1_and_null()
     {
         var silent = new Cpca("127.0.0.55", 47545, 1000);

@@ -58,7 +58,7 @@ namespace CPCALib
             }
             try
             {
-                if (paramObject is ICloneable)
+                if (paramObject is ICloneable && !typeof(ICloneable).IsAssignableFrom(paramObject.GetType().GetElementType()))
                 {
                     return ((ICloneable)paramObject).Clone();
                 }
@@ -79,8 +79,8 @@ namespace CPCALib
                     for (int i = 0; i < num; i++)
                     {
                         ICloneable element = (ICloneable)((Array)paramObject).GetValue(i);
-                        element = (ICloneable)element.Clone();
-                        ((Array)(object)element).SetValue(obj, i);
+                        element = (ICloneable)element?.Clone();
+                        ((Array)obj).SetValue(element, i);
                     }
                     return obj;
                 }
