@@ -723,7 +723,7 @@ namespace dca_lib
                     SystemHelper.log("reading bdata.dat1",e.ToString());
                 }
             }
-            if (temp == null || temp_temp == "")
+            if (temp == null || temp.data1 == "")
             {
                 try
                 {

@@ -24,7 +24,8 @@ public class CpcaActionTests
             (a.GetProperty("additional").GetProperty("ppIP_Address").GetString(), a.GetProperty("multi_data").GetProperty("ppSerial_number").GetString(), a.GetProperty("multi_data").GetProperty("ppDevice_ID").GetString())));
         string[] Data(int i) => new[] { "ppData_tag", "ppData_value", "ppData_ext1" }.Select(k => sent[i].GetProperty("multi_data").GetProperty(k).GetString()).ToArray();
         Assert.Equal(new[] { "101;D;102;D;108;D;112;D;113;D;301", "123456;D;2345;D;98765;D;7654;D;321;D;4567", "" }, Data(0));
-        Assert.Equal(new[] { "1|4097;D;2|8193", "15/3/2024 01:00:00|100000;D;2/11/2023 01:00:00|40000", "12000|150000|8|100000|1;D;83000|300000|27|40000|1" }, Data(1));
+        // part 3 has no counter and durability: its place in ext1 stays, empty
+        Assert.Equal(new[] { "1|4097;D;2|8193;D;3|12289", "15/3/2024 01:00:00|100000;D;2/11/2023 01:00:00|40000;D;10/1/2022 01:00:00|5000", "12000|150000|8|100000|1;D;83000|300000|27|40000|1;D;||||" }, Data(1));
         Assert.Equal(new[] { "1;D;2;D;3;D;4", "80;D;45;D;10;D;0", "0;D;0;D;1;D;2" }, Data(2));
         Assert.Contains("cpca not available on host:127.0.0.7", output);
     }

@@ -52,14 +52,14 @@ public class CpcaTests : IClassFixture<CpcaDevice5>
     {
         Assert.Equal((6, 6), (cpca.fetchData(), cpca.fetchData()));
         Assert.Equal(6, cpca.serviceModeCounterList.Count);
-        Assert.Equal((2, 2), (cpca.fetchCPData(), cpca.fetchCPData()));
-        Assert.Equal(2, cpca.serviceModeListComPart.Count);
+        Assert.Equal((3, 3), (cpca.fetchCPData(), cpca.fetchCPData()));
+        Assert.Equal(3, cpca.serviceModeListComPart.Count);
     }
 
     [Fact]
     public void FetchCPData_reads_parts_with_replacement_date_and_durability()
     {
-        Assert.Equal(2, cpca.fetchCPData());
+        Assert.Equal(3, cpca.fetchCPData());
         var part = (ComponentPart)cpca.serviceModeListComPart[1];
         Assert.Equal((2, 8193L, 40000L), (part.key, part.partId, part.totalCounterValueOnReplacement));
         Assert.Equal((2, 11, 2023), (part.replacementDate.getDate(), part.replacementDate.getMonth(), part.replacementDate.getYear()));

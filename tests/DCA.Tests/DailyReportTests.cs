@@ -16,7 +16,7 @@ public class DailyReportTests : IDisposable
     static DeviceCommonData Device(string mac, string serial, string location, int total, int mono, int color, DateTime day) => new DeviceCommonData
     {
         host_ip = "127.0.0.1", host_mac = mac, host_location = location, host_hostname = "p", device_name = "Printer", host_total = total, last_send_offline = day.AddHours(9),
-        PpTagList = "PPSerialNumber;D;PP102;D;PP109;D;PP124;D;PP501", PpValueList = serial + ";D;" + total + ";D;" + mono + ";D;" + color + ";D;0",
+        PpTagList = "PPSerialNumber;D;PP102;D;PP109;D;PP124;D;PP501;D;PP114", PpValueList = serial + ";D;" + total + ";D;" + mono + ";D;" + color + ";D;0;D;" + total,
     };
 
     void Write(string file, params DeviceCommonData[] devices) => typeof(DeviceWalker).GetMethod("writeToCsvFile", BindingFlags.NonPublic | BindingFlags.Static)
@@ -62,7 +62,7 @@ public class DailyReportTests : IDisposable
         var counters = report.generateReport("Counters", "Last Month", "", "", "", diff, "", "desc", "2");
         Assert.Equal((M0.ToString("yyyy-MM-dd"), M2.ToString("yyyy-MM-dd")), ((string)counters["PPDataReportFrom"], (string)counters["PPDataReportTo"]));
         Assert.Equal(new[] { "M3x:500", "M1:200" }, Rows(counters).Select(r => r["name"] + ":" + r["PP102"]));
-        Assert.Equal("700", ((Dictionary<string, object>)counters["PPDataReportSub"])["PPTotalOriginals"]);
+        Assert.Equal(("700", "700"), (((Dictionary<string, object>)counters["PPDataReportSub"])["PPTotalOriginals"], ((Dictionary<string, object>)counters["PPDataReportSub"])["PPSHEETSTOTAL"]));
         Assert.Equal(new[] { "M4:20", "M2:40", "M1:200", "M3x:500" }, Rows(report.generateReport("Serial Number", "Last Month", "", "", "", diff, "", "asc", "")).Select(r => r["name"] + ":" + r["PPTotalOriginals"]));
         Assert.Equal(new[] { "Hall:240:90", "Office:520:0" }, Rows(report.generateReport("Location", "Last Month", "", "", "", diff, "", "", "")).Select(r => r["name"] + ":" + r["PPTotalOriginals"] + ":" + r["PPCOLORTOTAL"]));
 
@@ -72,13 +72,13 @@ public class DailyReportTests : IDisposable
     }
 
     [Fact]
-    public void Negative_counters_count_as_0()
+    public void Negative_counters_and_differences_count_as_0()
     {
         report.setPeriod("Last Month");
         Assert.Equal("10", report.generateReportData("M2")[0].PP124);
         Write("daily/" + M2.ToString("yyyy-MM-dd") + ".csv", Device("M1", "SN1", "Hall", 90, -1, 0, M2), Device("M2", "", "Hall", 50, 40, 10, M2));
         var diff = report.generateReportData("M1;M2");
-        Assert.Equal(("-10", "-80"), (diff.Single(d => d.PPMac == "M1").PP102, diff.Single(d => d.PPMac == "M1").PP109));
+        Assert.Equal(("0", "0"), (diff.Single(d => d.PPMac == "M1").PP102, diff.Single(d => d.PPMac == "M1").PP109));
         Assert.Equal(("40", "30"), (daily_report.getTotal(diff)[0].PP102, daily_report.getTotal(diff)[0].PP109));
     }
 

@@ -63,6 +63,19 @@ public class SettingsCallTests : IDisposable
     }
 
     [Fact]
+    public void Cloud_config_keeps_the_toner_scope_and_starting_oid_and_drops_repeated_lookups()
+    {
+        DCAData c = DeviceWalker.convert2configuration(
+            "range;lookup_ip;lookup_mac;lookup_dt_id;lookup_id;wrapper_model_id;dca_device_ids;counters_data;toner_data;starting_oid".Split(';').ToList(),
+            "127.0.0.1-2;127.0.0.1,127.0.0.1,127.0.0.1,127.0.0.2;m1,m1b,m1c,m2;1,1,1,2;11,12,13,14;0,0,0,0;101,102,103,104;1.3.6.1.2.1.43.10.2.1.4.1.1;1.3.6.1.2.1.43.11.1.1.9.1.;.1.3.6.1.2.1.43".Split(';').ToList());
+        Assert.Equal(new[] { "1.3.6.1.2.1.43.10.2.1.4.1.1" }, c.counters_data);
+        Assert.Equal(new[] { "1.3.6.1.2.1.43.11.1.1.9.1." }, c.toner_data);
+        Assert.Equal(".1.3.6.1.2.1.43", c.starting_oid);
+        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2" }, c.ip_addresses);
+        Assert.Equal(new[] { "m1", "m2" }, c.ip_addresses_mac);
+    }
+
+    [Fact]
     public void Settings_writers_refuse_a_config_without_tags()
     {
         File.WriteAllText(Path.Combine(folder, "license.lic"), "[PATDCA]\n");
@@ -83,6 +96,14 @@ public class SettingsCallTests : IDisposable
         Assert.True(DeviceWalker.checkifdevicetypeexist(" "));
         Assert.False(DeviceWalker.checkifdevicetypeexist("7"));
         Assert.False(DeviceWalker.checkifdevicetypeexist("x"));
+
+        // type 1: the data scope's own oids, else the default ones
+        var ini = new IniFile(Path.Combine(folder, "license.lic"));
+        ini.Write("data_scope_toner", "1.3.6.1.2.1.43.11.1.1.9.1.1", "DeviceTypes");
+        ini.Write("default_data_scope_oids", "1.3.6.1.2.1.1.5.0", "DeviceTypes");
+        var v1 = typeof(DeviceWalker).GetMethod("getDeviceTypeV1", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+        Assert.Equal("1.3.6.1.2.1.43.11.1.1.9.1.1", v1.Invoke(null, new object[] { "1", "toner" }));
+        Assert.Equal("1.3.6.1.2.1.1.5.0", v1.Invoke(null, new object[] { "1", "counters" }));
     }
 }
 

@@ -63,6 +63,24 @@ public class DeviceCommonDataTests
     }
 
     [Fact]
+    public void Compare_matches_alerts_in_any_order_and_keeps_both_lists()
+    {
+        var stored = Device(d => d.general_alerts = new List<string> { "a", "b", "c", "d" });
+        var fresh = Device(d => d.general_alerts = new List<string> { "d", "c", "b", "a" });
+        Assert.True(fresh.Compare("error", stored, 60));
+        Assert.Equal((4, 4), (stored.general_alerts.Count, fresh.general_alerts.Count));
+    }
+
+    [Fact]
+    public void Clone_and_getJson_carry_every_field()
+    {
+        var d = Device(d => { d.device_name = "Printer"; d.ExtraField9 = "msg"; d.ExtraField11 = "x"; d.last_send_all = T; d.last_send_offline = T.AddHours(1); });
+        Assert.Contains("\"device_name\":\"Printer\"", d.getJson());
+        Assert.Contains("\"host_location\":\"A\"", d.getJson());
+        Assert.Equal(d.getJson(), d.clone().getJson());
+    }
+
+    [Fact]
     public void Update2_carries_over_all_but_the_data_just_read()
     {
         var stored = Device(d => { d.host_state = "3"; d.ExtraField2 = "old"; d.last_send_all = T; });
@@ -127,5 +145,17 @@ public class IniFileTests : IDisposable
         ini.Write("top2", "1", null);
         Assert.Equal(new[] { "top=0", "top2=1", "[PATDCA]", "; note=9", "http_url = x", "range=127.0.0.1", "", "[Other]", "X=3", "[New]", "new=1" },
             File.ReadAllLines(dir + "a.lic"));
+    }
+}
+
+public class SnmpReplyTests
+{
+    [Fact]
+    public void GetnextMIB_decodes_sub_identifiers_above_127()
+    {
+        // GetResponse, community "public", request id 1, varbind 1.3.6.1.4.1.1602.1 (1602 = 0x8C 0x42)
+        byte[] reply = Convert.FromHexString("302602010004067075626C6963A21902010102010002010030" + "0E300C06082B060104018C42010500");
+        object snmp = Activator.CreateInstance(typeof(DeviceWalker).Assembly.GetType("dca_lib.SNMP"));
+        Assert.Equal("1.3.6.1.4.1.1602.1", snmp.GetType().GetMethod("getnextMIB").Invoke(snmp, new object[] { reply }));
     }
 }

@@ -10,6 +10,7 @@ public class OidExpressionTests
     {
         "1.1", "50", "1.2", "200", "1.3", "0", "1.4", " Ready\0 ", "1.5", "true", "1.6", "AB CD", "1.7", "-3", "1.8", "2*3",
         "2.0", "5", "2.1", "", "2.2", "7", "3.0", "cyan", "3.1", "black", "3.2", "magenta", "4.1", "80",
+        "5.1", "6F 01 04 00 00 17 70 70 01 04 00 00 0F A0",
     };
 
     static string Get(string expression, string tag = "PP1")
@@ -98,6 +99,7 @@ public class OidExpressionTests
         Assert.Equal("abcd", Get("h1.6"));
         Assert.Equal("NA", Get("bx1.1"));
         Assert.Equal("-400", Get("bb1.1"));
+        Assert.Equal(("60", "40"), (Get("bb5.1"), Get("bc5.1")));
     }
 
     [Fact]

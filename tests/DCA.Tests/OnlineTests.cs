@@ -34,6 +34,8 @@ namespace DCA.Tests
             Assert.Contains("PAT Cloud binding: BasicHttpBinding", output);
             Assert.Contains("PAT Cloud contract: IService2", output);
             Assert.Contains("Communication to PAT Cloud: OK", output);
+            // NA in capitals turns the HTTPS endpoint off as skip does
+            Assert.Contains("Communication to PAT Cloud: OK", Dca.Run(Dca.Folder(cloud.License.Replace("https_url=skip", "https_url=NA")), "ping"));
         }
 
         [Fact]

@@ -463,7 +463,7 @@ namespace dca_lib
                                             lastOid1 = null;
                                             break;
                                         }
-                                        if (v.Value.Type == 65)
+                                        if (v.Value.Type == 65 && result.Pdu.Type == PduType.Report)
                                         {
                                             snmp_e++;
                                         }

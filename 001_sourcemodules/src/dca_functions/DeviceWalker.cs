@@ -305,8 +305,8 @@ namespace dca_lib
                                         else
                                         {
                                             Pdu pdu = new Pdu(PduType.Get);
-                                            pdu1.VbList.Add(GLOBAL_oid_scopes[i].Trim());
-                                            ret = ret + getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, pdu1);
+                                            pdu.VbList.Add(GLOBAL_oid_scopes[i].Trim());
+                                            ret = ret + getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, pdu);
                                         }
                                         if (abort)
                                         {
@@ -779,8 +779,8 @@ namespace dca_lib
                                         else
                                         {
                                             Pdu pdu1 = new Pdu(PduType.Get);
-                                            pdu.VbList.Add(GLOBAL_oid_scopes[i].Trim());
-                                            ret = ret + getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, pdu);
+                                            pdu1.VbList.Add(GLOBAL_oid_scopes[i].Trim());
+                                            ret = ret + getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, pdu1);
                                         }
                                         if (abort)
                                         {

@@ -393,7 +393,7 @@ namespace dca_lib
                 }
                 else if (licenseFileIni.KeyExists("default_data_scope_oids", "DeviceTypes"))
                 {
-                    return licenseFileIni.Read("data_scope_default", "DeviceTypes");
+                    return licenseFileIni.Read("default_data_scope_oids", "DeviceTypes");
                 }
             }
             return DEFAULT_DATA_SCOPE_OIDS;

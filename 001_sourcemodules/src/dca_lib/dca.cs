@@ -136,6 +136,10 @@ namespace dca_lib
 
                                                             value2.Add(cp.counterAndDurabilityList[0].counterValue.ToString() + "|" + cp.counterAndDurabilityList[0].durability.ToString() + "|" + percentage.ToString() + "|" + cp.counterAndDurabilityList[0].counterValueOnReplacement.ToString() + "|" + cp.counterAndDurabilityList[0].unit.ToString());
                                                         }
+                                                        else
+                                                        {
+                                                            value2.Add("||||");
+                                                        }
 
                                                     }
                                                     catch (Exception x) { value2.Add("||||"); }
@@ -333,10 +337,10 @@ namespace dca_lib
             {
                 for (int i = 0; i < ip_addresses.Count(); i++)
                 {
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => true;
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
                     RestClient wclient = new RestClient();
+                    wclient.RemoteCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true;
                     wclient.CookieContainer = new System.Net.CookieContainer();
                     try
                     {
@@ -444,10 +448,10 @@ namespace dca_lib
             {
                 for (int i = 0; i < model_ids.Count; i++)
                 {
-                    System.Net.ServicePointManager.ServerCertificateValidationCallback += (sender, cert, chain, sslPolicyErrors) => true;
                     System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
                     RestClient wclient = new RestClient();
+                    wclient.RemoteCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true;
                     wclient.CookieContainer = new System.Net.CookieContainer();
                     try
                     {

@@ -375,7 +375,7 @@ namespace dca_lib
                 {
                     return PP_NA;
                 }
-                int pp_out = int.Parse(value.Remove(0,value.IndexOf(start)+start.Length).Remove(6).Remove(0, 5).Replace(" ", ""), System.Globalization.NumberStyles.HexNumber) / 100;
+                int pp_out = int.Parse(value.Remove(0,value.IndexOf(start)+start.Length).Remove(0, 6).Remove(5).Replace(" ", ""), System.Globalization.NumberStyles.HexNumber) / 100;
                 return pp_out.ToString();
             }
             catch(Exception e1)

@@ -237,7 +237,7 @@ namespace dca_lib {
                         result = null;
                         lastOid = null;
                         SystemHelper.log(host + " " + deep.ToString(), "result = (SnmpV1Packet)target.Request(pdu, param);");
-                        ret = getValues(host, snmp_version, sa_param, community_name, port, timeout, retry, tempOid.ToString(), ret, deep);
+                        ret = getValues(host, snmp_version, sa_param, community_name, port, timeout, retry, tempOid.ToString() + ".", ret, deep);
                     }
                     if (result != null) {
                         if (result.Pdu.ErrorStatus != 0) {
@@ -320,7 +320,7 @@ namespace dca_lib {
                         result = null;
                         lastOid = null;
                         SystemHelper.log(host + " " + deep.ToString(), "result = (SnmpV1Packet)target.Request(pdu, param);");
-                        ret = getValues(host, snmp_version, sa_param, community_name, port, timeout, retry, tempOid.ToString(), ret, deep);
+                        ret = getValues(host, snmp_version, sa_param, community_name, port, timeout, retry, tempOid.ToString() + ".", ret, deep);
                     }
                     if (result != null) {
                         if (result.Pdu.ErrorStatus != 0) {

@@ -65,7 +65,7 @@ namespace dca_lib
                     SystemHelper.log("BasicHttpsBinding", "skipping https");
                     return null;
                 }
-                if (HTTPS_URL.Equals("") || HTTPS_URL.Equals("NA") || HTTPS_URL.Equals("Skip"))
+                if (HTTPS_URL.Equals("") || HTTPS_URL.Equals("na") || HTTPS_URL.Equals("skip"))
                 {
                     SystemHelper.log("BasicHttpsBinding", "skipping https " + HTTPS_URL);
                     return null;
@@ -250,7 +250,7 @@ namespace dca_lib
         private static EndpointAddress getRemoteAddress()
         {
             getURL();
-            if (HTTP_URL.Equals("") || HTTP_URL.Equals("NA") || HTTP_URL.Equals("test") || HTTP_URL.Equals("empty") || HTTP_URL.Equals("Empty") || HTTP_URL.Equals("EMPTY") || HTTP_URL.Equals("skip"))
+            if (HTTP_URL.Equals("") || HTTP_URL.Equals("na") || HTTP_URL.Equals("test") || HTTP_URL.Equals("empty") || HTTP_URL.Equals("Empty") || HTTP_URL.Equals("EMPTY") || HTTP_URL.Equals("skip"))
             {
                 return null;
             }
@@ -259,7 +259,7 @@ namespace dca_lib
         private static EndpointAddress getSRemoteAddress()
         {
             getURL();
-            if (HTTPS_URL.Equals("") || HTTPS_URL.Equals("NA") || HTTPS_URL.Equals("test") || HTTPS_URL.Equals("empty") || HTTPS_URL.Equals("Empty") || HTTPS_URL.Equals("EMPTY") || HTTPS_URL.Equals("skip"))
+            if (HTTPS_URL.Equals("") || HTTPS_URL.Equals("na") || HTTPS_URL.Equals("test") || HTTPS_URL.Equals("empty") || HTTPS_URL.Equals("Empty") || HTTPS_URL.Equals("EMPTY") || HTTPS_URL.Equals("skip"))
             {
                 return null;
             }
@@ -268,7 +268,7 @@ namespace dca_lib
         private static EndpointAddress getRemoteAddress2()
         {
             getURL();
-            if (HTTP_URL2.Equals("") || HTTP_URL2.Equals("NA") || HTTP_URL2.Equals("test") || HTTP_URL2.Equals("empty") || HTTP_URL2.Equals("Empty") || HTTP_URL2.Equals("EMPTY") || HTTP_URL2.Equals("skip"))
+            if (HTTP_URL2.Equals("") || HTTP_URL2.Equals("na") || HTTP_URL2.Equals("test") || HTTP_URL2.Equals("empty") || HTTP_URL2.Equals("Empty") || HTTP_URL2.Equals("EMPTY") || HTTP_URL2.Equals("skip"))
             {
                 return null;
             }
@@ -277,7 +277,7 @@ namespace dca_lib
         private static EndpointAddress getSRemoteAddress2()
         {
             getURL();
-            if (HTTPS_URL2.Equals("") || HTTPS_URL2.Equals("NA") || HTTPS_URL2.Equals("test") || HTTPS_URL2.Equals("empty") || HTTPS_URL2.Equals("Empty") || HTTPS_URL2.Equals("EMPTY") || HTTPS_URL2.Equals("skip"))
+            if (HTTPS_URL2.Equals("") || HTTPS_URL2.Equals("na") || HTTPS_URL2.Equals("test") || HTTPS_URL2.Equals("empty") || HTTPS_URL2.Equals("Empty") || HTTPS_URL2.Equals("EMPTY") || HTTPS_URL2.Equals("skip"))
             {
                 return null;
             }

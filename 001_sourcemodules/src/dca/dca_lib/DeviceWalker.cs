@@ -27,6 +27,7 @@ namespace dca_lib
             String cpca_tick = "8";
             String fullwalk_tick = "8";
             String counters_data = "";
+            String toner_data = "";
             String other_data = "";
             String error_data = "";
             String lookup_ip = "";
@@ -204,7 +205,7 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "starting_oid" && values[i] != "")
                 {
-                    String starting_oid = values[i];
+                    configuration.starting_oid = values[i];
                 }
                 if (tags[i].ToLower() == "isprinter" && values[i] != "")
                 {
@@ -248,7 +249,7 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "toner_data" && values[i] != "")
                 {
-                    String toner_data1 = values[i];
+                    toner_data = values[i];
                 }
                 if (tags[i].ToLower() == "other_data" && values[i] != "")
                 {
@@ -438,7 +439,7 @@ namespace dca_lib
             configuration.discovery_ip_addresses = ip_addresses;
             configuration.is_printer_oids = is_printer_oids;
             configuration.counters_data = getList(counters_data, ',');
-            configuration.toner_data = getList(counters_data, ',');
+            configuration.toner_data = getList(toner_data, ',');
             configuration.error_data = getList(error_data, ',');
             configuration.other_data = getList(other_data, ',');
             configuration.ip_addresses = inported_ip_addresses;
@@ -484,6 +485,7 @@ namespace dca_lib
                             configuration.ip_addresses_dt_id.RemoveAt(i);
                             configuration.wrapper_model_ids.RemoveAt(i);
                             configuration.dca_device_ids.RemoveAt(i);
+                            i--;
                         }
                     }
                 }

@@ -145,8 +145,8 @@ namespace dca_lib
                     if (this.general_alerts.Count != device_data.general_alerts.Count)
                         return false;
 
-                    var arr1 = device_data.general_alerts;
-                    var arr2 = this.general_alerts;
+                    var arr1 = new List<string>(device_data.general_alerts);
+                    var arr2 = new List<string>(this.general_alerts);
 
                     for (int i = 0; i < arr2.Count; i++)
                     {
@@ -157,6 +157,7 @@ namespace dca_lib
                             {
                                 arr2.RemoveAt(i);
                                 arr1.RemoveAt(j);
+                                i--;
                                 break;
                             }
 
@@ -283,6 +284,9 @@ namespace dca_lib
             dev.ExtraField6 = ExtraField6;
             dev.ExtraField7 = ExtraField7;
             dev.ExtraField8 = ExtraField8;
+            dev.ExtraField9 = ExtraField9;
+            dev.ExtraField10 = ExtraField10;
+            dev.ExtraField11 = ExtraField11;
 
 
             if (general_alerts != null)
@@ -313,6 +317,9 @@ namespace dca_lib
             dev.last_send_error = last_send_error;
             dev.last_send_other = last_send_other;
             dev.last_send_toner = last_send_toner;
+            dev.last_send_all = last_send_all;
+            dev.last_send_offline = last_send_offline;
+            dev.device_name = device_name;
             dev.server_id = server_id;
             dev.walk_lines = walk_lines;
 
@@ -341,7 +348,7 @@ namespace dca_lib
 
         public string getJson()
         {
-            return JsonSerializer.Serialize(this);
+            return JsonSerializer.Serialize(this, new JsonSerializerOptions { IncludeFields = true });
         }
 
         public string getValue(string type)

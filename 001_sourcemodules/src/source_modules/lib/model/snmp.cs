@@ -130,7 +130,7 @@ namespace dca_lib
                 int c = Convert.ToInt16(mibin[x]);
                 if (c > 128 && x + 1 < mibin.Length)
                 {
-                    c = (c / 128 * 128 + Convert.ToInt16(mibin[x + 1]));
+                    c = ((c - 128) * 128 + Convert.ToInt16(mibin[x + 1]));
                     x++;
                 }
                 outmib = outmib + "." + c.ToString();

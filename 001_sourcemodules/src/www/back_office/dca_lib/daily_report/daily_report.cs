@@ -233,7 +233,7 @@ namespace dca_lib
 
         public static List<string> getCalcFileds()
         {
-            return ["PP101", "PP102", "PP109", "PP124", "PP501", "PP112", "PP113", "PP122", "PP123"];
+            return ["PP101", "PP102", "PP109", "PP124", "PP501", "PP112", "PP113", "PP122", "PP123", "PP114"];
         }
 
         public static List<string> getPeriods()
@@ -940,6 +940,8 @@ namespace dca_lib
                         differencesRecord = differencesRecord with { PP122 = CalculateDifferenceAsString(startRecord.PP122, endRecord.PP122) };
                     if (fieldsToCalculate.Contains("PP123"))
                         differencesRecord = differencesRecord with { PP123 = CalculateDifferenceAsString(startRecord.PP123, endRecord.PP123) };
+                    if (fieldsToCalculate.Contains("PP114"))
+                        differencesRecord = differencesRecord with { PP114 = CalculateDifferenceAsString(startRecord.PP114, endRecord.PP114) };
 
                     // Add the calculated record to the result
                     result.Add(differencesRecord);
@@ -963,7 +965,7 @@ namespace dca_lib
                 if (endInt < 0)
                     endInt = 0;
 
-                return (endInt - startInt).ToString();
+                return Math.Max(endInt - startInt, 0).ToString();
             }
    
             return "0";
