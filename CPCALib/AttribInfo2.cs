@@ -30,8 +30,7 @@ namespace CPCALib
 		{
 			this.attrID = stream.ReadBytes(2);
 			this.dataSize = stream.ReadBytes(2);
-			String Ass = ByteArrayToHexString(dataSize);
-			this.attribute = int.Parse(Ass, NumberStyles.HexNumber);
+			this.attribute = int.Parse(ByteArrayToHexString(dataSize), NumberStyles.HexNumber);
 
 			if (this.flagAdd == 1)
 			{

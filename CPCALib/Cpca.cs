@@ -172,7 +172,6 @@ namespace CPCALib
 
 
 
-		//METHODS START HERE
 		public String getSerialNumber()
 		{
 
@@ -386,7 +385,7 @@ namespace CPCALib
 		public int fetchData()
 		{
 			OperationResult localOperationResult = null;
-			int resultSize = 0;
+			int status = 0;
 			int Total = 0;
 			int NumbOfReceivedElem = 0;
 			IdUlong[] resultListCounter = null;
@@ -402,8 +401,8 @@ namespace CPCALib
 				//There was no errors in fetching the Operation Result
 				if (localOperationResult != null)
 				{
-					resultSize = localOperationResult.status;
-					if (resultSize == 1)
+					status = localOperationResult.status;
+					if (status == 1)
 					{
 						OutParamGetListElement getOutParamListEle = localOperationResult.outparam2;
 						resultListCounter = (IdUlong[])getOutParamListEle.list;
@@ -411,7 +410,7 @@ namespace CPCALib
 					}
 					//Means not the Last request  
 					else
-						if (resultSize == 0x1d)
+						if (status == 0x1d)
 					{
 						OutParamGetListElement gOutParam = localOperationResult.outparam2;
 						resultListCounter = (IdUlong[])gOutParam.list;
@@ -420,7 +419,7 @@ namespace CPCALib
 					}
 					//no data available
 					else
-							if (resultSize == 0x2) { return 61; }
+							if (status == 0x2) { return 61; }
 					else
 					{ return 1; }
 
@@ -491,7 +490,7 @@ namespace CPCALib
 		public int fetchCPData()
 		{
 			OperationResult localOperationResult = null;
-			int resultSize = 0;
+			int status = 0;
 			int Total = 0;
 			int NumbOfReceivedElem = 0;
 			ComponentPart[] resultList = null;
@@ -507,8 +506,8 @@ namespace CPCALib
 				//There was no errors in fetching the Operation Result
 				if (localOperationResult != null)
 				{
-					resultSize = localOperationResult.status;
-					if (resultSize == 1)
+					status = localOperationResult.status;
+					if (status == 1)
 					{
 						OutParamGetListElement getOutParamListEle = localOperationResult.outparam2;
 						resultList = (ComponentPart[])getOutParamListEle.list;
@@ -516,7 +515,7 @@ namespace CPCALib
 					}
 					//Means Not last request  
 					else
-						if (resultSize == 0x1d)
+						if (status == 0x1d)
 					{
 
 						OutParamGetListElement gOutParam = localOperationResult.outparam2;
@@ -526,7 +525,7 @@ namespace CPCALib
 					}
 					//no data available
 					else
-							if (resultSize == 0x2) { return 61; }
+							if (status == 0x2) { return 61; }
 					else
 					{
 						return 1;
@@ -564,7 +563,7 @@ namespace CPCALib
 				//Add to the Data Structure all Elements received
 				for (int i = 0; i < listLength; i++)
 				{
-					ComponentPart cp = resultList[i] as ComponentPart;
+					ComponentPart cp = resultList[i];
 					this.serviceModeListComPart.Add(cp);
 				}
 

@@ -21,7 +21,7 @@ namespace CPCALib
 			}
 			if (hex.Length % 2 != 0)
 			{
-				throw new FormatException("Hex must have an even number of characters: " + hex.ToString());
+				throw new FormatException("Hex must have an even number of characters: " + hex);
 			}
 
 			var hasHexPrefix = hex.StartsWith("0x", StringComparison.OrdinalIgnoreCase);

@@ -16,8 +16,7 @@ namespace CPCALib
 		//Clone info
 		public object clone()
 		{
-			IdUlong idUl = (IdUlong)this.MemberwiseClone();
-			return idUl;
+			return this.MemberwiseClone();
 		}
 
 

@@ -55,7 +55,7 @@ namespace CPCALib
 			int intValue;
 			byte[] byteValue;
 			short shortInt;
-			byte[] recByte;
+			byte[] attrBytes;
 			using (var mem = new MemoryStream())
 			{
 				using (var bw = new BinaryWriter(mem))
@@ -105,9 +105,9 @@ namespace CPCALib
 					foreach (int attr in attributeList)
 					{
 						shortInt = (short)attr;
-						recByte = BitConverter.GetBytes(shortInt);
-						Array.Reverse(recByte);
-						bw.Write(HexUtil.ToBytes(Cpca.ByteArrayToHexString(recByte)));
+						attrBytes = BitConverter.GetBytes(shortInt);
+						Array.Reverse(attrBytes);
+						bw.Write(HexUtil.ToBytes(Cpca.ByteArrayToHexString(attrBytes)));
 
 					}
 				}

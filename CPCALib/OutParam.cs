@@ -11,7 +11,7 @@ namespace CPCALib
         public byte[] operationCode;
         public byte[] objH;
         public byte[] wsize;
-        int IntParam;
+        int paramLength;
         public int status;
         public OutParam()
         {
@@ -29,10 +29,9 @@ namespace CPCALib
                     parameterLength = outputReader.ReadBytes(2);
                     outputReader.ReadBytes(8);
                     status = int.Parse(ByteArrayToHexString(outputReader.ReadBytes(2)), System.Globalization.NumberStyles.HexNumber);
-                    string text = ByteArrayToHexString(parameterLength);
-                    IntParam = int.Parse(text, System.Globalization.NumberStyles.HexNumber);
+                    paramLength = int.Parse(ByteArrayToHexString(parameterLength), System.Globalization.NumberStyles.HexNumber);
                     outputReader.ReadByte();
-                    reply = Encoding.UTF8.GetString(outputReader.ReadBytes(IntParam));
+                    reply = Encoding.UTF8.GetString(outputReader.ReadBytes(paramLength));
                 }
             }
         }
@@ -42,8 +41,8 @@ namespace CPCALib
             string text = "0123456789ABCDEF";
             foreach (byte value in arr)
             {
-                stringBuilder.Append(text[(int)value >> 4]);
-                stringBuilder.Append(text[(int)(value & 15)]);
+                stringBuilder.Append(text[value >> 4]);
+                stringBuilder.Append(text[value & 15]);
             }
             return stringBuilder.ToString();
         }

@@ -10,10 +10,9 @@ namespace CPCALib
         public Serializer()
         {
         }
-        public static object readListElement(BinaryReader outputReader, int n)
+        public static object readListElement(BinaryReader outputReader, int attribute)
         {
-            int num = n;
-            switch (num)
+            switch (attribute)
             {
                 case 89:
                 case 91:
@@ -80,21 +79,21 @@ namespace CPCALib
                     throw new Exception("Internal Error");
             }
         }
-        public static object readListElements(BinaryReader outputReader, int n)
+        public static object readListElements(BinaryReader outputReader, int attribute)
         {
-            int num = (int)ushort.Parse(ByteArrayToHexString(outputReader.ReadBytes(2)), System.Globalization.NumberStyles.HexNumber);
+            int num = ushort.Parse(ByteArrayToHexString(outputReader.ReadBytes(2)), System.Globalization.NumberStyles.HexNumber);
             if (num == 0)
             {
                 return null;
             }
-            object obj = readListElement(outputReader, n);
+            object obj = readListElement(outputReader, attribute);
             if (!(obj is ushort) && !(obj is uint) && !(obj is ulong) && !(obj is byte) && !(obj is sbyte) && !(obj is string) && !(obj is bool))
             {
                 object obj2 = Array.CreateInstance(obj.GetType(), num);
                 ((Array)obj2).SetValue(obj, 0);
                 for (int i = 1; i < num; i++)
                 {
-                    ((Array)obj2).SetValue(readListElement(outputReader, n), i);
+                    ((Array)obj2).SetValue(readListElement(outputReader, attribute), i);
                 }
                 return obj2;
             }
@@ -130,25 +129,25 @@ namespace CPCALib
             }
             return array3;
         }
-        public static void readUShort(BinaryReader reader, int[] paramArrayOfInt, int paramInt1, int paramInt2)
+        public static void readUShort(BinaryReader reader, int[] values, int start, int count)
         {
-            for (int i = paramInt1; i < paramInt1 + paramInt2; i++)
+            for (int i = start; i < start + count; i++)
             {
-                paramArrayOfInt[i] = (ushort)reader.ReadUInt16();
+                values[i] = reader.ReadUInt16();
             }
         }
-        public static void readULong(BinaryReader reader, long[] paramArrayOfLong, int paramInt1, int paramInt2)
+        public static void readULong(BinaryReader reader, long[] values, int start, int count)
         {
-            for (int i = paramInt1; i < paramInt1 + paramInt2; i++)
+            for (int i = start; i < start + count; i++)
             {
-                paramArrayOfLong[i] = (long)reader.ReadUInt64();
+                values[i] = (long)reader.ReadUInt64();
             }
         }
-        public static void readUByte(BinaryReader reader, short[] paramArrayOfShort, int paramInt1, int paramInt2)
+        public static void readUByte(BinaryReader reader, short[] values, int start, int count)
         {
-            for (int i = paramInt1; i < paramInt1 + paramInt2; i++)
+            for (int i = start; i < start + count; i++)
             {
-                paramArrayOfShort[i] = reader.ReadByte();
+                values[i] = reader.ReadByte();
             }
         }
         public static string ByteArrayToHexString(byte[] arr)
@@ -157,8 +156,8 @@ namespace CPCALib
             string text = "0123456789ABCDEF";
             foreach (byte value in arr)
             {
-                stringBuilder.Append(text[(int)value >> 4]);
-                stringBuilder.Append(text[(int)(value & 15)]);
+                stringBuilder.Append(text[value >> 4]);
+                stringBuilder.Append(text[value & 15]);
             }
             return stringBuilder.ToString();
         }

@@ -68,9 +68,9 @@ namespace CPCALib
                 }
                 int num = ((Array)paramObject).Length;
                 Type elementType = paramObject.GetType().GetElementType();
-                Type type = Type.GetType("System.ICloneable");
-                Type type2 = Type.GetType("System.String");
-                if (type.IsAssignableFrom(elementType))
+                Type cloneableType = Type.GetType("System.ICloneable");
+                Type stringType = Type.GetType("System.String");
+                if (cloneableType.IsAssignableFrom(elementType))
                 {
                     object obj = Array.CreateInstance(elementType, new int[]
                     {
@@ -84,7 +84,7 @@ namespace CPCALib
                     }
                     return obj;
                 }
-                if (elementType.IsPrimitive || type2.IsAssignableFrom(elementType))
+                if (elementType.IsPrimitive || stringType.IsAssignableFrom(elementType))
                 {
                     Array array = Array.CreateInstance(elementType, new int[]
                     {
@@ -100,7 +100,7 @@ namespace CPCALib
                     {
                         throw new Exception("Internal Error");
                     }
-                    if (type.IsAssignableFrom(elementType2))
+                    if (cloneableType.IsAssignableFrom(elementType2))
                     {
                         object obj2 = Array.CreateInstance(elementType, new int[]
                         {
@@ -118,13 +118,13 @@ namespace CPCALib
                             {
                                 ICloneable innerElement = (ICloneable)((Array)value).GetValue(k);
                                 innerElement = (ICloneable)innerElement.Clone();
-                                ((Array)(object)innerElement).SetValue(obj3, k);
+                                ((Array)innerElement).SetValue(obj3, k);
                             }
                             ((Array)obj3).SetValue(obj2, j);
                         }
                         return obj2;
                     }
-                    if (elementType2.IsPrimitive || type2.IsAssignableFrom(elementType2))
+                    if (elementType2.IsPrimitive || stringType.IsAssignableFrom(elementType2))
                     {
                         object obj4 = Array.CreateInstance(elementType, new int[]
                         {
