@@ -148,14 +148,14 @@ namespace dca_lib
             {
                 return resultSrc;
             }
-            string[] ss = ret.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
-            for(int i = 0; i < ss.Length; i++) {
+            string[] lines = ret.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+            for(int i = 0; i < lines.Length; i++) {
                 try
                 {
-                    string[] sss = ss[i].Split(new[] { ' ' }, 3);
-                    if (sss.Length == 3)
+                    string[] parts = lines[i].Split(new[] { ' ' }, 3);
+                    if (parts.Length == 3)
                     {
-                        resultSrc.Add(sss[2]);
+                        resultSrc.Add(parts[2]);
                     }
                 }
                 catch (Exception)
@@ -537,7 +537,7 @@ namespace dca_lib
                             {
                                 return "";
                             }
-                            return mydata[i].ToString();
+                            return mydata[i];
                         }
                     }
                 }
@@ -902,73 +902,73 @@ namespace dca_lib
                         string[] words = getValues(host, snmp_version, sa_param, community_name, port, timeout, retry, pdu).Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
                         for (int j = 0; j < words.Length; j++)
                         {
-                            string[] umbokk = words[j].Split(new[] { ' ' }, 3);
-                            if (umbokk.Length >= 2)
+                            string[] parts = words[j].Split(new[] { ' ' }, 3);
+                            if (parts.Length >= 2)
                             {
-                                if (umbokk[0].Equals("1.3.6.1.2.1.2.2.1.6." + mac_try.ToString()) && device.host_mac == "")
+                                if (parts[0].Equals("1.3.6.1.2.1.2.2.1.6." + mac_try.ToString()) && device.host_mac == "")
                                 {                          
-                                    if (umbokk[2].Trim().Length < 12 || force_mac_hex)
+                                    if (parts[2].Trim().Length < 12 || force_mac_hex)
                                     {
-                                        umbokk[2] = getHexValues(host, snmp_version, sa_param, community_name, port, timeout, retry, pdu);
+                                        parts[2] = getHexValues(host, snmp_version, sa_param, community_name, port, timeout, retry, pdu);
                                     }
-                                    if (umbokk[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "") == "000000000000" || umbokk[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "") == "" || umbokk[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "").Length != 12)
+                                    if (parts[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "") == "000000000000" || parts[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "") == "" || parts[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "").Length != 12)
                                     {
                                         mac_try++;
                                     }
                                     else { 
-                                        device.host_mac = RemoveUnwantedCharacters(umbokk[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "").ToLower());
+                                        device.host_mac = RemoveUnwantedCharacters(parts[2].Trim().Replace(" ", "").Replace(":", "").Replace(";", "").ToLower());
                                     }
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.1.5.0")
+                                if (parts[0] == "1.3.6.1.2.1.1.5.0")
                                 {
-                                    device.host_hostname = RemoveUnwantedCharacters((umbokk[2]).Replace(";","," ));
+                                    device.host_hostname = RemoveUnwantedCharacters((parts[2]).Replace(";","," ));
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.1.1.0" || umbokk[0] == "1.3.6.1.2.1.1.1")
+                                if (parts[0] == "1.3.6.1.2.1.1.1.0" || parts[0] == "1.3.6.1.2.1.1.1")
                                 {
-                                    device.host_description = RemoveUnwantedCharacters((umbokk[2].Replace(";", ",")));
+                                    device.host_description = RemoveUnwantedCharacters((parts[2].Replace(";", ",")));
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.25.3.2.1.5.1")
+                                if (parts[0] == "1.3.6.1.2.1.25.3.2.1.5.1")
                                 {
-                                    device.host_state = RemoveUnwantedCharacters((umbokk[2].Replace("(", "").Replace("\\", "").Trim().Replace(";", ",")));
+                                    device.host_state = RemoveUnwantedCharacters((parts[2].Replace("(", "").Replace("\\", "").Trim().Replace(";", ",")));
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.25.3.5.1.2.1")
+                                if (parts[0] == "1.3.6.1.2.1.25.3.5.1.2.1")
                                 {
-                                    device.host_error_state = RemoveUnwantedCharacters((umbokk[2].Replace("(", "").Replace("\\", "").Trim().Replace(";", ",")));
+                                    device.host_error_state = RemoveUnwantedCharacters((parts[2].Replace("(", "").Replace("\\", "").Trim().Replace(";", ",")));
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.1.6.0")
+                                if (parts[0] == "1.3.6.1.2.1.1.6.0")
                                 {
-                                    device.host_location = RemoveUnwantedCharacters(umbokk[2]);
+                                    device.host_location = RemoveUnwantedCharacters(parts[2]);
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.43.11.1.1.9.1.1")
+                                if (parts[0] == "1.3.6.1.2.1.43.11.1.1.9.1.1")
                                 {
-                                    device.host_toner1 = RemoveUnwantedCharacters(umbokk[2]);
+                                    device.host_toner1 = RemoveUnwantedCharacters(parts[2]);
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.43.11.1.1.9.1.2")
+                                if (parts[0] == "1.3.6.1.2.1.43.11.1.1.9.1.2")
                                 {
-                                    device.host_toner2 = RemoveUnwantedCharacters(umbokk[2]);
+                                    device.host_toner2 = RemoveUnwantedCharacters(parts[2]);
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.43.11.1.1.9.1.3")
+                                if (parts[0] == "1.3.6.1.2.1.43.11.1.1.9.1.3")
                                 {
-                                    device.host_toner3 = RemoveUnwantedCharacters(umbokk[2]);
+                                    device.host_toner3 = RemoveUnwantedCharacters(parts[2]);
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.43.11.1.1.9.1.4")
+                                if (parts[0] == "1.3.6.1.2.1.43.11.1.1.9.1.4")
                                 {
-                                    device.host_toner4 = RemoveUnwantedCharacters(umbokk[2]);
+                                    device.host_toner4 = RemoveUnwantedCharacters(parts[2]);
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.43.10.2.1.4.1.1")
+                                if (parts[0] == "1.3.6.1.2.1.43.10.2.1.4.1.1")
                                 {
                                     try
                                     {
-                                        device.host_total = System.Int32.Parse(umbokk[2]);
+                                        device.host_total = System.Int32.Parse(parts[2]);
                                     }
                                     catch (Exception e)
                                     {
                                         device.host_total = 0;
                                     }
                                 }
-                                if (umbokk[0] == "1.3.6.1.2.1.25.3.2.1.3.1")
+                                if (parts[0] == "1.3.6.1.2.1.25.3.2.1.3.1")
                                 {
-                                    device.device_name = RemoveUnwantedCharacters(umbokk[2]);
+                                    device.device_name = RemoveUnwantedCharacters(parts[2]);
                                 }
                             }
                         }

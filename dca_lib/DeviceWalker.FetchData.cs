@@ -116,9 +116,9 @@ namespace dca_lib
                         }
                         else
                         {
-                            Pdu rr = new Pdu(PduType.Get);
-                            rr.VbList.Add(oid_scopes[i_scope].Trim());
-                            ret += getValues(host_ip, snmp_version, sa_param, community_name, port, timeout_ms, retry, rr);
+                            Pdu scope_pdu = new Pdu(PduType.Get);
+                            scope_pdu.VbList.Add(oid_scopes[i_scope].Trim());
+                            ret += getValues(host_ip, snmp_version, sa_param, community_name, port, timeout_ms, retry, scope_pdu);
                         }
                     }
                 }
@@ -236,9 +236,9 @@ namespace dca_lib
                         }
                         else
                         {
-                            Pdu rr = new Pdu(PduType.Get);
-                            rr.VbList.Add(oid_scopes[i_scope].Trim());
-                            ret2 += getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, rr);
+                            Pdu scope_pdu = new Pdu(PduType.Get);
+                            scope_pdu.VbList.Add(oid_scopes[i_scope].Trim());
+                            ret2 += getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, scope_pdu);
                         }
                         if (abort)
                         {
@@ -425,7 +425,7 @@ namespace dca_lib
             string starting_oid, string ret, int cnt, int deep,
             string host_hostname, string host_mac, string host_description, string host_ip, string host_location, string host_total, string host_state, string host_error_state, string host_device_name, int mac_i, DateTime startingdate, string data_scope, string local_store_path)
         {
-            int snmpmsgflags_error_cnt = cnt;
+            int startCount = cnt;
             try
             {
                 Console.WriteLine("fetch_full_walk_local_store_v3  host: " + host + " thread name: " + thread_name);
@@ -566,7 +566,7 @@ namespace dca_lib
                                                 lastOid = null;
                                                 break;
                                             }
-                                            if (v.Value.Type == 65)
+                                            if (v.Value.Type == SnmpConstants.SMI_COUNTER32)
                                             {
                                                 snmpmsgflags_error_count++;
                                             }
@@ -653,7 +653,7 @@ namespace dca_lib
                         } // result != null
                         else
                         {
-                            if (snmpmsgflags_error_cnt == cnt || deep == Global_deep - 1) SystemHelper.log(host_ip + " " + host_ip, cnt.ToString() + " deep " + deep.ToString() + "No response received from SNMP agent.");
+                            if (startCount == cnt || deep == Global_deep - 1) SystemHelper.log(host_ip + " " + host_ip, cnt.ToString() + " deep " + deep.ToString() + "No response received from SNMP agent.");
                         }
                     } // while (lastOid != null)
                     if (lastOid == null && deep == Global_deep - 1)
@@ -682,9 +682,9 @@ namespace dca_lib
                                         }
                                         else
                                         {
-                                            Pdu rr = new Pdu(PduType.Get);
-                                            rr.VbList.Add(GLOBAL_oid_scopes[i_scope].Trim());
-                                            ret += getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, rr);
+                                            Pdu scope_pdu = new Pdu(PduType.Get);
+                                            scope_pdu.VbList.Add(GLOBAL_oid_scopes[i_scope].Trim());
+                                            ret += getValues(host, snmp_version, sa_param, community_name, port, timeout_ms, retry, scope_pdu);
                                         }
                                         if (abort)
                                         {

@@ -94,7 +94,7 @@ namespace dca_lib
 
                     Oid snmpOid1 = new Oid(".1.3.6");
                     Oid lastOid1 = (Oid)rootOid1.Clone();
-                    Oid nextOid1 = (Oid)rootOid1.Clone();
+                    Oid prevOid1 = (Oid)rootOid1.Clone();
                     Oid llastOid1 = (Oid)rootOid1.Clone();
 
                     // Pdu class used for all requests
@@ -176,9 +176,9 @@ namespace dca_lib
 
 
                                         // Set the last Oid after every get to know where to continue
-                                        llastOid1 = (Oid)nextOid1.Clone();
+                                        llastOid1 = (Oid)prevOid1.Clone();
 
-                                        nextOid1 = (Oid)lastOid1.Clone();
+                                        prevOid1 = (Oid)lastOid1.Clone();
                                         lastOid1 = (Oid)(v.Oid.Clone());
 
 
@@ -556,14 +556,14 @@ namespace dca_lib
 
                     Oid snmpOid = new Oid(".1.3.6");
                     Oid lastOid = (Oid)rootOid.Clone();
-                    Oid nextOid = (Oid)rootOid.Clone();
+                    Oid prevOid = (Oid)rootOid.Clone();
                     Oid llastOid = (Oid)rootOid.Clone();
 
                     // Pdu class used for all requests
                     Pdu pdu = new Pdu(PduType.GetNext);
 
                     int emptyCounter = 0;
-                    int emptyConterAuth = 0;
+                    int authErrorCount = 0;
                     while (lastOid != null)
                     {
                         emptyCounter++;
@@ -639,13 +639,13 @@ namespace dca_lib
                                         }
                                         if(v.Value.Type== SnmpConstants.SMI_COUNTER32)
                                         {
-                                            emptyConterAuth++;
+                                            authErrorCount++;
                                         }
                                         else
                                         {
-                                            emptyConterAuth= 0;
+                                            authErrorCount= 0;
                                         }
-                                        if (emptyConterAuth > 100)
+                                        if (authErrorCount > 100)
                                         {
                                             lastOid = null;
                                             SystemHelper.log("fetch_full_walk_v3", "Wrong autentication for snmp v3 on host " + host + result.MsgFlags.ToString());
@@ -656,8 +656,8 @@ namespace dca_lib
 
 
                                         // Set the last Oid after every get to know where to continue
-                                        llastOid = (Oid)nextOid.Clone();
-                                        nextOid = (Oid)lastOid.Clone();
+                                        llastOid = (Oid)prevOid.Clone();
+                                        prevOid = (Oid)lastOid.Clone();
                                         lastOid = (Oid)(v.Oid.Clone());
                                         String oid = v.Oid.ToString();
                                         String oidType = SnmpConstants.GetTypeName(v.Value.Type);
@@ -850,12 +850,12 @@ namespace dca_lib
                                         + host_device_name.ToString().Replace(";", ",");
 
 
-                                    byte[] sdf;
-                                    sdf = System.Text.Encoding.Default.GetBytes(ret);
+                                    byte[] ret_byte;
+                                    ret_byte = System.Text.Encoding.Default.GetBytes(ret);
 
                                     string unique_walk_id = getUUID(dca_data.Id);
 
-                                    FenviTo.PPSReply reply = stub.Send_data(dca_data, dca_md, dca_add, data_scope, sdf, unique_walk_id);
+                                    FenviTo.PPSReply reply = stub.Send_data(dca_data, dca_md, dca_add, data_scope, ret_byte, unique_walk_id);
 
                                     Console.WriteLine("send walk data for host: " + host + "("+host_mac+") in thread "+thread_name+
                                         " device_id:"+dca_data.ppDevice_ID+" action:"+reply.ppAction+" args:"+reply.ppArgs+" message:"+reply.ppMessage);

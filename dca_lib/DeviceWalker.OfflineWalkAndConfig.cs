@@ -30,7 +30,7 @@ namespace dca_lib
             String unique_tick_id,
             String host,
             String snmp_version,
-            SecureAgentParameters? sa_param,
+            SecureAgentParameters sa_param,
             String community_name,
             int port,
             int timeout_ms,
@@ -38,15 +38,15 @@ namespace dca_lib
             FenviTo.PPSPrinterServerData dca_data,
             List<String> is_printer_oids,
             String starting_oid,
-            String? ret,
+            String ret,
             int cnt,
             int deep,
-            String? host_hostname,
-            String? host_mac,
-            String? host_description,
-            String? host_ip,
-            String? host_location,
-            String? host_total,
+            String host_hostname,
+            String host_mac,
+            String host_description,
+            String host_ip,
+            String host_location,
+            String host_total,
 
             String host_state,
             String host_error_state,
@@ -121,7 +121,7 @@ namespace dca_lib
                     IpAddress agent = new IpAddress(host_ip);
                     UdpTarget target = new UdpTarget((IPAddress)agent, port, timeout_ms, 3);
                     Oid root_oid = new Oid(starting_oid);
-                    Oid t = new Oid(".1.3.6");
+                    Oid rootfilter = new Oid(".1.3.6");
                     Oid lastOid2 = (Oid)root_oid.Clone();
                     Oid lastOid = (Oid)root_oid.Clone();
                     Oid lastOid3 = (Oid)root_oid.Clone();
@@ -212,7 +212,7 @@ namespace dca_lib
                                 //  to the VbList
                                 foreach (Vb v in result.Pdu.VbList)
                                 {
-                                    if (t.IsRootOf(v.Oid) & cnt < MAX_OID_LINES)
+                                    if (rootfilter.IsRootOf(v.Oid) & cnt < MAX_OID_LINES)
                                     {
                                         cnt++;
                                         ret += v.Oid.ToString() + " " + v.Value.Type.ToString() + " " + v.Value.ToString() + Environment.NewLine;
@@ -490,7 +490,7 @@ namespace dca_lib
         }
         public static DCAData getConfigurationDataV2(bool online)
         {
-            SystemHelper.log("service", "DCA version " + DCA_VERSION.ToString());
+            SystemHelper.log("service", "DCA version " + DCA_VERSION);
             SystemHelper.log("getConfigurationData", "start");
 
             if (!online)
@@ -625,10 +625,10 @@ namespace dca_lib
                     if (stub != null)
                     {
                         ignored_mac = new List<String>();
-                        FenviTo.PPSReply temppp1 = stub.check_data2(dca_data);
-                        if (temppp1 != null && temppp1.ppPPData_values != null)
+                        FenviTo.PPSReply ignored_mac_reply = stub.check_data2(dca_data);
+                        if (ignored_mac_reply != null && ignored_mac_reply.ppPPData_values != null)
                         {
-                            ignored_mac = getList(temppp1.ppPPData_values, ',');
+                            ignored_mac = getList(ignored_mac_reply.ppPPData_values, ',');
 
                             for (int i = ignored_mac.Count - 1; i >= 0; i--)
                             {

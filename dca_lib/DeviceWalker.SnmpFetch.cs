@@ -251,7 +251,7 @@ namespace dca_lib {
                                         lastOid = null;
                                         break;
                                     } else {
-                                        if (v.Value.Type == (byte)0x41) {
+                                        if (v.Value.Type == SnmpConstants.SMI_COUNTER32) {
                                             rep_count++;
                                         } else {
                                             rep_count = 0;
@@ -455,7 +455,6 @@ namespace dca_lib {
                     request_data.ppArgs = "";
                     request_data.ppData_tag = "device_mac;device_ip;device_desctiption;device_hostname;device_location;device_total;data";
                     request_data.ppData_value = d1.host_mac.Replace(";", ",") + ";" + d1.host_ip.Replace(";", ",") + ";" + d1.host_description.Replace(";", ",") + ";" + d1.host_hostname.Replace(";", ",") + ";" + d1.host_location.Replace(";", ",") + ";" + d1.host_total.ToString().Replace(";", ",") + ";" + data.Replace(";", ",");
-                    Encoding unicode = Encoding.Default;
 
                     if (abort) {
                         return "ABORT";
@@ -463,14 +462,14 @@ namespace dca_lib {
                     Console.WriteLine("Store data (" + data + ") for host: " + host + " in thread " + thread_name + " device_id:" + dca_data.ppDevice_ID);
                     SystemHelper.log(unique_tick_id + " " + host_ip + " Store (" + data + ") Data", "host: " + host + " mac: " + d1.host_mac + " in thread " + thread_name + " device_id:" + dca_data.ppDevice_ID + " cnt: " + val_cnt.ToString());
 
-                    List<string> tagsv = new List<string>();
+                    List<string> oidsv = new List<string>();
                     List<string> valsv = new List<string>();
-                    List<string> tmpv = val_ret.Split('\n').ToList<string>();
-                    for (int i = 0; i < tmpv.Count; i++) {
-                        List<string> tmptmpv = tmpv[i].Split(' ', 3).ToList<string>();
-                        if (tmptmpv.Count == 3) {
-                            tagsv.Add(tmptmpv[0].Trim());
-                            valsv.Add(tmptmpv[2].Trim());
+                    List<string> lines = val_ret.Split('\n').ToList<string>();
+                    for (int i = 0; i < lines.Count; i++) {
+                        List<string> line_parts = lines[i].Split(' ', 3).ToList<string>();
+                        if (line_parts.Count == 3) {
+                            oidsv.Add(line_parts[0].Trim());
+                            valsv.Add(line_parts[2].Trim());
                         }
                     }
                     List<string> tags_v = new List<string>();
@@ -494,7 +493,7 @@ namespace dca_lib {
                         SystemHelper.log("TAGS and values ERROR", String.Join(", ", tags_v) + " " + String.Join(", ", ret_v));
                     }
                     data_fetch_code dfc = new data_fetch_code();
-                    values_v = dfc.getDataPPSV1(tags_v, ret_v, values_v, tagsv, valsv);
+                    values_v = dfc.getDataPPSV1(tags_v, ret_v, values_v, oidsv, valsv);
                     for (int j = 0; j < tags_v.Count; j++) {
                         if (tags_v[j].Equals("PPMac")) {
                             if (values_v[j] == "" || values_v[j] == "false" || values_v[j] == " " || values_v[j] == "NA") {

@@ -74,19 +74,19 @@ namespace dca_lib
                     // Construct target
                     UdpTarget target = new UdpTarget((IPAddress)ipaddress, port, timeout_ms, 3);
 
-                    Oid oidp = new Oid(starting_oid);
-                    Oid midoid = new Oid(".1.3.6");
+                    Oid rootOid = new Oid(starting_oid);
+                    Oid rootfilter = new Oid(".1.3.6");
                     // Copy the value in the last sent OID to lastOid
-                    Oid lastOid1 = (Oid)oidp.Clone();
-                    Oid lastOid2 = (Oid)oidp.Clone();
-                    Oid lastOid3 = (Oid)oidp.Clone();
-                    int xx_cnt = 0;
+                    Oid lastOid1 = (Oid)rootOid.Clone();
+                    Oid lastOid2 = (Oid)rootOid.Clone();
+                    Oid lastOid3 = (Oid)rootOid.Clone();
+                    int request_cnt = 0;
 
                     // Create pdu for GET-NEXT operation
                     Pdu pdu = new Pdu(PduType.GetNext);
                     while (lastOid1 != null)
                     {
-                        xx_cnt++;
+                        request_cnt++;
                         // When Pdu class is used, Request ID is set to a random value
                         // and needs to be incremented on subsequent requests made using
                         // the same instance of the Pdu class.
@@ -140,7 +140,7 @@ namespace dca_lib
                                 foreach (Vb v in result.Pdu.VbList)
                                 {
                                     // Check that retrieved Oid is "child" of the root OID
-                                    if ((midoid.IsRootOf(v.Oid)) && (cnt < MAX_OID_LINES))
+                                    if ((rootfilter.IsRootOf(v.Oid)) && (cnt < MAX_OID_LINES))
                                     {
                                         cnt++;
                                         ret = ret + v.Oid.ToString() + " " + v.Value.Type.ToString() + " " + v.Value.ToString() + Environment.NewLine;
@@ -149,19 +149,19 @@ namespace dca_lib
                                         lastOid1 = v.Oid;
 
 
-                                        String oi;
+                                        String oid;
                                         String type = SnmpConstants.GetTypeName(v.Value.Type);
                                         String val = v.Value.ToString();
 
-                                        if ((oi = v.Oid.ToString()) == "1.3.6.1.2.1.1.5.0")
+                                        if ((oid = v.Oid.ToString()) == "1.3.6.1.2.1.1.5.0")
                                         {
                                             host_hostname = val;
                                         }
-                                        if ((oi == "1.3.6.1.2.1.1.1.0") || (oi == "1.3.6.1.2.1.1.1"))
+                                        if ((oid == "1.3.6.1.2.1.1.1.0") || (oid == "1.3.6.1.2.1.1.1"))
                                         {
                                             host_description = val;
                                         }
-                                        if ((oi.Equals("1.3.6.1.2.1.2.2.1.6." + mac_i.ToString())) && (host_mac == ""))
+                                        if ((oid.Equals("1.3.6.1.2.1.2.2.1.6." + mac_i.ToString())) && (host_mac == ""))
                                         {
                                             if ((val.Trim().Length < 12) | (force_mac_hex == true))
                                             {
@@ -176,23 +176,23 @@ namespace dca_lib
                                                 host_mac = RemoveUnwantedCharacters(val.Trim().Replace(" ", "").ToLower());
                                             }
                                         }
-                                        if ((oi == "1.3.6.1.2.1.25.3.5.1.1.1"))
+                                        if ((oid == "1.3.6.1.2.1.25.3.5.1.1.1"))
                                         {
                                             host_state = val;
                                         }
-                                        if ((oi == "1.3.6.1.2.1.25.3.5.1.2.1"))
+                                        if ((oid == "1.3.6.1.2.1.25.3.5.1.2.1"))
                                         {
                                             host_error_state = val;
                                         }
-                                        if ((oi == "1.3.6.1.2.1.43.10.2.1.4.1.1"))
+                                        if ((oid == "1.3.6.1.2.1.43.10.2.1.4.1.1"))
                                         {
                                             host_total = val;
                                         }
-                                        if ((oi == "1.3.6.1.2.1.1.6.0"))
+                                        if ((oid == "1.3.6.1.2.1.1.6.0"))
                                         {
                                             host_location = val;
                                         }
-                                        if ((oi == "1.3.6.1.2.1.25.3.2.1.3.1"))
+                                        if ((oid == "1.3.6.1.2.1.25.3.2.1.3.1"))
                                         {
                                             host_device_name = val;
                                         }
@@ -397,19 +397,19 @@ namespace dca_lib
                 {
                     IpAddress ipaddress = new IpAddress(host_ip);
                     UdpTarget target = new UdpTarget((IPAddress)ipaddress, port, timeout_ms, 3);
-                    Oid oidp = new Oid(starting_oid);
-                    Oid midoid = new Oid(".1.3.6");
+                    Oid rootOid = new Oid(starting_oid);
+                    Oid rootfilter = new Oid(".1.3.6");
 
-                    Oid lastOid1 = (Oid)oidp.Clone();
-                    Oid lastOid2 = (Oid)oidp.Clone();
-                    Oid lastOid3 = (Oid)oidp.Clone();
-                    int xx_cnt = 0;
+                    Oid lastOid1 = (Oid)rootOid.Clone();
+                    Oid lastOid2 = (Oid)rootOid.Clone();
+                    Oid lastOid3 = (Oid)rootOid.Clone();
+                    int request_cnt = 0;
 
                     Pdu pdu = new Pdu(PduType.GetNext);
-                    int snmp_e = 0;
+                    int auth_error_count = 0;
                     while (lastOid1 != null)
                     {
-                        xx_cnt++;
+                        request_cnt++;
                         if (pdu.RequestId != 0)
                         {
                             pdu.RequestId += 1;
@@ -455,7 +455,7 @@ namespace dca_lib
 
                                 foreach (Vb v in result.Pdu.VbList)
                                 {
-                                    if ((midoid.IsRootOf(v.Oid)) && (cnt < MAX_OID_LINES))
+                                    if ((rootfilter.IsRootOf(v.Oid)) && (cnt < MAX_OID_LINES))
                                     {
                                         cnt++;
                                         if (v.Value.ToString() == "SNMP End-of-MIB-View")
@@ -463,13 +463,13 @@ namespace dca_lib
                                             lastOid1 = null;
                                             break;
                                         }
-                                        if (v.Value.Type == 65 && result.Pdu.Type == PduType.Report)
+                                        if (v.Value.Type == SnmpConstants.SMI_COUNTER32 && result.Pdu.Type == PduType.Report)
                                         {
-                                            snmp_e++;
+                                            auth_error_count++;
                                         }
                                         else
-                                            snmp_e = 0;
-                                        if (snmp_e > 10)
+                                            auth_error_count = 0;
+                                        if (auth_error_count > 10)
                                         {
                                             lastOid1 = null;
                                             SystemHelper.log("fetch_full_walkOffline_v3", "Wrong autentication for snmp v3 on host " + host + result.MsgFlags.ToString());
@@ -484,19 +484,19 @@ namespace dca_lib
                                             lastOid1 = v.Oid;
 
 
-                                            String oi;
+                                            String oid;
                                             String type = SnmpConstants.GetTypeName(v.Value.Type);
                                             String val = v.Value.ToString();
 
-                                            if ((oi = v.Oid.ToString()) == "1.3.6.1.2.1.1.5.0")
+                                            if ((oid = v.Oid.ToString()) == "1.3.6.1.2.1.1.5.0")
                                             {
                                                 host_hostname = val;
                                             }
-                                            if ((oi == "1.3.6.1.2.1.1.1.0") || (oi == "1.3.6.1.2.1.1.1"))
+                                            if ((oid == "1.3.6.1.2.1.1.1.0") || (oid == "1.3.6.1.2.1.1.1"))
                                             {
                                                 host_description = val;
                                             }
-                                            if ((oi.Equals("1.3.6.1.2.1.2.2.1.6." + mac_i.ToString())) && (host_mac == ""))
+                                            if ((oid.Equals("1.3.6.1.2.1.2.2.1.6." + mac_i.ToString())) && (host_mac == ""))
                                             {
                                                 if ((val.Trim().Length < 12) | (force_mac_hex == true))
                                                 {
@@ -511,23 +511,23 @@ namespace dca_lib
                                                     host_mac = RemoveUnwantedCharacters(val.Trim().Replace(" ", "").ToLower());
                                                 }
                                             }
-                                            if ((oi == "1.3.6.1.2.1.25.3.5.1.1.1"))
+                                            if ((oid == "1.3.6.1.2.1.25.3.5.1.1.1"))
                                             {
                                                 host_state = val;
                                             }
-                                            if ((oi == "1.3.6.1.2.1.25.3.5.1.2.1"))
+                                            if ((oid == "1.3.6.1.2.1.25.3.5.1.2.1"))
                                             {
                                                 host_error_state = val;
                                             }
-                                            if ((oi == "1.3.6.1.2.1.43.10.2.1.4.1.1"))
+                                            if ((oid == "1.3.6.1.2.1.43.10.2.1.4.1.1"))
                                             {
                                                 host_total = val;
                                             }
-                                            if ((oi == "1.3.6.1.2.1.1.6.0"))
+                                            if ((oid == "1.3.6.1.2.1.1.6.0"))
                                             {
                                                 host_location = val;
                                             }
-                                            if ((oi == "1.3.6.1.2.1.25.3.2.1.3.1"))
+                                            if ((oid == "1.3.6.1.2.1.25.3.2.1.3.1"))
                                             {
                                                 host_device_name = val;
                                             }
@@ -677,8 +677,7 @@ namespace dca_lib
                                             }
                                             else
                                             {
-                                                DeviceCommonData d = new DeviceCommonData();
-                                                setDeviceCommonData(d.update2(d_small, data_scope));
+                                                setDeviceCommonData(new DeviceCommonData().update2(d_small, data_scope));
 
                                             }
                                         }

@@ -51,11 +51,11 @@ namespace dca_lib
             snmpin[z++] = 0;
             snmpin[z++] = 4; // octet String | 04 06 70 75 62 6C 69 63 OCTET STRING: public
             snmpin[z++] = Convert.ToByte(comlen);
-            byte[] sss1 = Encoding.ASCII.GetBytes(community);
+            byte[] combytes = Encoding.ASCII.GetBytes(community);
 
-            for (x = 0; x < sss1.Length; x++)
+            for (x = 0; x < combytes.Length; x++)
             {
-                snmpin[z++] = sss1[x];
+                snmpin[z++] = combytes[x];
             }
 
             if (request == "get")
@@ -88,7 +88,7 @@ namespace dca_lib
             snmpin[z++] = 43;
             for (x = 2; x < miblen; x++)
             {
-                snmpin[z++] = Convert.ToByte(snmpout[x]);
+                snmpin[z++] = snmpout[x];
             }
             snmpin[z++] = 5;  // NULL type 05 00 NULL
             snmpin[z++] = 0;
