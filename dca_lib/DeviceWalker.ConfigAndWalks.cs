@@ -79,7 +79,7 @@ namespace dca_lib
                 {
                     try
                     {
-                        pp_server_company = (String)(values[i]);
+                        pp_server_company = values[i];
                     }
                     catch (Exception ex)
                     {
@@ -89,7 +89,7 @@ namespace dca_lib
                 {
                     try
                     {
-                        pp_server_reseller = (String)(values[i]);
+                        pp_server_reseller = values[i];
                     }
                     catch (Exception ex)
                     {
@@ -197,11 +197,11 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "range" && values[i] != "")
                 {
-                    range = encrypt_config(values[i]);
+                    range = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "community" && values[i] != "")
                 {
-                    community = encrypt_config(values[i]);
+                    community = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "starting_oid" && values[i] != "")
                 {
@@ -289,11 +289,11 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "third_party_file_upload" && values[i] != "")
                 {
-                    third_party_file_upload = encrypt_config(values[i]);
+                    third_party_file_upload = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "third_party_file_upload_server" && values[i] != "")
                 {
-                    third_party_file_upload_server = encrypt_config(values[i]);
+                    third_party_file_upload_server = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "third_party_file_upload_delete" && values[i] != "")
                 {
@@ -313,67 +313,67 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "cpca_support" && values[i] != "")
                 {
-                    cpca_support = (String)(values[i]);
+                    cpca_support = values[i];
                 }
                 if (tags[i].ToLower() == "rtc_server_url" && values[i] != "")
                 {
-                    rtc_server_url = encrypt_config((String)(values[i]));
+                    rtc_server_url = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "rtc_server_port" && values[i] != "")
                 {
-                    rtc_server_port = encrypt_config((String)(values[i]));
+                    rtc_server_port = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "rtc_server_url2" && values[i] != "")
                 {
-                    rtc_server_url2 = encrypt_config((String)(values[i]));
+                    rtc_server_url2 = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "rtc_server_port2" && values[i] != "")
                 {
-                    encrypt_config((String)(values[i]));
+                    decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "rtc_server_url3" && values[i] != "")
                 {
-                    rtc_server_url3 = encrypt_config((String)(values[i]));
+                    rtc_server_url3 = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "rtc_server_port3" && values[i] != "")
                 {
-                    encrypt_config((String)(values[i]));
+                    decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "snmp_version" && values[i] != "")
                 {
-                    snmp_version = encrypt_config((String)(values[i]));
+                    snmp_version = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "security_name" && values[i] != "")
                 {
-                    security_name = encrypt_config((String)(values[i]));
+                    security_name = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "context_name" && values[i] != "")
                 {
-                     encrypt_config((String)(values[i]));
+                     decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "context_engine_id" && values[i] != "")
                 {
-                    context_engine_id = encrypt_config((String)(values[i]));
+                    context_engine_id = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "security_level" && values[i] != "")
                 {
-                    security_level = encrypt_config((String)(values[i]));
+                    security_level = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "auth_digest" && values[i] != "")
                 {
-                    auth_digest = encrypt_config((String)(values[i]));
+                    auth_digest = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "auth_secret" && values[i] != "")
                 {
-                    auth_secret = encrypt_config((String)(values[i]));
+                    auth_secret = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "privacy_protocol" && values[i] != "")
                 {
-                    privacy_protocol = encrypt_config((String)(values[i]));
+                    privacy_protocol = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "priv_secret" && values[i] != "")
                 {
-                    priv_secret = encrypt_config((String)(values[i]));
+                    priv_secret = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "not_use_ping" && values[i] != "")
                 {
@@ -496,7 +496,7 @@ namespace dca_lib
         }
 
        
-        private static string encrypt_config(string value)
+        private static string decrypt_config(string value)
         {
             if (value.StartsWith("e1_")) //crypted
             {
@@ -539,7 +539,7 @@ namespace dca_lib
 
                             if (TransportWithMessageCredential.Equals("true"))
                             {
-                                client = new Service2Client(CustomBinding(), getSRemoteAddress());
+                                client = new Service2Client(getCustomBinding(), getSRemoteAddress());
                             }
                         }
                     }
@@ -632,7 +632,7 @@ namespace dca_lib
         private static void printerFullWallkProcess(DCAData configuration, String unique_tick_id)
         {
             Thread[] threads = new Thread[MAX_THREADS];
-            SystemHelper.log("printerFullWallkProcess", unique_tick_id + " count:" + configuration.ip_addresses.Count + " range:" + String.Join(",", configuration.ip_addresses.ToArray()).ToString());
+            SystemHelper.log("printerFullWallkProcess", unique_tick_id + " count:" + configuration.ip_addresses.Count + " range:" + String.Join(",", configuration.ip_addresses.ToArray()));
             try
             {
                 for (int i = 0; i < configuration.ip_addresses.Count; i += MAX_THREADS)

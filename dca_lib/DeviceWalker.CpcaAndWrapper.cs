@@ -40,17 +40,17 @@ namespace dca_lib
                     try
                     {
                         CPCALib.Cpca cpca = new CPCALib.Cpca(cpca_ips[i], 47545, 5000);
-                        CPCALib.OperationResult rr;
+                        CPCALib.OperationResult echo_result;
                         try
                         {
-                            rr = cpca.getEcho(1, "Support CPCA v2 Operations?");
+                            echo_result = cpca.getEcho(1, "Support CPCA v2 Operations?");
                         }
                         catch (Exception x)
                         {
                             Console.WriteLine("cpca not available on host:" + cpca_ips[i]);
                             continue;
                         }
-                        if (rr.outparam.reply.ToString().Equals("Support CPCA v2 Operations"))
+                        if (echo_result.outparam.reply.ToString().Equals("Support CPCA v2 Operations"))
                         {
                             string sn = cpca.getSerialNumber();
                             if (!sn.Equals(""))
@@ -62,8 +62,8 @@ namespace dca_lib
                                         PPSMultiData multidata = new PPSMultiData();
                                         multidata.ppAction = "701";
                                         multidata.ppArgs = "counters_v1";
-                                        multidata.ppData_tag = getList(cpca.serviceModeCounterList, "tag");
-                                        multidata.ppData_value = getList(cpca.serviceModeCounterList, "value");
+                                        multidata.ppData_tag = getCounterSendData(cpca.serviceModeCounterList, "tag");
+                                        multidata.ppData_value = getCounterSendData(cpca.serviceModeCounterList, "value");
                                         multidata.ppSerial_number = sn;
                                         multidata.Id = pPSPrinterServerData.Id;
                                         multidata.ppDevice_ID = cpca_device_ids[i];
@@ -254,12 +254,12 @@ namespace dca_lib
                 {
                     send_data += ";D;";
                 }
-                send_data += list[i].ToString(); ;
+                send_data += list[i].ToString();
             }
             return send_data;
         }
 
-        private static string getList(ArrayList arrayList, string type)
+        private static string getCounterSendData(ArrayList arrayList, string type)
         {
             string send_data = "";
             if (arrayList != null)
@@ -286,7 +286,7 @@ namespace dca_lib
             }
             return send_data;
         }
-        private static string getDeviceIds(DeviceCommonData[] devices, string var)
+        private static string getDeviceIds(DeviceCommonData[] devices, string field)
         {
             string ids = "";
             for (int i = 0; i < devices.Length; i++)
@@ -295,15 +295,15 @@ namespace dca_lib
                 {
                     ids += ";DD;";
                 }
-                if (var.Equals("mac"))
+                if (field.Equals("mac"))
                 {
                     ids += devices[i].host_mac;
                 }
-                else if (var.Equals("ip"))
+                else if (field.Equals("ip"))
                 {
                     ids += devices[i].host_ip;
                 }
-                else if (var.Equals("id"))
+                else if (field.Equals("id"))
                 {
                     if (devices[i].id > 0)
                     {
@@ -314,7 +314,7 @@ namespace dca_lib
                         ids += "";
                     }
                 }
-                else if (var.Equals("state"))
+                else if (field.Equals("state"))
                 {
                     ids += devices[i].host_state;
                 }
@@ -648,7 +648,7 @@ namespace dca_lib
 
 
 
-            return content; ;
+            return content;
         }
 
         private static SecureAgentParameters getSAParam(DCAData configuration)
@@ -667,7 +667,7 @@ namespace dca_lib
             if (configuration.security_level.Equals("AuthPriv"))
             {
                 SnmpSharpNet.AuthenticationDigests am = (SnmpSharpNet.AuthenticationDigests)Enum.Parse(typeof(SnmpSharpNet.AuthenticationDigests), configuration.auth_digest);
-                SnmpSharpNet.PrivacyProtocols pm = (SnmpSharpNet.PrivacyProtocols)Enum.Parse(typeof(SnmpSharpNet.PrivacyProtocols), configuration.privacy_protocol);;
+                SnmpSharpNet.PrivacyProtocols pm = (SnmpSharpNet.PrivacyProtocols)Enum.Parse(typeof(SnmpSharpNet.PrivacyProtocols), configuration.privacy_protocol);
                 saparam.authPriv(configuration.security_name, am, configuration.auth_secret, pm, configuration.priv_secret);
             }
 

@@ -732,7 +732,7 @@ namespace dca_lib
             return binding;
         }
 
-        static CustomBinding CustomBinding()
+        static CustomBinding getCustomBinding()
         {
             CustomBinding binding = new CustomBinding(new BasicHttpsBinding());
             HttpsTransportBindingElement tbe = binding.Elements.Find<HttpsTransportBindingElement>();

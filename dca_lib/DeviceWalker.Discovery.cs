@@ -83,8 +83,7 @@ namespace dca_lib
                         Console.WriteLine("found devices: " + (t + 1).ToString() + " " + offline_new_devices_found[t].host_ip + " " + offline_new_devices_found[t].host_mac + " " + offline_new_devices_found[t].host_description + " " + offline_new_devices_found[t].ExtraField6 + " " + offline_new_devices_found[t].ExtraField7 + " " + offline_new_devices_found[t].host_total.ToString());
                         SystemHelper.log("updateOfflineIPAddresses", (t + 1).ToString() + " " + offline_new_devices_found[t].host_ip + " " + offline_new_devices_found[t].host_mac + " " + offline_new_devices_found[t].host_description + " " + offline_new_devices_found[t].ExtraField6 + " " + offline_new_devices_found[t].ExtraField7 + " " + offline_new_devices_found[t].host_total.ToString());
                     }
-                    FenviTo.PPSConfig temp_pps_config = readPPSConfigOffline();
-                    writeDCAConfig(temp_pps_config, offline_new_devices_found);
+                    writeDCAConfig(readPPSConfigOffline(), offline_new_devices_found);
                     offline_new_devices_found = new List<DeviceCommonData>();
                     return true;
                 }
@@ -323,12 +322,12 @@ namespace dca_lib
             if (p == null) p = "";
             if (size > 0)
             {
-                int arr = p.Split(delimiter).Length;
-                if (arr <= size)
+                int part_count = p.Split(delimiter).Length;
+                if (part_count <= size)
                 {
-                    if (arr < size)
+                    if (part_count < size)
                     {
-                        for (int i = arr; i < size; i++)
+                        for (int i = part_count; i < size; i++)
                         {
                             p = p + delimiter.ToString();
                         }

@@ -80,7 +80,6 @@ namespace dca_lib
                 string httpProxyCredentialType = "";
                 if (File.Exists(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic"))
                 {
-                    // 1 create IniFile
                     IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
                     if (ini.SectionExists("PATDCA"))
                     {
@@ -203,7 +202,6 @@ namespace dca_lib
             Boolean returnthis = false;
             if (File.Exists(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic"))
             {
-                // 1 create IniFile
                 IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
                 if (ini.SectionExists("PATDCA"))
                 {
@@ -287,7 +285,7 @@ namespace dca_lib
 
         public void OnStart(string[] args)
         {
-            SystemHelper.log("onstart", "start version:" + DCA_VERSION.ToString());
+            SystemHelper.log("onstart", "start version:" + DCA_VERSION);
             try
             {
                 new Thread(delegate ()
@@ -296,14 +294,14 @@ namespace dca_lib
                     SystemHelper.log("timer thread", "start");
                     try
                     {
-                        registerService();//1
+                        registerService();
 
                         try
                         {
                             getConfigurationData();
                         }
                         catch (Exception e) { SystemHelper.log("register config", e.ToString()); }
-                        int tick11 = 10;
+                        int interval_minutes = 10;
                         try
                         {
                             String result = getStub().echo_echo();
@@ -314,7 +312,7 @@ namespace dca_lib
 
 
                         aTimer.Elapsed += new ElapsedEventHandler(OnTimedEvent);
-                        aTimer.Interval = 60000 * tick11;  // 60 sec=1 minute
+                        aTimer.Interval = 60000 * interval_minutes;  // 60 sec=1 minute
                         aTimer.Enabled = true;
                     }
                     catch (Exception e) { SystemHelper.log("timer thread", e.ToString()); }
@@ -399,9 +397,9 @@ namespace dca_lib
             }
             return PrinterRecord.ReadFromBinaryFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + config_filename);
         }
-        public static string register2FenviTo(PrinterRecord ss, string valuevalue)
+        public static string register2FenviTo(PrinterRecord record, string values)
         {
-            PPSReply ppr = getStub().registerData(ss.data1, ss.data3, "PPServerName;PPServerCompany;PPServerReseller;community;range;address;additional_type;pat_unique_id", valuevalue, "");
+            PPSReply ppr = getStub().registerData(record.data1, record.data3, "PPServerName;PPServerCompany;PPServerReseller;community;range;address;additional_type;pat_unique_id", values, "");
             SystemHelper.log("register2FenviTo", ppr.ppMessage);
             return ppr.ppMessage;
         }

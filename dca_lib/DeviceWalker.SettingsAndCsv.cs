@@ -22,18 +22,18 @@ namespace dca_lib
 
         public static bool createInitDeviceTypeConfig()
         {
-            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
 
-            iniini.Write("type", "2", "DeviceTypes");
+            ini.Write("type", "2", "DeviceTypes");
 
-            iniini.Write("device_type_id_108", "1.3.6.1.4.1.1602.1.1.1.1.0;D;1.3.6.1.4.1.1602.1.11.1.4.1.4.;D;1.3.6.1.4.1.1602.1.11.2.1.1.3.;D;1.3.6.1.4.1.1602.1.11.2.1.1.2.;D;1.3.6.1.4.1.1602.1.2.1.4.0;D;1.3.6.1.2.1.1.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.11.1.1.9.1.;D;1.3.6.1.2.1.43.11.1.1.8.1.;D;1.3.6.1.2.1.43.11.1.1.6.1.;D;1.3.6.1.2.1.43.12.1.1.4.1.;D;1.3.6.1.2.1.43.9.2.1.8.1.1", "DeviceTypes");
-            iniini.Write("108_tags", "PPTypeName;D;PP102;D;PPDescription;D;PPName;D;PPLocation;D;PPMac;D;PPDevice;D;PPBk;D;PPBkp;D;PPCy;D;PPCyp;D;PPMg;D;PPMgp;D;PPYl;D;PPYlp;D;PP101;D;PP109;D;PP124;D;PP113;D;PP112;D;PP123;D;PP122;D;PP501;D;PPSerialNumber", "DeviceTypes");
-            iniini.Write("108_values", "(PAT) Canon universal;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.102?1.3.6.1.4.1.11.2.3.9.4.2.1.4.1.2.5.0?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d?1.3.6.1.4.1.1602.1.11.2.1.1.3;D;1.3.6.1.2.1.1.1;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;h1.3.6.1.2.1.2.2.1.6.1;D;1.3.6.1.4.1.1602.1.1.1.1.0;D;1.3.6.1.2.1.43.11.1.1.6.1.1;D;c1.3.6.1.2.1.43.11.1.1.9.1.1/1.3.6.1.2.1.43.11.1.1.8.1.1*100;D;1.3.6.1.2.1.43.11.1.1.6.1.2;D;c1.3.6.1.2.1.43.11.1.1.9.1.2/1.3.6.1.2.1.43.11.1.1.8.1.2*100;D;1.3.6.1.2.1.43.11.1.1.6.1.3;D;c1.3.6.1.2.1.43.11.1.1.9.1.3/1.3.6.1.2.1.43.11.1.1.8.1.3*100;D;1.3.6.1.2.1.43.11.1.1.6.1.4;D;c1.3.6.1.2.1.43.11.1.1.9.1.4/1.3.6.1.2.1.43.11.1.1.8.1.4*100;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.109?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.124?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.113?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.112?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.123?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.122?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.501?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fScan\\(Total1\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;1.3.6.1.4.1.1602.1.2.1.4.0", "DeviceTypes");
+            ini.Write("device_type_id_108", "1.3.6.1.4.1.1602.1.1.1.1.0;D;1.3.6.1.4.1.1602.1.11.1.4.1.4.;D;1.3.6.1.4.1.1602.1.11.2.1.1.3.;D;1.3.6.1.4.1.1602.1.11.2.1.1.2.;D;1.3.6.1.4.1.1602.1.2.1.4.0;D;1.3.6.1.2.1.1.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.11.1.1.9.1.;D;1.3.6.1.2.1.43.11.1.1.8.1.;D;1.3.6.1.2.1.43.11.1.1.6.1.;D;1.3.6.1.2.1.43.12.1.1.4.1.;D;1.3.6.1.2.1.43.9.2.1.8.1.1", "DeviceTypes");
+            ini.Write("108_tags", "PPTypeName;D;PP102;D;PPDescription;D;PPName;D;PPLocation;D;PPMac;D;PPDevice;D;PPBk;D;PPBkp;D;PPCy;D;PPCyp;D;PPMg;D;PPMgp;D;PPYl;D;PPYlp;D;PP101;D;PP109;D;PP124;D;PP113;D;PP112;D;PP123;D;PP122;D;PP501;D;PPSerialNumber", "DeviceTypes");
+            ini.Write("108_values", "(PAT) Canon universal;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.102?1.3.6.1.4.1.11.2.3.9.4.2.1.4.1.2.5.0?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d?1.3.6.1.4.1.1602.1.11.2.1.1.3;D;1.3.6.1.2.1.1.1;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;h1.3.6.1.2.1.2.2.1.6.1;D;1.3.6.1.4.1.1602.1.1.1.1.0;D;1.3.6.1.2.1.43.11.1.1.6.1.1;D;c1.3.6.1.2.1.43.11.1.1.9.1.1/1.3.6.1.2.1.43.11.1.1.8.1.1*100;D;1.3.6.1.2.1.43.11.1.1.6.1.2;D;c1.3.6.1.2.1.43.11.1.1.9.1.2/1.3.6.1.2.1.43.11.1.1.8.1.2*100;D;1.3.6.1.2.1.43.11.1.1.6.1.3;D;c1.3.6.1.2.1.43.11.1.1.9.1.3/1.3.6.1.2.1.43.11.1.1.8.1.3*100;D;1.3.6.1.2.1.43.11.1.1.6.1.4;D;c1.3.6.1.2.1.43.11.1.1.9.1.4/1.3.6.1.2.1.43.11.1.1.8.1.4*100;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.109?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.124?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d+@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.113?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.112?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(Black\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.123?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Small\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.122?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fTotal\\(FullColor\\+SingleColor\\/Large\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;c1.3.6.1.4.1.1602.1.11.1.4.1.4.501?@1.3.6.1.4.1.1602.1.11.2.1.1.2.a70a|fScan\\(Total1\\)|1.3.6.1.4.1.1602.1.11.2.1.1.3.d;D;1.3.6.1.4.1.1602.1.2.1.4.0", "DeviceTypes");
 
             //type 50
-            iniini.Write("device_type_id_50", "1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.11.1.;D;1.3.6.1.2.1.43.12.1.;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.;D;1.3.6.1.2.1.43.18.1.1.8.1.;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.18.1.1.8.1.;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.;D;1.3.6.1.2.1.43.9.2.1.8.1.1;D;1.3.6.1.4.1.11.2.4.3.5.16.0;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.25.3.2.1.3.1;D;1.3.6.1.2.1.43.15.1.1.5.1.;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.1.1.0;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.3.1.;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.6.1.;D;1.3.6.1.4.1.11.2.4.3.5.13.0;D;1.3.6.1.4.1.11.2.4.3.5.22.0", "DeviceTypes");
-            iniini.Write("50_tags", "PP109;D;PPSerialNumber;D;PP101;D;PP102;D;PPDevice;D;PP109;D;PPTonerListd;D;PPTonerList;D;PP113;D;PPDomain;D;PPVendor;D;PPTonerListm;D;PPTypeName;D;PPTonerListp;D;PPErrors;D;PPPrinterLanguages;D;PPName;D;PPLocation;D;PPDescription;D;PPPrintServices;D;PPBkp;D;PPPorts;D;PPBk;D;PPDNS1;D;PPDNS2", "DeviceTypes");
-            iniini.Write("50_values", "1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.25.3.2.1.3.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.12.1.1.4.1.l50l;D;1.3.6.1.2.1.43.11.1.1.6.1.l50l;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.4.1.11.2.4.3.5.16.0;D;1.3.6.1.2.1.43.9.2.1.8.1.1;D;1.3.6.1.2.1.43.11.1.1.8.1.l50l;D;Generic Mono Printer;D;1.3.6.1.2.1.43.11.1.1.9.1.l50l;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.l100l?1.3.6.1.2.1.43.18.1.1.8.1.l100l;D;1.3.6.1.2.1.43.15.1.1.5.1.l15l;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.1.1.0;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.3.1.l15l;D;c1.3.6.1.2.1.43.11.1.1.9.1.1/1.3.6.1.2.1.43.11.1.1.8.1.1*100;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.6.1.l15l;D;1.3.6.1.2.1.43.11.1.1.6.1.1;D;1.3.6.1.4.1.11.2.4.3.5.13.0;D;1.3.6.1.4.1.11.2.4.3.5.22.0", "DeviceTypes");
+            ini.Write("device_type_id_50", "1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.11.1.;D;1.3.6.1.2.1.43.12.1.;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.;D;1.3.6.1.2.1.43.18.1.1.8.1.;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.2.2.1.6.;D;1.3.6.1.2.1.43.18.1.1.8.1.;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.;D;1.3.6.1.2.1.43.9.2.1.8.1.1;D;1.3.6.1.4.1.11.2.4.3.5.16.0;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.25.3.2.1.3.1;D;1.3.6.1.2.1.43.15.1.1.5.1.;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.1.1.0;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.3.1.;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.6.1.;D;1.3.6.1.4.1.11.2.4.3.5.13.0;D;1.3.6.1.4.1.11.2.4.3.5.22.0", "DeviceTypes");
+            ini.Write("50_tags", "PP109;D;PPSerialNumber;D;PP101;D;PP102;D;PPDevice;D;PP109;D;PPTonerListd;D;PPTonerList;D;PP113;D;PPDomain;D;PPVendor;D;PPTonerListm;D;PPTypeName;D;PPTonerListp;D;PPErrors;D;PPPrinterLanguages;D;PPName;D;PPLocation;D;PPDescription;D;PPPrintServices;D;PPBkp;D;PPPorts;D;PPBk;D;PPDNS1;D;PPDNS2", "DeviceTypes");
+            ini.Write("50_values", "1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.5.1.1.17.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.25.3.2.1.3.1;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.2.1.43.12.1.1.4.1.l50l;D;1.3.6.1.2.1.43.11.1.1.6.1.l50l;D;1.3.6.1.2.1.43.10.2.1.4.1.1;D;1.3.6.1.4.1.11.2.4.3.5.16.0;D;1.3.6.1.2.1.43.9.2.1.8.1.1;D;1.3.6.1.2.1.43.11.1.1.8.1.l50l;D;Generic Mono Printer;D;1.3.6.1.2.1.43.11.1.1.9.1.l50l;D;1.3.6.1.4.1.1347.43.18.2.1.2.1.l100l?1.3.6.1.2.1.43.18.1.1.8.1.l100l;D;1.3.6.1.2.1.43.15.1.1.5.1.l15l;D;1.3.6.1.2.1.1.5.0;D;1.3.6.1.2.1.1.6.0;D;1.3.6.1.2.1.1.1.0;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.3.1.l15l;D;c1.3.6.1.2.1.43.11.1.1.9.1.1/1.3.6.1.2.1.43.11.1.1.8.1.1*100;D;1.3.6.1.4.1.2699.1.2.1.3.1.1.6.1.l15l;D;1.3.6.1.2.1.43.11.1.1.6.1.1;D;1.3.6.1.4.1.11.2.4.3.5.13.0;D;1.3.6.1.4.1.11.2.4.3.5.22.0", "DeviceTypes");
 
 
 
@@ -46,23 +46,23 @@ namespace dca_lib
 
         public static bool writeDCAPulseSetting(string tag, string value)
         {
-            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-            iniini.Write(tag, value, "DCAPulse");
+            IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            ini.Write(tag, value, "DCAPulse");
             return true;
         }
 
         public static bool writeSMTPSetting(string tag, string value)
         {
-            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-            iniini.Write(tag, value, "SMTPServer");
+            IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            ini.Write(tag, value, "SMTPServer");
             return true;
         }
 
         public static bool writeTrriggersSettings(string datafetch, string discovery)
         {
-            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-            iniini.Write("datafetch_cron", datafetch, "WEBServer");
-            iniini.Write("discovery_cron", discovery, "WEBServer");
+            IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            ini.Write("datafetch_cron", datafetch, "WEBServer");
+            ini.Write("discovery_cron", discovery, "WEBServer");
             return true;
         }
 
@@ -70,9 +70,9 @@ namespace dca_lib
         {
             try
             {
-                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
               
-                return iniini.Read(key, "WEBServer");
+                return ini.Read(key, "WEBServer");
             }
             catch (Exception ex)
             {
@@ -82,8 +82,8 @@ namespace dca_lib
 
         public static bool writeDCAWebSettings(string tag, string value)
         {
-            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-            iniini.Write(tag, value, "WEBServer");
+            IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            ini.Write(tag, value, "WEBServer");
             return true;
         }
 
@@ -92,10 +92,10 @@ namespace dca_lib
         {
             try
             {
-                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-                if (iniini.KeyExists(key, "OfflinePPSConfig"))
+                IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                if (ini.KeyExists(key, "OfflinePPSConfig"))
                 {
-                    return iniini.Read(key, "OfflinePPSConfig");
+                    return ini.Read(key, "OfflinePPSConfig");
                 }
                 else
                 {
@@ -117,10 +117,10 @@ namespace dca_lib
                 string delete_after_update = "false";
                 if (delete_after_update_bool)
                     delete_after_update = "true";
-                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-                iniini.Write("upload_statistics_file", source_filepath, "OfflinePPSConfig");
-                iniini.Write("upload_statistics_server", server_url, "OfflinePPSConfig");
-                iniini.Write("delete_after_update", delete_after_update, "OfflinePPSConfig");
+                IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                ini.Write("upload_statistics_file", source_filepath, "OfflinePPSConfig");
+                ini.Write("upload_statistics_server", server_url, "OfflinePPSConfig");
+                ini.Write("delete_after_update", delete_after_update, "OfflinePPSConfig");
             }
             catch (Exception ex)
             {
@@ -214,7 +214,7 @@ namespace dca_lib
             List<string> tags = new List<string>();
             List<string> values = new List<string>();
 
-            IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+            IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
 
             if (dca_config.ppPPData_tags != null && dca_config.ppPPData_tags != "")
                 tags = new List<string>(dca_config.ppPPData_tags.Split(';'));
@@ -285,195 +285,195 @@ namespace dca_lib
                 }
 
             }
-            string newvd = "RANGE";
-            string newvvd = configuration.range;
-            newvvd = newvvd.Replace(";", " ");
+            string new_tag = "RANGE";
+            string new_value = configuration.range;
+            new_value = new_value.Replace(";", " ");
             var newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
 
-            newvd = "COMMUNITY";
-            newvvd = configuration.community_name;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "COMMUNITY";
+            new_value = configuration.community_name;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
 
-            newvd = "snmp_version";
-            newvvd = configuration.snmp_version;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "snmp_version";
+            new_value = configuration.snmp_version;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
           
-            newvd = "context_name";
-            newvvd = configuration.context_name;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "context_name";
+            new_value = configuration.context_name;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
-            newvd = "context_engine_id";
-            newvvd = configuration.context_engine_id;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "context_engine_id";
+            new_value = configuration.context_engine_id;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
-            newvd = "auth_digest";
-            newvvd = configuration.auth_digest;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "auth_digest";
+            new_value = configuration.auth_digest;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
-            newvd = "auth_secret";
-            newvvd = configuration.auth_secret;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "auth_secret";
+            new_value = configuration.auth_secret;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
-            newvd = "privacy_protocol";
-            newvvd = configuration.privacy_protocol;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "privacy_protocol";
+            new_value = configuration.privacy_protocol;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
-            newvd = "priv_secret";
-            newvvd = configuration.priv_secret;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "priv_secret";
+            new_value = configuration.priv_secret;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
-            newvd = "security_level";
-            newvvd = configuration.security_level;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "security_level";
+            new_value = configuration.security_level;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
-            newvd = "security_name";
-            newvvd = configuration.security_name;
-            newvvd = newvvd.Replace(";", " ");
+            new_tag = "security_name";
+            new_value = configuration.security_name;
+            new_value = new_value.Replace(";", " ");
             newflag = false;
             for (int j = 0; j < tags.Count; j++)
             {
-                if (tags[j].Equals(newvd))
+                if (tags[j].Equals(new_tag))
                 {
-                    values[j] = newvvd;
+                    values[j] = new_value;
                     newflag = true;
                 }
             }
             if (!newflag)
             {
-                tags.Add(newvd);
-                values.Add(newvvd);
+                tags.Add(new_tag);
+                values.Add(new_value);
             }
 
             List<string> logged_values = new List<string>(values);
@@ -487,8 +487,8 @@ namespace dca_lib
             SystemHelper.log("new config values in license", logged_values.Aggregate((a, b) => a + ";" + b));
 
 
-            iniini.Write("PPData_tags", tags.Aggregate((a, b) => a + ";" + b), "OfflinePPSConfig");
-            iniini.Write("PPData_values", values.Aggregate((a, b) => a + ";" + b), "OfflinePPSConfig");
+            ini.Write("PPData_tags", tags.Aggregate((a, b) => a + ";" + b), "OfflinePPSConfig");
+            ini.Write("PPData_values", values.Aggregate((a, b) => a + ";" + b), "OfflinePPSConfig");
 
 
 
@@ -504,17 +504,17 @@ namespace dca_lib
             try
             {
 
-                IniFile iniini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                IniFile ini = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
                 List<string> csv_header = new List<string>();
                 string csv_delimiter = ";";
 
                 if (header_type == 0 || header_type == 1)
                 {
-                    if (iniini.SectionExists("OfflinePPSConfig"))
+                    if (ini.SectionExists("OfflinePPSConfig"))
                     {
-                        if (iniini.KeyExists("csv_header", "OfflinePPSConfig"))
+                        if (ini.KeyExists("csv_header", "OfflinePPSConfig"))
                         {
-                            csv_header = (iniini.Read("csv_header", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
+                            csv_header = (ini.Read("csv_header", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
                         }
                         else
                         {
@@ -524,18 +524,18 @@ namespace dca_lib
                             }
                             return;
                         }
-                        if (iniini.KeyExists("csv_delimiter", "OfflinePPSConfig"))
+                        if (ini.KeyExists("csv_delimiter", "OfflinePPSConfig"))
                         {
-                            csv_delimiter = iniini.Read("csv_delimiter", "OfflinePPSConfig");
+                            csv_delimiter = ini.Read("csv_delimiter", "OfflinePPSConfig");
                         }
                     }
 
                 }
                 else if (header_type == 2)
                 {
-                    if (iniini.KeyExists("csv_header2", "OfflinePPSConfig"))
+                    if (ini.KeyExists("csv_header2", "OfflinePPSConfig"))
                     {
-                        csv_header = (iniini.Read("csv_header2", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
+                        csv_header = (ini.Read("csv_header2", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
                     }
                     else
                     {
@@ -545,11 +545,11 @@ namespace dca_lib
                 }
                 else if (header_type == 3)
                 {
-                    if (iniini.SectionExists("OfflinePPSConfig"))
+                    if (ini.SectionExists("OfflinePPSConfig"))
                     {
-                        if (iniini.KeyExists("csv_header3", "OfflinePPSConfig"))
+                        if (ini.KeyExists("csv_header3", "OfflinePPSConfig"))
                         {
-                            csv_header = (iniini.Read("csv_header3", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
+                            csv_header = (ini.Read("csv_header3", "OfflinePPSConfig").Replace(";D;", ";").Replace(",", ";").Split(";")).ToList<string>();
                         }
                         else
                         {
@@ -559,9 +559,9 @@ namespace dca_lib
                             }
                             return;
                         }
-                        if (iniini.KeyExists("csv_delimiter3", "OfflinePPSConfig"))
+                        if (ini.KeyExists("csv_delimiter3", "OfflinePPSConfig"))
                         {
-                            csv_delimiter = iniini.Read("csv_delimiter3", "OfflinePPSConfig");
+                            csv_delimiter = ini.Read("csv_delimiter3", "OfflinePPSConfig");
                         }
                     }
 

@@ -21,30 +21,30 @@ namespace dca_lib
     public partial class DeviceWalker
     {
 
-        private static void OnTimedEvent(Object? source, ElapsedEventArgs e)
+        private static void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             tick++;
 
             SystemHelper.log("action trigger", action_trigger);
 
-            int tempint = 0;
+            int max_threads = 0;
             try
             {
                 string licencefile = SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic";
                 if (File.Exists(licencefile))
                 {
                     IniFile licenceini = new IniFile(licencefile);
-                    tempint = int.Parse(licenceini.Read("max_threads", "PATDCA"));
+                    max_threads = int.Parse(licenceini.Read("max_threads", "PATDCA"));
                 }
             }
             catch (Exception)
             {
-                tempint = 0;
+                max_threads = 0;
             }
 
-            if (tempint > 0 && tempint < 300)
+            if (max_threads > 0 && max_threads < 300)
             {
-                MAX_THREADS = tempint;
+                MAX_THREADS = max_threads;
                 SystemHelper.log("MAX THREADS", MAX_THREADS.ToString());
             }
             else
@@ -59,7 +59,7 @@ namespace dca_lib
             try
             {
 
-                DCAData? configuration = null;
+                DCAData configuration = null;
                 if (!OFFLINE_MODE)
                 {
                     configuration = getConfigurationData();
@@ -76,10 +76,10 @@ namespace dca_lib
                     try
                     {
                         SystemHelper.log("OnTimedEvent", "start start " + tick.ToString());
-                        int test = int.Parse(configuration!.discovery_tick);
-                        if (test > 2)
+                        int interval = int.Parse(configuration.discovery_tick);
+                        if (interval > 2)
                         {
-                            tick = test * 6 - 6;
+                            tick = interval * 6 - 6;
                         }
                     }
                     catch (Exception ex)
@@ -137,9 +137,9 @@ namespace dca_lib
                         }
                         else if (configuration.discovery_tick != "disable" && configuration.discovery_tick != "")
                         {
-                            double test = int.Parse(configuration.discovery_tick);
-                            test = test * 6;
-                            if (tick % test == 0 && tick >= test)
+                            double interval = int.Parse(configuration.discovery_tick);
+                            interval = interval * 6;
+                            if (tick % interval == 0 && tick >= interval)
                             {
                                 forced_discovery = true;
                             }
@@ -343,16 +343,16 @@ namespace dca_lib
                             }
                             else if (configuration.fullwalk_tick != "disable" && configuration.fullwalk_tick != "" && configuration.fullwalk_tick.Length >= 1)
                             {
-                                double test = int.Parse(configuration.fullwalk_tick);
+                                double interval = int.Parse(configuration.fullwalk_tick);
                                 if (configuration.fullwalk_tick[0] == '0')
                                 {
-                                    test = test / 10;
+                                    interval = interval / 10;
                                 }
                                 else
                                 {
-                                    test = test * 6;
+                                    interval = interval * 6;
                                 }
-                                if (tick % test == 0 && tick > 0)
+                                if (tick % interval == 0 && tick > 0)
                                 {
                                     dataProcess(configuration, "all4", tick, server_id_with_time);
                                     returned = true;
@@ -373,16 +373,16 @@ namespace dca_lib
                     {
                         if(configuration.counters_tick.Length >= 1)
                         {
-                            double test = int.Parse(configuration.counters_tick);
+                            double interval = int.Parse(configuration.counters_tick);
                             if (configuration.counters_tick[0] == '0')
                             {
-                                test = test / 10;
+                                interval = interval / 10;
                             }
                             else
                             {
-                                test = test * 6;
+                                interval = interval * 6;
                             }
-                            if (tick % test == 2 && tick > 0)
+                            if (tick % interval == 2 && tick > 0)
                             {
                                 dataProcess(configuration, "counters", tick, server_id_with_time);
                                 returned = true;
@@ -400,16 +400,16 @@ namespace dca_lib
                     {
                         if (configuration.toner_tick.Length >= 1)
                         {
-                            double test = int.Parse(configuration.toner_tick);
+                            double interval = int.Parse(configuration.toner_tick);
                             if (configuration.toner_tick[0] == '0')
                             {
-                                test = test / 10;
+                                interval = interval / 10;
                             }
                             else
                             {
-                                test = test * 6;
+                                interval = interval * 6;
                             }
-                            if (tick % test == 4 && tick > 0)
+                            if (tick % interval == 4 && tick > 0)
                             {
                                 dataProcess(configuration, "toner", tick, server_id_with_time);
                                 returned = true;
@@ -424,9 +424,9 @@ namespace dca_lib
 
                     try
                     {
-                        double test = int.Parse(configuration.other_tick);
-                        test = test * 6;
-                        if (tick % test == 0 && tick >= test)
+                        double interval = int.Parse(configuration.other_tick);
+                        interval = interval * 6;
+                        if (tick % interval == 0 && tick >= interval)
                         {
                             dataProcess(configuration, "other", tick, server_id_with_time);
                             returned = true;
@@ -443,16 +443,16 @@ namespace dca_lib
                     {
                         if (configuration.error_tick.Length >= 1)
                         {
-                            double test = int.Parse(configuration.error_tick);
+                            double interval = int.Parse(configuration.error_tick);
                             if (configuration.error_tick[0] == '0')
                             {
-                                test = test / 10;
+                                interval = interval / 10;
                             }
                             else
                             {
-                                test = test * 6;
+                                interval = interval * 6;
                             }
-                            if (tick % test == 0 && tick > 0)
+                            if (tick % interval == 0 && tick > 0)
                             {
                                 dataProcess(configuration, "error", tick, server_id_with_time);
                                 returned = true;
@@ -477,16 +477,16 @@ namespace dca_lib
                             }
                             else if (configuration.cpca_tick != "disable" && configuration.cpca_tick != "" && configuration.cpca_tick.Length >= 1)
                             {
-                                double test = int.Parse(configuration.cpca_tick);
+                                double interval = int.Parse(configuration.cpca_tick);
                                 if (configuration.cpca_tick[0] == '0')
                                 {
-                                    test = test / 10;
+                                    interval = interval / 10;
                                 }
                                 else
                                 {
-                                    test = test * 6;
+                                    interval = interval * 6;
                                 }
-                                if (tick % test == 0 && tick > 0)
+                                if (tick % interval == 0 && tick > 0)
                                 {
                                     doCPCAStuff(configuration.dca_data, configuration.stub, configuration.server_id, configuration.cpca_support, configuration.ip_addresses, configuration.ip_addresses_mac, configuration.ip_addresses_dt_id, configuration.dca_device_ids, tick);
                                 }
@@ -504,16 +504,16 @@ namespace dca_lib
                     {
                         if (configuration.wrapper_tick.Length >= 1)
                         {
-                            double test = int.Parse(configuration.wrapper_tick);
+                            double interval = int.Parse(configuration.wrapper_tick);
                             if (configuration.wrapper_tick[0] == '0')
                             {
-                                test = test / 10;
+                                interval = interval / 10;
                             }
                             else
                             {
-                                test = test * 6;
+                                interval = interval * 6;
                             }
-                            if (tick % test == 0 && tick > 0)
+                            if (tick % interval == 0 && tick > 0)
                             {
                                 doWrapperStuff(configuration.dca_data, configuration.stub, configuration.server_id, configuration.dca_device_ids, configuration.ip_addresses, configuration.wrapper_model_ids, tick);
                             }
@@ -527,9 +527,9 @@ namespace dca_lib
 
                     try
                     {
-                        double test = 4;
-                        test = test * 6;
-                        if (tick % test == 4 && tick > 0)
+                        double interval = 4;
+                        interval = interval * 6;
+                        if (tick % interval == 4 && tick > 0)
                         {
                             upload_third_party_file(configuration, "");
                         }

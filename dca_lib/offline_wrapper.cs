@@ -15,8 +15,8 @@ namespace dca_lib
         {
             try
             {
-                IniFile OfflineCommandWrapperlicense_file = new IniFile(MAIN_FOLDER_PATH + "license.lic");
-                return OfflineCommandWrapperlicense_file.Read("wrapper_" + command_id, "Wrapper");
+                IniFile licenseFileIni = new IniFile(MAIN_FOLDER_PATH + "license.lic");
+                return licenseFileIni.Read("wrapper_" + command_id, "Wrapper");
             }
             catch (Exception e2)
             {
@@ -32,9 +32,9 @@ namespace dca_lib
             PPSReply reply = new PPSReply();
             try
             {
-                IniFile WrappergetOffLicenseFile = new IniFile(MAIN_FOLDER_PATH + "license.lic");
-                reply.ppPPData_ext1 = WrappergetOffLicenseFile.Read("wrapper_ext1_" + command_id, "Wrapper");
-                reply.ppPPData_ext2 = WrappergetOffLicenseFile.Read("wrapper_ext2_" + command_id, "Wrapper");
+                IniFile licenseFileIni = new IniFile(MAIN_FOLDER_PATH + "license.lic");
+                reply.ppPPData_ext1 = licenseFileIni.Read("wrapper_ext1_" + command_id, "Wrapper");
+                reply.ppPPData_ext2 = licenseFileIni.Read("wrapper_ext2_" + command_id, "Wrapper");
                 reply.ppAction = "OK";
             }
             catch (Exception e2)
@@ -107,8 +107,8 @@ namespace dca_lib
             int i = 0;
             if (!int.TryParse(wrapper_id, out i))
                 return false;
-            IniFile OfflineCommandWrapperlicense_file = new IniFile(MAIN_FOLDER_PATH + "license.lic");
-            if (OfflineCommandWrapperlicense_file.KeyExists("wrapper_" + i, "Wrapper") && !OfflineCommandWrapperlicense_file.Read("wrapper_" + i, "Wrapper").Equals(""))
+            IniFile licenseFileIni = new IniFile(MAIN_FOLDER_PATH + "license.lic");
+            if (licenseFileIni.KeyExists("wrapper_" + i, "Wrapper") && !licenseFileIni.Read("wrapper_" + i, "Wrapper").Equals(""))
                 return true;
 
             return false;
