@@ -75,8 +75,7 @@ namespace dca_lib
 
         public Boolean Compare(string data, DeviceCommonData device_data, int time_tick)
         {
-            Boolean out_tmp = Compare_t(data, device_data, time_tick);
-            return out_tmp;
+            return Compare_t(data, device_data, time_tick);
         }
 
         public Boolean Compare_t(string data, DeviceCommonData device_data, int time_tick)
@@ -169,8 +168,8 @@ namespace dca_lib
                     // Check if both lists are empty
                     if (arr1.Count > 0 || arr2.Count > 0)
                     {
-                        string r1 = string.Join("", arr1.ToArray()).ToString().Trim();
-                        string r2 = string.Join("", arr2.ToArray()).ToString().Trim();
+                        string r1 = string.Join("", arr1.ToArray()).Trim();
+                        string r2 = string.Join("", arr2.ToArray()).Trim();
 
                         if (!r1.Equals(r2))
                             return false;
@@ -328,7 +327,7 @@ namespace dca_lib
 
         public List<string> getPPSList(string type)
         {
-            List<string> out_str = new List<string>();
+            List<string> out_list = new List<string>();
             if (PpTagList != "" && PpTagList != " " && PpTagList != "NA" && PpTagList != "false" && PpTagList != "NF")
             {
                 if (type.Equals("PPTags"))
@@ -343,7 +342,7 @@ namespace dca_lib
                     return PpValueList.Split(new[] { ";D;" }, StringSplitOptions.None).ToList();
                 }
             }
-            return out_str;
+            return out_list;
         }
 
         public string getJson()

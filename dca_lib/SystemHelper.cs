@@ -71,25 +71,25 @@ namespace dca_lib
 
         private static List<string> getPositiveRange(string start, string end)
         {
-            List<string> out_ips = new List<String>();
+            List<string> out_range = new List<String>();
 
             if (!isNumber(start) || !isNumber(end))
-                return out_ips;
+                return out_range;
             try
             {
                 int start_int = int.Parse(start);
                 int end_int = int.Parse(end);
                 for (int i = start_int; i <= end_int; i++)
                 {
-                    out_ips.Add(i.ToString());
+                    out_range.Add(i.ToString());
                 }
             }
             catch (Exception e1)
             {
-                return out_ips;
+                return out_range;
             }
 
-            return out_ips;
+            return out_range;
         }
 
         public static List<string> getIPs(String range)
@@ -162,8 +162,7 @@ namespace dca_lib
                             {
                                 for (int y3 = 0; y3 < p3.Count; y3++)
                                 {
-                                    string t1 = p0[y0] + "." + p1[y1] + "." + p2[y2] + "." + p3[y3];
-                                    out_ips.Add(t1);
+                                    out_ips.Add(p0[y0] + "." + p1[y1] + "." + p2[y2] + "." + p3[y3]);
                                 }
                             }
                         }

@@ -297,16 +297,16 @@ namespace dca_lib
         // Function to set the custom date range
         public bool setStartEnd(string start, string end)
         {
-            bool tys=DateTime.TryParse(start, out startDate);
-            bool tye=DateTime.TryParse(end, out endDate);
+            bool startParsed=DateTime.TryParse(start, out startDate);
+            bool endParsed=DateTime.TryParse(end, out endDate);
             
-            if(!tys) 
+            if(!startParsed) 
             { 
                 // Handle parse failure, for example:
                 Console.WriteLine("Invalid format: startDate");
                 return false;
             }
-            if (!tye)
+            if (!endParsed)
             {
                 // Handle parse failure, for example:
                 Console.WriteLine("Invalid format: endDate");
@@ -472,18 +472,18 @@ namespace dca_lib
 
 
 
-            var data5 = getTotal(data);
-            if (data5.Count > 0)
+            var totals = getTotal(data);
+            if (totals.Count > 0)
             {
-                var data6 = data5[0];
+                var total = totals[0];
 
 
                 generatedReport["name"] = "TOTAL";
-                generatedReport["PPScan"] = data6.PP501;
-                generatedReport["PPTotalOriginals"] = data6.PP102;
-                generatedReport["PPMONOTOTAL"] = data6.PP109;
-                generatedReport["PPCOLORTOTAL"] = data6.PP124;
-                generatedReport["PPSHEETSTOTAL"] = data6.PP114;
+                generatedReport["PPScan"] = total.PP501;
+                generatedReport["PPTotalOriginals"] = total.PP102;
+                generatedReport["PPMONOTOTAL"] = total.PP109;
+                generatedReport["PPCOLORTOTAL"] = total.PP124;
+                generatedReport["PPSHEETSTOTAL"] = total.PP114;
                 generatedReport["Price"] = "0.0";
                 generatedReport["PPJOBDATAGROUP_JOBLOGS"] = new List<object>();
                 generatedReport["PPJOBDATAGROUP_NUMBER"] = "0";
@@ -812,7 +812,6 @@ namespace dca_lib
         }
 
 
-        // AdjustDataForMissingIdentifiers
         private List<StorageData> AdjustDataForMissingIdentifiers(List<StorageData> data, List<string> files, bool isStart)
         {
             // Collect all unique Serial Numbers and MAC addresses

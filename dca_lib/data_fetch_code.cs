@@ -253,18 +253,18 @@ namespace dca_lib
                 //1.3.6.1.4.1.1347.42.2.1.1.1.3.1c5c
                 if (hasCounter(entry) == false)
                 {
-                    bool ifle = false;
+                    bool zero_if_missing = false;
                     if (entry.Length >= 1)
                     {
                         if (entry[0] == 'i')
                         {
                             entry = entry.Remove(0, 1);
-                            ifle = true;
+                            zero_if_missing = true;
                         }
                     }
                     
                     string pp_out = getValueString(entry, tag, oids, values);
-                    if(ifle)
+                    if(zero_if_missing)
                     {
                         if(pp_out==PP_NA || pp_out=="" || pp_out==null)
                         {
@@ -273,37 +273,37 @@ namespace dca_lib
                     }
                     return pp_out;
                 }
-                List<string> c = entry.Split('.').ToList();
+                List<string> oid_parts = entry.Split('.').ToList();
                 entry = entry.Trim();
                 if (Regex.IsMatch(entry, @"c[0-9]{1,3}c$"))
                 {
                     List<string> pp_out = Regex.Split(entry, @"c[0-9]{1,4}c$").ToList<string>();
-                    return getValueString_p000072_1(pp_out[0],geNumberfromcounter(c[c.Count-1]),'c',tag, oids, values);
+                    return getValueString_p000072_1(pp_out[0],geNumberfromcounter(oid_parts[oid_parts.Count-1]),'c',tag, oids, values);
                 }
                 if (Regex.IsMatch(entry, @"s[0-9]{1,3}s$"))
                 {
                     List<string> pp_out = Regex.Split(entry, @"s[0-9]{1,4}s$").ToList<string>();
-                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(c[c.Count - 1]), 's', tag, oids, values);
+                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(oid_parts[oid_parts.Count - 1]), 's', tag, oids, values);
                 }
                 if (Regex.IsMatch(entry, @"l[0-9]{1,4}l$"))
                 {
                     List<string> pp_out = Regex.Split(entry, @"l[0-9]{1,4}l$").ToList<string>();
-                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(c[c.Count - 1]), 'l', tag, oids, values);
+                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(oid_parts[oid_parts.Count - 1]), 'l', tag, oids, values);
                 }
                 if (Regex.IsMatch(entry, @"a[0-9]{1,3}a$"))
                 {
                     List<string> pp_out = Regex.Split(entry, @"a[0-9]{1,4}a$").ToList<string>();
-                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(c[c.Count-1]), 'a', tag, oids, values);
+                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(oid_parts[oid_parts.Count-1]), 'a', tag, oids, values);
                 }
                 if (Regex.IsMatch(entry, @"k[0-9]{1,3}k$"))
                 {
                     List<string> pp_out = Regex.Split(entry, @"k[0-9]{1,4}k$").ToList<string>();
-                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(c[c.Count - 1]), 'k', tag, oids, values);
+                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(oid_parts[oid_parts.Count - 1]), 'k', tag, oids, values);
                 }
                 if (Regex.IsMatch(entry, @"m[0-9]{1,3}m$"))
                 {
                     List<string> pp_out = Regex.Split(entry, @"m[0-9]{1,4}m$").ToList<string>();
-                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(c[c.Count - 1]), 'm', tag, oids, values);
+                    return getValueString_p000072_1(pp_out[0], geNumberfromcounter(oid_parts[oid_parts.Count - 1]), 'm', tag, oids, values);
                 }
             }
             catch (Exception e1)
@@ -393,9 +393,9 @@ namespace dca_lib
             if(oid.Length>=1 && oid[0]=='b')
             {
                 oid = oid.Remove(0, 1);
-                char pp1 = oid[0];
+                char color = oid[0];
                 oid = oid.Remove(0, 1);
-                return getBrotherTonerLevel(getValueString_p000071(oid, tag, oids, values),pp1);
+                return getBrotherTonerLevel(getValueString_p000071(oid, tag, oids, values),color);
             }
             if (oid.Length >= 1 && oid[0] == 't')
             {
@@ -435,10 +435,10 @@ namespace dca_lib
         string getValueString_p000052(string oid, string tag, List<string> oids, List<string> values)
         {
             List<string> entries = new List<string>();
-            bool yes_once_in_mult = false;
+            bool is_at_list = false;
             if (oid.Length>=1 && oid[0]=='@')
             {
-                yes_once_in_mult = true;
+                is_at_list = true;
                 oid = oid.Remove(0, 1);
                 int first_at = oid.IndexOf('@');
                     entries = oid.Split('|').ToList<string>();
@@ -453,7 +453,7 @@ namespace dca_lib
                     }
                 }
             }
-            if(yes_once_in_mult==false)
+            if(is_at_list==false)
             {
                 return getValueString_p000061(oid, tag, oids, values);
             }
@@ -486,7 +486,7 @@ namespace dca_lib
             }
             if(x==-1)
             {
-                if(yes_once_in_mult)
+                if(is_at_list)
                 {
                     return "";
                 }
@@ -504,7 +504,7 @@ namespace dca_lib
             string tmp = "";
             if (hasOperator(entry) == false)
             { 
-                return getValueString_p000052(entry, tag, oids, values); ; 
+                return getValueString_p000052(entry, tag, oids, values);
             }
             try
             {
@@ -695,16 +695,15 @@ namespace dca_lib
                 equation = innerSubString(ppequation[1], "[", "]");
                 if(checkifnull(equation)!="")
                 {
-                    string tmp2 = equation;
-                    var pp_sub_eq = tmp2.Split(',').ToList();
+                    var pp_sub_eq = equation.Split(',').ToList();
                     for(int q = 0; q <pp_sub_eq.Count;q++)
                     {
-                        var ppp = pp_sub_eq[q].Split('?').ToList();
-                        if(ppp.Count==3)
+                        var case_parts = pp_sub_eq[q].Split('?').ToList();
+                        if(case_parts.Count==3)
                         { 
-                            if (getValueString_p000031(ppp[0],tag, oids, values)==dataone)
+                            if (getValueString_p000031(case_parts[0],tag, oids, values)==dataone)
                             {
-                                return getValueString_p000031(ppp[2], tag, oids, values);
+                                return getValueString_p000031(case_parts[2], tag, oids, values);
                             }
                         }
                     }
@@ -741,14 +740,14 @@ namespace dca_lib
             string oidvalues = "";
             for(int i =0 ;i< parts.Count;i++)
             {
-                string pType = getValueString_p000021(parts[i], tag, oids, values);
-                if (checkifnull(pType) != "")
+                string part_value = getValueString_p000021(parts[i], tag, oids, values);
+                if (checkifnull(part_value) != "")
                 {
                     if (checkifnull(oidvalues) != "" && !oidvalues.EndsWith(","))
                     {
                         oidvalues += ",";
                     }
-                    oidvalues += pType;
+                    oidvalues += part_value;
                 }
             }
             return oidvalues;
