@@ -615,8 +615,8 @@ namespace dca_lib
                         if (!flagfound)
                         //if not exist
                         {
-                            string szamolo = checkifdeivcecommhasdata(devices[i], csv_header[j]);
-                            newcontentrow.Add(szamolo.Replace(csv_delimiter, cur_dev_csv_delimiter));
+                            string csvvalue = checkifdeivcecommhasdata(devices[i], csv_header[j]);
+                            newcontentrow.Add(csvvalue.Replace(csv_delimiter, cur_dev_csv_delimiter));
 
                         }
 
