@@ -60,7 +60,7 @@ namespace CPCALib
 		{
 			try
 			{
-				UdpClient udpClient = getEndPoint();
+				using UdpClient udpClient = getEndPoint();
 
 				localOperationResult = new OperationResult();
 
@@ -104,7 +104,7 @@ namespace CPCALib
 				getInParam.attributeList = attributeList;
 				getInParam.setNone();
 
-				UdpClient udpClient = getEndPoint();
+				using UdpClient udpClient = getEndPoint();
 				udpClient.Send(getInParam.serialize(), getInParam.serialize().Length);
 				recvData = udpClient.Receive(ref senderEP);
 
@@ -146,7 +146,7 @@ namespace CPCALib
 				getInParam.attributeList = attributeList;
 				getInParam.setNone();
 
-				UdpClient udpClient = getEndPoint();
+				using UdpClient udpClient = getEndPoint();
 				udpClient.Send(getInParam.serialize(), getInParam.serialize().Length);
 				recvData = udpClient.Receive(ref senderEP);
 
@@ -316,7 +316,7 @@ namespace CPCALib
 			try
 			{
 				inParamL.setNone();
-				UdpClient udpClient = getEndPoint();
+				using UdpClient udpClient = getEndPoint();
 				udpClient.Send(inParamL.serialize(), inParamL.serialize().Length);
 				byte[] recvData = udpClient.Receive(ref senderEP);
 				localOperationResult.outparam2.DeSerialize(recvData);

@@ -48,7 +48,7 @@ namespace CPCALib
 		{
 			if (isUnknown() == false && isRelatively() == false)
 			{
-				return (int)(date & 0xfff00000) >> 20;
+				return (int)((date & 0xfff00000) >> 20);
 			}
 			else
 			{

@@ -118,9 +118,9 @@ namespace CPCALib
                             {
                                 ICloneable innerElement = (ICloneable)((Array)value).GetValue(k);
                                 innerElement = (ICloneable)innerElement.Clone();
-                                ((Array)innerElement).SetValue(obj3, k);
+                                ((Array)obj3).SetValue(innerElement, k);
                             }
-                            ((Array)obj3).SetValue(obj2, j);
+                            ((Array)obj2).SetValue(obj3, j);
                         }
                         return obj2;
                     }
@@ -139,7 +139,7 @@ namespace CPCALib
                                 length2
                             });
                             Array.Copy((Array)value2, 0, (Array)obj5, 0, length2);
-                            ((Array)obj5).SetValue(obj4, l);
+                            ((Array)obj4).SetValue(obj5, l);
                         }
                         return obj4;
                     }

@@ -42,6 +42,7 @@ public class CpcaDateTests
     [InlineData(2024, 1, 3, -5, 2023, 12, 29)]
     [InlineData(2024, 3, 1, -1, 2024, 2, 29)]
     [InlineData(2023, 3, 1, -1, 2023, 2, 28)]
+    [InlineData(2048, 12, 30, 5, 2049, 1, 4)]
     public void Add_and_sub_move_across_month_and_year_ends(int year, int month, int day, int days, int toYear, int toMonth, int toDay)
     {
         var d = Abs(year, month, day);
