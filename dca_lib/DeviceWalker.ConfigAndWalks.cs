@@ -329,7 +329,7 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "rtc_server_port2" && values[i] != "")
                 {
-                    decrypt_config(values[i]);
+                    configuration.rtc_server_port2 = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "rtc_server_url3" && values[i] != "")
                 {
@@ -337,7 +337,7 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "rtc_server_port3" && values[i] != "")
                 {
-                    decrypt_config(values[i]);
+                    configuration.rtc_server_port3 = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "snmp_version" && values[i] != "")
                 {
@@ -349,7 +349,7 @@ namespace dca_lib
                 }
                 if (tags[i].ToLower() == "context_name" && values[i] != "")
                 {
-                     decrypt_config(values[i]);
+                     configuration.context_name = decrypt_config(values[i]);
                 }
                 if (tags[i].ToLower() == "context_engine_id" && values[i] != "")
                 {

@@ -34,7 +34,7 @@ namespace dca_lib
                         cpca_device_ids.Add(dca_device_ids[j]);
                     }
                 }
-                SystemHelper.log("doCPCAStuff list", cpca_ips.ToString());
+                SystemHelper.log("doCPCAStuff list", String.Join(",", cpca_ips));
                 for (int i = 0; i < cpca_ips.Count; i++)
                 {
                     try
@@ -406,6 +406,7 @@ namespace dca_lib
                                             else
                                             {
                                                 SystemHelper.log("offline_wrapper3", "ERROR " + ip_addresses[i] + " " + command_id.ToString() + " " + getCommand.ppMessage);
+                                                web = "";
                                             }
 
                                             if (!web.Equals(""))

@@ -83,6 +83,7 @@ namespace dca_lib
                         }
                         catch (Exception e1) 
                         {
+                            SystemHelper.log("dataProcess oids", configuration.ip_addresses[i] + " " + e1.Message);
                         }
                         if (!found_oids)
                         {

@@ -616,7 +616,7 @@ namespace dca_lib
         {
             try
             {
-                Ping pingSender = new Ping();
+                using Ping pingSender = new Ping();
 
                 PingReply reply = pingSender.Send(hostname, timeout);
                 return reply;

@@ -23,6 +23,7 @@ namespace dca_lib
             if (printerDiscoveryStatus != 0)
             {
                 SystemHelper.log("printerDiscoveryProcessOffline", "printerDiscoveryProcessOffline is still running");
+                return false;
             }
             printerDiscoveryStatus = 1;
             System.Threading.Thread[] threads = new System.Threading.Thread[MAX_THREADS];
@@ -185,16 +186,16 @@ namespace dca_lib
             else
 			{
                 lookup_ip = new List<string>(checkifnull(values[tag_id_lookup_ip], 0, ',').Split(','));
-                lookup_id = new List<string>(checkifnull(values[tag_id_lookup_id], lookup_ip.Count, ',').Split(','));
-                lookup_dt_id = new List<string>(checkifnull(values[tag_id_lookup_dt_id], lookup_ip.Count, ',').Split(','));
+                lookup_id = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_lookup_id), lookup_ip.Count, ',').Split(','));
+                lookup_dt_id = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_lookup_dt_id), lookup_ip.Count, ',').Split(','));
 
-                lookup_mac = new List<string>(checkifnull(values[tag_id_lookup_mac], lookup_ip.Count, ',').Split(','));
-                wrapper_model_id = new List<string>(checkifnull(values[tag_id_wrapper_model_id], lookup_ip.Count, ',').Split(','));
-                dca_device_ids = new List<string>(checkifnull(values[tag_id_dca_device_ids], lookup_ip.Count, ',').Split(','));
-                cpca_support = new List<string>(checkifnull(values[tag_id_cpca_support], lookup_ip.Count, ',').Split(','));
-                serial_number = new List<string>(checkifnull(values[tag_id_serial_number], lookup_ip.Count, ',').Split(','));
-                lookup_dt_type_id = new List<string>(checkifnull(values[tag_id_lookup_dt_type_id], lookup_ip.Count, ',').Split(','));
-                ip_addresses_dt_xml_id = new List<string>(checkifnull(values[tag_id_ip_addresses_dt_xml_id], lookup_ip.Count, ',').Split(','));
+                lookup_mac = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_lookup_mac), lookup_ip.Count, ',').Split(','));
+                wrapper_model_id = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_wrapper_model_id), lookup_ip.Count, ',').Split(','));
+                dca_device_ids = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_dca_device_ids), lookup_ip.Count, ',').Split(','));
+                cpca_support = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_cpca_support), lookup_ip.Count, ',').Split(','));
+                serial_number = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_serial_number), lookup_ip.Count, ',').Split(','));
+                lookup_dt_type_id = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_lookup_dt_type_id), lookup_ip.Count, ',').Split(','));
+                ip_addresses_dt_xml_id = new List<string>(checkifnull(values.ElementAtOrDefault(tag_id_ip_addresses_dt_xml_id), lookup_ip.Count, ',').Split(','));
             }
 
 
@@ -341,6 +342,7 @@ namespace dca_lib
             if (printerDiscoveryStatus != 0)
             {
                 SystemHelper.log("printerDiscoveryProcess", "printerDiscoveryProcess is still running");
+                return;
             }
             printerDiscoveryStatus = 1;
             System.Threading.Thread[] threads = new System.Threading.Thread[MAX_THREADS];

@@ -328,6 +328,7 @@ namespace dca_lib
                             {
                                 setDeviceCommonData(new DeviceCommonData().update2(dcd, data));
                             }
+                            return "OK";
                         }
                     }
                 }
@@ -549,6 +550,7 @@ namespace dca_lib
                             {
                                 if (abort)
                                 {
+                                    target.Close();
                                     return "ABORT";
                                 }
 

@@ -162,6 +162,7 @@ namespace dca_lib
                             {
                                 if (abort)
                                 {
+                                    target1.Close();
                                     return "ABORT";
                                 }
 
@@ -622,6 +623,7 @@ namespace dca_lib
                             {
                                 if (abort)
                                 {
+                                    target.Close();
                                     return "ABORT";
                                 }
 

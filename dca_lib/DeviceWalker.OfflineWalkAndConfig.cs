@@ -206,6 +206,7 @@ namespace dca_lib
                             {
                                 if (abort)
                                 {
+                                    target.Close();
                                     return "ABORT";
                                 }
                                 // Reply variables are returned in the same order as they were added
@@ -401,7 +402,7 @@ namespace dca_lib
 
                                     if (((ext7 == null || ext7 == "" || ext7 == " " || ext7 == "NF") && addNFdevicetypedevices2offline_new_dvices_found) || ((ext7 != null && ext7 != "" && ext7 != " " && ext7 != "NF")))
                                     {
-                                        DeviceCommonData temp = new DeviceCommonData(host_mac.Replace(";", ","), host_ip.Replace(";", ","), host_description.Replace(";", ","), host_hostname.Replace(";", ","), host_location.Replace(";", ","), host_total.Replace(";", ","), DateTime.Now, ret.Length);
+                                        DeviceCommonData temp = new DeviceCommonData(host_mac.Replace(";", ","), host_ip.Replace(";", ","), host_description.Replace(";", ","), host_hostname.Replace(";", ","), host_location.Replace(";", ","), host_total.Replace(";", ","), DateTime.Now, ret.Split('\n').Length);
                                         temp.PpTagList = "PPIp;D;PPName;D;PPDescription;D;PPDevice;D;PPLocation;D;PP101;D;PPOReadingDateOffline";
                                         temp.PpValueList = ";D;;D;;D;;D;;D;;D;";
                                         temp.ExtraField7 = ext7;
@@ -549,6 +550,7 @@ namespace dca_lib
                     {
                         Console.WriteLine("dca_config is null!");
                         SystemHelper.log("dca config is null!", "");
+                        running = false;
                         return null;
                     }
                 }
@@ -640,9 +642,9 @@ namespace dca_lib
                         }
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-
+                    SystemHelper.log("ignored mac list", e.ToString());
                 }
 
                 Config_data.stub = stub;

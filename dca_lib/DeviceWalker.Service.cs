@@ -344,7 +344,8 @@ namespace dca_lib
         {
             try
             {
-                MAIN_FOLDER_PATH = SystemHelper.adddirifnot(Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + reg_key, false).GetValue("path").ToString());
+                using RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + reg_key, false);
+                MAIN_FOLDER_PATH = SystemHelper.adddirifnot(key.GetValue("path").ToString());
                 SystemHelper.MAIN_FOLDER_PATH = SystemHelper.adddirifnot(MAIN_FOLDER_PATH);
                 SystemHelper.log("setMainFolderPath MAIN_FOLDER_PATH", SystemHelper.adddirifnot(MAIN_FOLDER_PATH));
 
@@ -356,9 +357,9 @@ namespace dca_lib
                 SystemHelper.MAIN_FOLDER_PATH = SystemHelper.adddirifnot(MAIN_FOLDER_PATH);
                 try
                 {
-                    RegistryKey swkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true);
-                    swkey.CreateSubKey(reg_key);
-                    RegistryKey newswkey = swkey.OpenSubKey(reg_key, true);
+                    using RegistryKey swkey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software", true);
+                    swkey.CreateSubKey(reg_key).Dispose();
+                    using RegistryKey newswkey = swkey.OpenSubKey(reg_key, true);
                     newswkey.SetValue("path", SystemHelper.adddirifnot(MAIN_FOLDER_PATH));
                 }
                 catch (Exception exx) { SystemHelper.log("setMainFolderPath set", exx.ToString()); }
@@ -369,7 +370,8 @@ namespace dca_lib
         {
             try
             {
-                MAIN_FOLDER_PATH = SystemHelper.adddirifnot(Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + reg_key, false).GetValue("path").ToString());
+                using RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\" + reg_key, false);
+                MAIN_FOLDER_PATH = SystemHelper.adddirifnot(key.GetValue("path").ToString());
                 SystemHelper.MAIN_FOLDER_PATH = SystemHelper.adddirifnot(MAIN_FOLDER_PATH);
                 SystemHelper.log("setMainFolderPath MAIN_FOLDER_PATH external", SystemHelper.adddirifnot(MAIN_FOLDER_PATH));
             }

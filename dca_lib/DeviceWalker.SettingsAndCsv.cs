@@ -278,7 +278,6 @@ namespace dca_lib
                     tags.Add(td);
                     values.Add(vd);
                 }
-                else
                 {
                     IniFile IniLicense = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
                     IniLicense.Write("reseller", vd, "PATDCA");
@@ -584,7 +583,7 @@ namespace dca_lib
                     {
                         cur_dev_csv_delimiter = ";";
                     }
-                    else if (csv_delimiter.Equals("/t"))
+                    else if (csv_delimiter.Equals("\t"))
                     {
                         cur_dev_csv_delimiter = ";";
                     }

@@ -56,6 +56,7 @@ namespace dca_lib {
 
         public static string getHexValues_snmp_v2(string host, string community_name, int port, int timeout, int retry, Pdu pdu) {
             string ret = "";
+            UdpTarget target = null;
             try {
 
                 OctetString community = new OctetString(community_name);
@@ -63,7 +64,7 @@ namespace dca_lib {
                 param.Version = SnmpVersion.Ver2; // Set the SNMP version to 2c
 
                 // UDP target
-                UdpTarget target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
+                target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
 
                 SnmpV2Packet result = (SnmpV2Packet)target.Request(pdu, param);
 
@@ -78,18 +79,20 @@ namespace dca_lib {
                 }
                 target.Close();
             } catch (Exception ex) {
+                if (target != null) target.Close();
                 SystemHelper.log("getValues_v2 1", host + " " + ex.ToString());
             }
             return ret.Replace("\n", string.Empty).Replace("\r", string.Empty);
         }
         public static string getHexValues_snmp_v1(string host, string community_name, int port, int timeout, int retry, Pdu pdu) {
             string ret = "";
+            UdpTarget target = null;
             try {
                 OctetString community = new OctetString(community_name);
                 AgentParameters param = new AgentParameters(community);
                 param.Version = SnmpVersion.Ver1; // Set the SNMP version to 1
 
-                UdpTarget target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
+                target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
 
                 SnmpV1Packet result = (SnmpV1Packet)target.Request(pdu, param);
 
@@ -105,6 +108,7 @@ namespace dca_lib {
                 }
                 target.Close();
             } catch (Exception ex) {
+                if (target != null) target.Close();
                 SystemHelper.log("getValues_v1 1", host + " " + ex.ToString());
             }
             return ret.Replace("\n", string.Empty).Replace("\r", string.Empty);
@@ -145,6 +149,7 @@ namespace dca_lib {
 
         public static string getValues_snmp_v2(string host, string community_name, int port, int timeout, int retry, Pdu pdu) {
             string ret = "";
+            UdpTarget target = null;
             try {
 
                 OctetString community = new OctetString(community_name);
@@ -152,7 +157,7 @@ namespace dca_lib {
                 param.Version = SnmpVersion.Ver2; // Set the SNMP version to 2c
 
                 // UDP target
-                UdpTarget target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
+                target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
 
                 SnmpV2Packet result = (SnmpV2Packet)target.Request(pdu, param);
 
@@ -167,18 +172,20 @@ namespace dca_lib {
                 }
                 target.Close();
             } catch (Exception ex) {
+                if (target != null) target.Close();
                 SystemHelper.log("getValues_v2 1", host + " " + ex.ToString());
             }
             return ret;
         }
         public static string getValues_snmp_v1(string host, string community_name, int port, int timeout, int retry, Pdu pdu) {
             string ret = "";
+            UdpTarget target = null;
             try {
                 OctetString community = new OctetString(community_name);
                 AgentParameters param = new AgentParameters(community);
                 param.Version = SnmpVersion.Ver1; // Set the SNMP version to 1
 
-                UdpTarget target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
+                target = new UdpTarget((IPAddress)new IpAddress(host), port, timeout, retry);
 
                 SnmpV1Packet result = (SnmpV1Packet)target.Request(pdu, param);
 
@@ -194,6 +201,7 @@ namespace dca_lib {
                 }
                 target.Close();
             } catch (Exception ex) {
+                if (target != null) target.Close();
                 SystemHelper.log("getValues_v1 1", host + " " + ex.ToString());
             }
             return ret;
@@ -548,6 +556,7 @@ namespace dca_lib {
                         } else {
                             setDeviceCommonData(new DeviceCommonData().update2(d1, data));
                         }
+                        return "OK";
                     }
                 } else {
                     SystemHelper.log("fetch_dataOffline", unique_tick_id + " no retrived data from host " + host + " for data: " + data + " oids: " + String.Join(", ", oid_scopes.ToArray()));

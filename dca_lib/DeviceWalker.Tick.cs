@@ -152,9 +152,9 @@ namespace dca_lib
                         returned = command_part(null, configuration, forced_discovery, true, returned, returned_counter, server_id_with_time);
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    SystemHelper.log("OnTimedEvent command_part", ex.Message);
                 }
 
 
@@ -362,9 +362,9 @@ namespace dca_lib
                         }
 
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent fullwalk", ex.Message);
                     }
 
                     
@@ -382,7 +382,7 @@ namespace dca_lib
                             {
                                 interval = interval * 6;
                             }
-                            if (tick % interval == 2 && tick > 0)
+                            if (tick % interval == 2 % interval && tick > 0)
                             {
                                 dataProcess(configuration, "counters", tick, server_id_with_time);
                                 returned = true;
@@ -390,9 +390,9 @@ namespace dca_lib
 
                         }                        
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent counters", ex.Message);
                     }
 
 
@@ -409,7 +409,7 @@ namespace dca_lib
                             {
                                 interval = interval * 6;
                             }
-                            if (tick % interval == 4 && tick > 0)
+                            if (tick % interval == 4 % interval && tick > 0)
                             {
                                 dataProcess(configuration, "toner", tick, server_id_with_time);
                                 returned = true;
@@ -417,9 +417,9 @@ namespace dca_lib
 
                         }                        
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent toner", ex.Message);
                     }
 
                     try
@@ -433,9 +433,9 @@ namespace dca_lib
                         }
 
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent other", ex.Message);
                     }
 
    
@@ -459,9 +459,9 @@ namespace dca_lib
                             }
                         }                        
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent error", ex.Message);
                     }
 
                     /* For these two will integrate active regims now and not wait for next tick*/
@@ -493,9 +493,9 @@ namespace dca_lib
                             }
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent cpca", ex.Message);
                     }
 
                     
@@ -520,9 +520,9 @@ namespace dca_lib
 
                         }                        
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent wrapper", ex.Message);
                     }
 
                     try
@@ -535,9 +535,9 @@ namespace dca_lib
                         }
 
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-
+                        SystemHelper.log("OnTimedEvent upload_third_party_file", ex.Message);
                     }
 
                 }
@@ -711,7 +711,7 @@ namespace dca_lib
             }
             catch (Exception e)
             {
-                devices = new DeviceCommonData[0];
+                DeviceWalker.devices = new DeviceCommonData[0];
                 SystemHelper.log("devices_update WriteToBinaryFile", e.ToString());
             }
 

@@ -133,6 +133,7 @@ namespace dca_lib
                             {
                                 if (abort)
                                 {
+                                    target.Close();
                                     return "ABORT";
                                 }
 
@@ -450,6 +451,7 @@ namespace dca_lib
 
                                 if (abort)
                                 {
+                                    target.Close();
                                     return "ABORT";
                                 }
 
@@ -654,7 +656,7 @@ namespace dca_lib
                                     }
                                     if (((dca_offline_new_devices_found_result == null) || (dca_offline_new_devices_found_result == "") || (dca_offline_new_devices_found_result == " ") || (dca_offline_new_devices_found_result == "NF")) && (addNFdevicetypedevices2offline_new_dvices_found == true) || ((dca_offline_new_devices_found_result != null) && (dca_offline_new_devices_found_result != "") && (dca_offline_new_devices_found_result != " ") && (dca_offline_new_devices_found_result != "NF")))
                                     {
-                                        DeviceCommonData d_small = new DeviceCommonData(host_mac.Replace(';', ','), host_ip.Replace(';', ','), host_description.Replace(';', ','), host_hostname.Replace(';', ','), host_location.Replace(';', ','), host_total.Replace(';', ','), DateTime.Now, ret.Length);
+                                        DeviceCommonData d_small = new DeviceCommonData(host_mac.Replace(';', ','), host_ip.Replace(';', ','), host_description.Replace(';', ','), host_hostname.Replace(';', ','), host_location.Replace(';', ','), host_total.Replace(';', ','), DateTime.Now, ret.Split('\n').Length);
                                         d_small.PpTagList = "PPIp;D;PPName;D;PPDescription;D;PPDevice;D;PPLocation;D;PP101;D;PPOReadingDateOffline";
                                         d_small.PpValueList = ";D;;D;;D;;D;;D;;D;";
                                         d_small.ExtraField7 = dca_offline_new_devices_found_result;

@@ -26,8 +26,16 @@ namespace dca_lib
 
             for (x = 0; x < mib.Length; x++)
             {
-                i = Convert.ToInt16(mib[x]);
-                if (i > 127)
+                i = Convert.ToInt32(mib[x]);
+                if (i > 16383)
+                {
+                    snmpout[z] = Convert.ToByte(128 + (i / 16384));
+                    snmpout[z + 1] = Convert.ToByte(128 + (i / 128 % 128));
+                    snmpout[z + 2] = Convert.ToByte(i % 128);
+                    z += 3;
+                    miblen += 2;
+                }
+                else if (i > 127)
                 {
                     snmpout[z] = Convert.ToByte(128 + (i / 128));
                     snmpout[z + 1] = Convert.ToByte(i - ((i / 128) * 128));
@@ -94,7 +102,7 @@ namespace dca_lib
             snmpin[z++] = 0;
 
             // Send Packet to Network
-            Socket newsock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            using Socket newsock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             newsock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 5000);
             IPEndPoint iep = new IPEndPoint(Dns.Resolve(host).AddressList[0], 161);
             EndPoint ep = (EndPoint)iep;

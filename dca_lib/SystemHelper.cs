@@ -16,7 +16,7 @@ namespace dca_lib
 
         public static string GetDefaultMacAddress()
         {
-            return NetworkInterface.GetAllNetworkInterfaces().Where(nic => nic.OperationalStatus == OperationalStatus.Up).Select(nic => nic.GetPhysicalAddress().ToString()).FirstOrDefault().ToString();
+            return NetworkInterface.GetAllNetworkInterfaces().Where(nic => nic.OperationalStatus == OperationalStatus.Up).Select(nic => nic.GetPhysicalAddress().ToString()).FirstOrDefault("000000000000").ToString();
 
         }
 
@@ -103,7 +103,7 @@ namespace dca_lib
             List<String> out_ips = new List<string>();
             for (int i = 0; i < iprange.Count; i++)
             {
-                List<string> parts = iprange[i].Split('.').ToList();
+                List<string> parts = iprange[i].Trim().Split('.').ToList();
 
                 if (parts.Count == 4)
                 {

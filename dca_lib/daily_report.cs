@@ -624,9 +624,9 @@ namespace dca_lib
                         var value = propertyInfo.GetValue(row);
                         var stringValue = value?.ToString() ?? "";
 
-                        // Quote values that contain commas
-                        stringValue = stringValue.Contains(",")
-                            ? $"\"{stringValue}\"" // Wrap in quotes if it contains a comma
+                        // Quote values that contain commas, quotes or line breaks
+                        stringValue = stringValue.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0
+                            ? $"\"{stringValue.Replace("\"", "\"\"")}\"" // Wrap in quotes, doubling the quotes inside
                             : stringValue;
 
                         values.Add(stringValue);

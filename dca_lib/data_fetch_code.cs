@@ -363,7 +363,7 @@ namespace dca_lib
                 {
                     start = " 7A 01 04 ";
                 }
-                else if (color == 'm')
+                else if (color == 'n')
                 {
                     start = " 7B 01 04 ";
                 }
@@ -561,7 +561,7 @@ namespace dca_lib
                         {
                             //dividing
                             tmp2 = Convert.ToInt32(Equation[0]);
-                            int tmp4 = Convert.ToInt32(Equation[0]);
+                            int tmp4 = Convert.ToInt32(Equation[2]);
                             if (tmp2 < 0)
                             {
                                 return tmp2.ToString();
@@ -718,12 +718,12 @@ namespace dca_lib
                 }
                 catch (Exception exception)
                 {
-                    string pp_type_of_exception = exception.ToString();
+                    string pp_type_of_exception = exception.Message;
                     if (pp_type_of_exception == "Cannot find column [NA].")
                     {  
                         return "-9";
                     }
-                    else if (pp_type_of_exception == "ZeroDivisionError: integer division or modulo by zero")
+                    else if (exception is DivideByZeroException)
                     {
                         return "0";
                     }

@@ -50,6 +50,7 @@ public class DailyReportTests : IDisposable
         var day = report.generateCountersData(M1.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), "M1;M9");
         Assert.Equal(("M1", "150", "Hall"), (Assert.Single(day).PPMac, day[0].PP102, day[0].PPLocation));
         Assert.StartsWith("IP Address,Hostname,Mac,Device,Location,Vendor,Serial Number, Total 1,Total (Mono + Color),Total Mono,Total Color,Total Scan,Reading Date\n127.0.0.1,p,M1,Printer,Hall,,SN1,150,150,110,40,0,", daily_report.generateCSV1(day));
+        Assert.Equal("Location\n\"Hall \"\"B\"\"\"\n", daily_report.generateCSV(new List<daily_report.StorageData> { new() { PPLocation = "Hall \"B\"" } }, new[] { "PPLocation" }, new[] { "Location" }));
 
         report.setPeriod("Last Month");
         var diff = report.generateReportData("");

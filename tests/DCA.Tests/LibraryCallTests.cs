@@ -26,9 +26,10 @@ public class SettingsCallTests : IDisposable
         Assert.True(DeviceWalker.writeDCAInfoSetting("server;1", "Company", "Reseller"));
         DCAData c = Config();
         Assert.Equal(new[] { "127.0.0.2", "127.0.0.3" }, c.discovery_ip_addresses);
-        Assert.Equal(("3", "private", "engine 1", "authPriv", "user1", "SHA1", "auth-1", "AES128", "priv-1", 16100),
-            (c.snmp_version, c.community_name, c.context_engine_id, c.security_level, c.security_name, c.auth_digest, c.auth_secret, c.privacy_protocol, c.priv_secret, c.port));
+        Assert.Equal(("3", "private", "ctx", "engine 1", "authPriv", "user1", "SHA1", "auth-1", "AES128", "priv-1", 16100),
+            (c.snmp_version, c.community_name, c.context_name, c.context_engine_id, c.security_level, c.security_name, c.auth_digest, c.auth_secret, c.privacy_protocol, c.priv_secret, c.port));
         Assert.Equal(("server 1", "Company", "Reseller"), (c.server_name, c.company_name, c.reseller_name));
+        Assert.Equal("Reseller", DeviceWalker.getIniFileValue("reseller", "PATDCA"));
 
         DeviceWalker.writeSMTPSetting("smtp_server", "127.0.0.1");
         Assert.Equal("127.0.0.1", DeviceWalker.getIniFileValue("smtp_server", "SMTPServer"));

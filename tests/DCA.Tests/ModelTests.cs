@@ -8,7 +8,7 @@ public class IpRangeTests
     [Fact]
     public void GetIPs_expands_ranges_in_any_part_without_duplicates()
     {
-        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2", "127.0.0.3", "127.1.0.9", "127.2.0.9" }, SystemHelper.getIPs("127.0.0.1-3,127.0.0.2,127.1-2.0.9"));
+        Assert.Equal(new[] { "127.0.0.1", "127.0.0.2", "127.0.0.3", "127.1.0.9", "127.2.0.9" }, SystemHelper.getIPs("127.0.0.1-3, 127.0.0.2,127.1-2.0.9 "));
     }
 
     [Fact]

@@ -61,9 +61,10 @@ namespace DCA.Tests
         public void A_v3_printer_answers_its_user_and_a_wrong_password_or_community_gives_no_data()
         {
             string tags = "range;port;snmp_version;security_name;security_level;auth_digest;auth_secret;privacy_protocol;priv_secret;timeout;retry";
-            string folder = Dca.Folder(license(tags, "127.0.0.2-3;16100;3;dcauser;AuthPriv;SHA1;dcaauth123;AES128;dcapriv123;2000;1"));
+            // an older config that has lookup_ip but none of the other lookup tags
+            string folder = Dca.Folder(license(tags + ";lookup_ip", "127.0.0.2-3;16100;3;dcauser;AuthPriv;SHA1;dcaauth123;AES128;dcapriv123;2000;1;127.0.0.2"));
             Dca.Run(folder, "offline", "discovery");
-            Assert.Equal("127.0.0.3", offline_value(folder, "PPData_values").Split(';')[11]);
+            Assert.Equal("127.0.0.2,127.0.0.3", offline_value(folder, "PPData_values").Split(';')[11]);
             Dca.Run(folder, "offline", "counters1");
             Assert.Contains("127.0.0.3;KM5526-sales;00005e005303;VCF9Z01234;30800;39", Dca.Csv(folder, "temp1.csv"));
 

@@ -10,7 +10,7 @@ public class OidExpressionTests
     {
         "1.1", "50", "1.2", "200", "1.3", "0", "1.4", " Ready\0 ", "1.5", "true", "1.6", "AB CD", "1.7", "-3", "1.8", "2*3",
         "2.0", "5", "2.1", "", "2.2", "7", "3.0", "cyan", "3.1", "black", "3.2", "magenta", "4.1", "80",
-        "5.1", "6F 01 04 00 00 17 70 70 01 04 00 00 0F A0",
+        "5.1", "6F 01 04 00 00 17 70 70 01 04 00 00 0F A0 7B 01 04 00 00 0B B8",
     };
 
     static string Get(string expression, string tag = "PP1")
@@ -35,6 +35,7 @@ public class OidExpressionTests
         Assert.Equal("150", Get("c1.2-1.1"));
         Assert.Equal("25", Get("c1.1/1.2*100"));
         Assert.Equal("-9", Get("c9.9"));
+        Assert.Equal("0", Get("c1.1/1.3"));
         Assert.Equal("3-4", Get("f3\\-4"));
     }
 
@@ -45,6 +46,7 @@ public class OidExpressionTests
         Assert.Equal("-3", Get("c1.7/1.2*100", "PPBkp"));
         Assert.Equal("-9", Get("c9.9/1.2*100"));
         Assert.Equal("0", Get("c9.9/1.2*100", "PPCyp"));
+        Assert.Equal("-400", Get("c1.2/1.7*100", "PPBkp"));
     }
 
     [Fact]
@@ -99,7 +101,7 @@ public class OidExpressionTests
         Assert.Equal("abcd", Get("h1.6"));
         Assert.Equal("NA", Get("bx1.1"));
         Assert.Equal("-400", Get("bb1.1"));
-        Assert.Equal(("60", "40"), (Get("bb5.1"), Get("bc5.1")));
+        Assert.Equal(("60", "40", "30"), (Get("bb5.1"), Get("bc5.1"), Get("bn5.1")));
     }
 
     [Fact]

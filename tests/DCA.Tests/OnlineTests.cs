@@ -71,10 +71,10 @@ namespace DCA.Tests
         [Fact]
         public void The_auto_schedule_runs_the_scopes_that_the_tick_is_due_for()
         {
-            // discovery every 5 hours puts the first tick at 24: errors (every hour) and other data (every 4 hours) are due, counters and toner are not
-            using Cloud cloud = new Cloud(18103, Config("5;4;4;4;1;disable;disable;disable"));
+            // discovery every 5 hours puts the first tick at 24: errors (every hour), other data (every 4 hours) and counters (05: every tick) are due, toner is not
+            using Cloud cloud = new Cloud(18103, Config("5;05;4;4;1;disable;disable;disable"));
             Dca.Run(Dca.Folder(cloud.License), "console");
-            Assert.Equal(new[] { "process_done other", "process_done error", "Tick_Done 7" }, actions(cloud).Where(a => !a.StartsWith("Send_data")));
+            Assert.Equal(new[] { "process_done counters", "process_done other", "process_done error", "Tick_Done 7" }, actions(cloud).Where(a => !a.StartsWith("Send_data")));
 
             using Cloud now = new Cloud(18104, Config("now;4;4;8;1;disable;disable;disable"));
             Dca.Run(Dca.Folder(now.License + "rtc_client_config_disabled=true\n"), "run");
