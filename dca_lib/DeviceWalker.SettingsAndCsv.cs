@@ -278,10 +278,8 @@ namespace dca_lib
                     tags.Add(td);
                     values.Add(vd);
                 }
-                {
-                    IniFile IniLicense = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
-                    IniLicense.Write("reseller", vd, "PATDCA");
-                }
+                IniFile IniLicense = new IniFile(SystemHelper.adddirifnot(MAIN_FOLDER_PATH) + "license.lic");
+                IniLicense.Write("reseller", vd, "PATDCA");
 
             }
             string new_tag = "RANGE";
